@@ -1,0 +1,17 @@
+namespace DvergrRedux {
+    internal enum QuestKind {
+        Kill,
+        Mine,
+        Supply,
+    }
+
+    /// <summary>
+    /// Implicit values 0 to 3 follow declaration order, so inserting one renumbers the rest.
+    /// </summary>
+    internal enum QuestStatus {
+        Available,
+        Active,
+        ReadyToTurnIn,
+        Completed,
+    }
+}
