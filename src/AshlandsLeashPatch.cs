@@ -20,7 +20,7 @@ internal static class AshlandsLeashPatch
         }
         catch (System.Exception ex)
         {
-            Log.LogWarning("Dvergr ward leash failed: " + ex.Message);
+            DvergrRedux.Log.LogWarning("Dvergr ward leash failed: " + ex.Message);
             return true;
         }
     }

@@ -27,7 +27,7 @@ internal static class AshlandsWardAwakePatch
         }
         catch (System.Exception ex)
         {
-            Log.LogWarning("Dvergr ward check failed: " + ex.Message);
+            DvergrRedux.Log.LogWarning("Dvergr ward check failed: " + ex.Message);
         }
     }
 }

@@ -17,119 +17,31 @@ namespace DvergrRedux
     // the world and replicates to every client within range. Which players
     // have the quest is tracked in each player's own records, and a world
     // key claims the site so only one creature spawns there.
-    internal static class DvergrBossQuest
+    internal static partial class DvergrBossQuest
     {
-        private const string Prefix = "DvergrRedux.Quest.dvergr_boss.";
-        private const string IdsKey = Prefix + "Ids";
-        private const string NextKey = Prefix + "Next";
-        private const string KnownKey = Prefix + "Known";
-        private const string OfferPrefabKey = Prefix + "Prefab";
-        private const string OfferNameKey = Prefix + "Name";
-        private const string OfferKindKey = Prefix + "OfferKind";
-        private const string OfferItemsKey = Prefix + "OfferItems";
-        private const string OfferMineKey = Prefix + "OfferMine";
-        private const string OfferSiteKey = Prefix + "OfferSite";
-        private const string OfferPlaceKey = Prefix + "OfferPlace";
-        private const string MineTagPrefix = "DvergrReduxMine|";
-        private const string BossTag = "DvergrRedux_BossFor";
-        private const string SiteTag = "DvergrRedux_BossSite";
-        private const string FieldStatus = "Status";
-        private const string FieldTarget = "Target";
-        private const string FieldSite = "Site";
-        private const string FieldSiteKey = "SiteKey";
-        private const string FieldSpawned = "Spawned";
-        private const string FieldBossId = "BossId";
-        private const string FieldGiver = "GiverId";
-        private const string FieldPrefab = "Prefab";
-        private const string FieldName = "Name";
-        private const string FieldOwner = "Owner";
-        private const string FieldEnded = "Ended";
-        private const string FieldKind = "Kind";
-        private const string FieldItems = "Items";
-        private const string FieldKills = "Kills";
-        private const string FieldNotified = "Notified";
-        private const string FieldPlace = "Place";
-        // Every per-quest field, so removing a record clears all of them.
-        private static readonly string[] AllFields =
-        {
-            FieldStatus, FieldTarget, FieldSite, FieldSiteKey, FieldSpawned, FieldBossId,
-            FieldGiver, FieldPrefab, FieldName, FieldOwner, FieldEnded,
-            FieldKind, FieldItems, FieldKills, FieldNotified, FieldPlace
-        };
 
         // ----- Clear-the-place variant --------------------------------------
         // Kills are counted against the place found near the site, not
         // against everything in the world.
         private static int mineRequest;
-        private static int mineAnswersPending;
-        private static float mineDeadline;
-        private static bool mineFound;
-        private static Vector3 mineBest;
-        private static string mineBestPlace;
-        private static Vector3 mineOrigin;
-        private static string mineSiteKey;
-        private static string[] minePlaceNames = new string[0];
-
-        // ----- Spawning ------------------------------------------------------
-        private const float SpawnHeightAboveGround = 1f;
-        private const float WaterMargin = 0.5f;
-        private const float SameSiteRadius = 15f;
-
-        // Dedupe for the "prefab not found" warning.
-        private static bool missingPrefabLogged;
 
         // Whether the boss check has run yet in this session, so it happens
         // exactly once per session.
         private static bool existenceChecked;
-
-        // Map pins, one per quest that wants one.
-        private static readonly AccessTools.FieldRef<Minimap, List<Minimap.PinData>> MapPins
-            = AccessTools.FieldRefAccess<Minimap, List<Minimap.PinData>>("m_pins");
         private static readonly Dictionary<string, Minimap.PinData> bossPins
             = new Dictionary<string, Minimap.PinData>();
-        private static Minimap bossPinsMap;
 
         // An empty site has to stay empty for a while before the quest ends.
         private static string emptySiteId;
-        private static float emptySiteSince = -1f;
-        private static readonly Dictionary<string, int> spawnRetries = new Dictionary<string, int>();
 
         // ----- Claims --------------------------------------------------------
         // One creature per site, no matter how many players are on the quest.
         private const string ClaimPrefix = "dvergrredux_boss_";
-        private const float ClearSearchRadius = 12f;
-        private const int ClearSearchAttempts = 30;
-        private const int MaxSpawnRetries = 15;
 
         // ----- Where the creature goes on the ground -------------------------
         // A spawn may never be further above the outdoor terrain than this,
         // which is what keeps it off roofs, rock arches and high cliffs.
         private const float MaxRiseAboveGround = 2.5f;
-
-        // ----- Per-player quest records --------------------------------------
-
-        private static string Field(string id, string name)
-        {
-            return Prefix + id + "." + name;
-        }
-
-        private static string Read(Player player, string id, string name)
-        {
-            string value;
-            return player.m_customData.TryGetValue(Field(id, name), out value) ? value : null;
-        }
-
-        private static void Write(Player player, string id, string name, string value)
-        {
-            player.m_customData[Field(id, name)] = value;
-        }
-
-        private static QuestKind KindOf(Player player, string id)
-        {
-            string raw = Read(player, id, FieldKind);
-            QuestKind kind;
-            return raw != null && Enum.TryParse(raw, out kind) ? kind : QuestKind.Kill;
-        }
 
         private static int KillsOf(Player player, string id)
         {
@@ -137,87 +49,6 @@ namespace DvergrRedux
             int kills;
             return raw != null && int.TryParse(raw, NumberStyles.Integer,
                 CultureInfo.InvariantCulture, out kills) ? kills : 0;
-        }
-
-        private static QuestKind OfferKind(Player player)
-        {
-            string raw;
-            QuestKind kind;
-            return player.m_customData.TryGetValue(OfferKindKey, out raw)
-                && Enum.TryParse(raw, out kind) ? kind : QuestKind.Kill;
-        }
-
-        private static QuestStatus StatusOf(Player player, string id)
-        {
-            string raw = Read(player, id, FieldStatus);
-            QuestStatus status;
-            return raw != null && Enum.TryParse(raw, out status) ? status : QuestStatus.Available;
-        }
-
-        private static bool TryReadPosition(Player player, string id, string name, out Vector3 position)
-        {
-            position = Vector3.zero;
-            string raw = Read(player, id, name);
-            return raw != null && DvergrTowerQuest.TryParsePosition(raw, out position);
-        }
-
-        private static string SiteKeyOf(Vector3 site)
-        {
-            // Rounds to whole metres so the same site gives the same key on every client and in
-            // every record. For example, a site at (123.6, 40, -45.2) gives "124_-45". Claims,
-            // boss tags and mine-cleared messages are all matched on this exact string.
-            return Mathf.RoundToInt(site.x).ToString(CultureInfo.InvariantCulture) + "_"
-                + Mathf.RoundToInt(site.z).ToString(CultureInfo.InvariantCulture);
-        }
-
-        private static List<string> ReadIds(Player player)
-        {
-            // Every read of the id list migrates first, so old single-quest data becomes a record
-            // before anything looks at it.
-            MigrateLegacy(player);
-            var ids = new List<string>();
-            string raw;
-            if (player.m_customData.TryGetValue(IdsKey, out raw))
-            {
-                // Empty entries are skipped, so a stray comma does not produce an empty id.
-                foreach (string id in raw.Split(','))
-                {
-                    if (id.Length > 0)
-                    {
-                        ids.Add(id);
-                    }
-                }
-            }
-            return ids;
-        }
-
-        private static void WriteIds(Player player, List<string> ids)
-        {
-            // An empty list removes the key rather than storing "".
-            if (ids.Count == 0)
-            {
-                player.m_customData.Remove(IdsKey);
-                return;
-            }
-            player.m_customData[IdsKey] = string.Join(",", ids.ToArray());
-        }
-
-        private static string NewId(Player player)
-        {
-            // NextKey holds the next id to hand out. For example, a stored "4" returns "4" and
-            // stores "5". A missing, unparsable or non-positive value starts at 1.
-            int next = 1;
-            string raw;
-            if (player.m_customData.TryGetValue(NextKey, out raw))
-            {
-                int.TryParse(raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out next);
-            }
-            if (next < 1)
-            {
-                next = 1;
-            }
-            player.m_customData[NextKey] = (next + 1).ToString(CultureInfo.InvariantCulture);
-            return next.ToString(CultureInfo.InvariantCulture);
         }
 
         // Old builds had one boss quest per player under fixed keys.
@@ -231,114 +62,6 @@ namespace DvergrRedux
             }
             player.m_customData.Remove(key);
             return value;
-        }
-
-        private static void MigrateLegacy(Player player)
-        {
-            // The fixed Status key triggers the migration. Every legacy key is taken, that is
-            // removed, before the status is checked, so an Available or unparsable legacy quest is
-            // dropped rather than kept.
-            string raw = TakeLegacy(player, FieldStatus);
-            if (raw == null)
-            {
-                return;
-            }
-            string legacyTarget = TakeLegacy(player, FieldTarget);
-            string legacySpawned = TakeLegacy(player, FieldSpawned);
-            string legacyBossId = TakeLegacy(player, FieldBossId);
-            string legacyGiver = TakeLegacy(player, FieldGiver);
-            string legacyOwner = TakeLegacy(player, "SharedOwner");
-            QuestStatus status;
-            if (!Enum.TryParse(raw, out status) || status == QuestStatus.Available)
-            {
-                return;
-            }
-            Vector3 legacyPoint = Vector3.zero;
-            if (legacyTarget != null)
-            {
-                DvergrTowerQuest.TryParsePosition(legacyTarget, out legacyPoint);
-            }
-            Vector3 site;
-            // Prefers the tower quest's target as the site, and falls back to the old spawn point.
-            if (!DvergrTowerQuest.TryGetTarget(player, out site))
-            {
-                site = legacyPoint;
-            }
-            string prefab;
-            string name;
-            player.m_customData.TryGetValue(OfferPrefabKey, out prefab);
-            player.m_customData.TryGetValue(OfferNameKey, out name);
-            string id = NewId(player);
-            Write(player, id, FieldStatus, status.ToString());
-            Write(player, id, FieldTarget, DvergrTowerQuest.FormatPosition(legacyPoint));
-            Write(player, id, FieldSite, DvergrTowerQuest.FormatPosition(site));
-            Write(player, id, FieldSiteKey, SiteKeyOf(site));
-            Write(player, id, FieldSpawned, legacySpawned ?? "false");
-            if (legacyBossId != null)
-            {
-                Write(player, id, FieldBossId, legacyBossId);
-            }
-            Write(player, id, FieldGiver, legacyGiver ?? string.Empty);
-            Write(player, id, FieldPrefab, prefab ?? string.Empty);
-            Write(player, id, FieldName, name ?? string.Empty);
-            Write(player, id, FieldOwner, legacyOwner ?? player.GetPlayerID().ToString(CultureInfo.InvariantCulture));
-            string known;
-            player.m_customData.TryGetValue(IdsKey, out known);
-            // Appends directly instead of calling ReadIds, which would run this migration again.
-            player.m_customData[IdsKey] = string.IsNullOrEmpty(known) ? id : known + "," + id;
-        }
-
-        // One boss quest; returns its id.
-        private static string CreateRecord(Player player, QuestStatus status, Vector3 point,
-            Vector3 site, long owner, string giverId, string prefab, string name, bool spawned,
-            QuestKind kind = QuestKind.Kill, string items = null, string place = null)
-        {
-            string id = NewId(player);
-            Write(player, id, FieldKind, kind.ToString());
-            if (!string.IsNullOrEmpty(place))
-            {
-                Write(player, id, FieldPlace, place);
-            }
-            if (!string.IsNullOrEmpty(items))
-            {
-                Write(player, id, FieldItems, items);
-            }
-            Write(player, id, FieldStatus, status.ToString());
-            Write(player, id, FieldTarget, DvergrTowerQuest.FormatPosition(point));
-            Write(player, id, FieldSite, DvergrTowerQuest.FormatPosition(site));
-            Write(player, id, FieldSiteKey, SiteKeyOf(site));
-            Write(player, id, FieldSpawned, spawned ? "true" : "false");
-            Write(player, id, FieldGiver, giverId ?? string.Empty);
-            Write(player, id, FieldPrefab, prefab ?? string.Empty);
-            Write(player, id, FieldName, name ?? string.Empty);
-            Write(player, id, FieldOwner, owner.ToString(CultureInfo.InvariantCulture));
-            var ids = ReadIds(player);
-            ids.Add(id);
-            WriteIds(player, ids);
-            return id;
-        }
-
-        private static void RemoveRecord(Player player, string id, bool removeBoss)
-        {
-            ForgetBossPin(id);
-            string bossRaw = Read(player, id, FieldBossId);
-            if (removeBoss && bossRaw != null)
-            {
-                DvergrNetwork.SendBossRemove(bossRaw);
-            }
-            // Only the claim's owner releases it, so a shared copy being removed cannot free the
-            // site for another spawn.
-            if (removeBoss
-                && Read(player, id, FieldOwner) == player.GetPlayerID().ToString(CultureInfo.InvariantCulture))
-            {
-                ReleaseClaims(Read(player, id, FieldSiteKey));
-            }
-            // Removes every per-quest field named in AllFields. A field added later must be listed
-            // there too, or it stays behind.
-            foreach (string name in AllFields)
-            {
-                player.m_customData.Remove(Field(id, name));
-            }
         }
 
         // The boss quest whose record matches the giver the player is
@@ -390,32 +113,6 @@ namespace DvergrRedux
             return best;
         }
 
-        private static int Rank(QuestStatus status)
-        {
-            switch (status)
-            {
-                case QuestStatus.ReadyToTurnIn: return 3;
-                case QuestStatus.Active: return 2;
-                case QuestStatus.Completed: return 1;
-                default: return 0;
-            }
-        }
-
-        // The quest at this site, if the player has one here.
-        private static string FindNear(Player player, Vector3 site)
-        {
-            foreach (string id in ReadIds(player))
-            {
-                Vector3 recordSite;
-                if (TryReadPosition(player, id, FieldSite, out recordSite)
-                    && DvergrTowerQuest.PlanarDistance(recordSite, site) < SameSiteRadius)
-                {
-                    return id;
-                }
-            }
-            return null;
-        }
-
         // ----- Every Dvergr site the player has found ------------------------
         // A player with only boss quests must still see everywhere the
         // Dvergr have been, so sites found or shared are remembered even
@@ -439,36 +136,6 @@ namespace DvergrRedux
             return list;
         }
 
-        private static void WriteKnown(Player player, List<Vector3> sites)
-        {
-            if (sites.Count == 0)
-            {
-                player.m_customData.Remove(KnownKey);
-                return;
-            }
-            var parts = new List<string>();
-            foreach (Vector3 site in sites)
-            {
-                parts.Add(DvergrTowerQuest.FormatPosition(site));
-            }
-            player.m_customData[KnownKey] = string.Join("|", parts.ToArray());
-        }
-
-        private static bool RememberSite(Player player, Vector3 site)
-        {
-            var known = ReadKnown(player);
-            foreach (Vector3 existing in known)
-            {
-                if (DvergrTowerQuest.PlanarDistance(existing, site) < SameSiteRadius)
-                {
-                    return false;
-                }
-            }
-            known.Add(site);
-            WriteKnown(player, known);
-            return true;
-        }
-
         // Another player found a Dvergr site: remember and pin it, unless it
         // is already friendly or already known.
         internal static void OnSiteShared(Player player, Vector3 site, string fromName)
@@ -484,153 +151,6 @@ namespace DvergrRedux
                 DvergrRedux.SiteSharedMessage.Value.Replace("{player}", fromName));
             QuestTracker.InvalidateMarker();
             DvergrRedux.Log.LogInfo(fromName + " found a Dvergr site at " + site + ".");
-        }
-
-        // The known site the player is standing at, if any.
-        private static bool TryFindKnownSiteNear(Player player, out Vector3 site)
-        {
-            site = Vector3.zero;
-            float radius = DvergrRedux.AbandonArrivalRadius.Value;
-            foreach (Vector3 known in ReadKnown(player))
-            {
-                if (DvergrTowerQuest.PlanarDistance(known, player.transform.position) <= radius)
-                {
-                    site = known;
-                    return true;
-                }
-            }
-            return false;
-        }
-
-        internal static bool TryFindBossOnlySite(Player player, out Vector3 site)
-        {
-            site = Vector3.zero;
-            Vector3 found;
-            bool located = TryFindSiteNear(player.transform.position, out found)
-                || TryFindKnownSiteNear(player, out found);
-            if (!located)
-            {
-                return false;
-            }
-            // Every Dvergr here is already friendly: offering a quest would
-            // spawn a creature inside their friendly ring.
-            if (DvergrFriendship.IsNearFriendlySite(found, SameSiteRadius))
-            {
-                return false;
-            }
-            if (FindNear(player, found) != null || IsClaimedNear(found))
-            {
-                return false;
-            }
-            if (!DvergrTowerQuest.AnyDvergrNear(found, DvergrRedux.SiteRadius.Value))
-            {
-                return false;
-            }
-            // Only a site this player had not known before is pinned and shared with others.
-            if (RememberSite(player, found))
-            {
-                DvergrTowerQuest.PlacePin(found);
-                DvergrNetwork.SendSiteFound(player, found);
-            }
-            site = found;
-            return true;
-        }
-
-        private static bool TryFindSiteNear(Vector3 position, out Vector3 sitePosition)
-        {
-            sitePosition = Vector3.zero;
-            string names = DvergrRedux.DvergrLocationNames.Value + "," + DvergrRedux.BossOnlyLocationNames.Value;
-            string[] accepted = names.Split(',');
-            float searchRadius = DvergrRedux.AbandonArrivalRadius.Value;
-
-            // The centre and four points one radius away are probed, so a site whose location lies
-            // in a neighbouring zone is still found.
-            Vector3[] points =
-            {
-                position,
-                position + new Vector3(searchRadius, 0f, 0f),
-                position + new Vector3(-searchRadius, 0f, 0f),
-                position + new Vector3(0f, 0f, searchRadius),
-                position + new Vector3(0f, 0f, -searchRadius)
-            };
-            foreach (Vector3 p in points)
-            {
-                Location location = Location.GetZoneLocation(p);
-                if (location == null)
-                {
-                    continue;
-                }
-                // Spawned locations carry a "(Clone)" suffix, which is stripped before comparing
-                // with the configured names.
-                string label = location.gameObject.name.Replace("(Clone)", string.Empty).Trim();
-                bool matches = false;
-                foreach (string name in accepted)
-                {
-                    if (string.Equals(name.Trim(), label, StringComparison.OrdinalIgnoreCase))
-                    {
-                        matches = true;
-                        break;
-                    }
-                }
-                // A location found by a probe point may still be further than the radius from the
-                // player, so it is skipped.
-                if (!matches || DvergrTowerQuest.PlanarDistance(location.transform.position, position) > searchRadius)
-                {
-                    continue;
-                }
-
-                sitePosition = location.transform.position;
-                return true;
-            }
-            return false;
-        }
-
-        // Every Dvergr site the player knows about: friendly ones, those
-        // remembered, those with a quest, and the tower quest's target.
-        internal static List<Vector3> FoundSites(Player player)
-        {
-            var sites = new List<Vector3>(DvergrFriendship.Sites);
-            sites.AddRange(ReadKnown(player));
-            foreach (string id in ReadIds(player))
-            {
-                Vector3 site;
-                if (TryReadPosition(player, id, FieldSite, out site))
-                {
-                    sites.Add(site);
-                }
-            }
-            if (DvergrTowerQuest.GetStatus(player) != QuestStatus.Available)
-            {
-                Vector3 towerSite;
-                if (DvergrTowerQuest.TryGetTarget(player, out towerSite))
-                {
-                    sites.Add(towerSite);
-                }
-            }
-            // One entry per site.
-            var distinct = new List<Vector3>();
-            foreach (Vector3 site in sites)
-            {
-                bool seen = false;
-                foreach (Vector3 d in distinct)
-                {
-                    if (DvergrTowerQuest.PlanarDistance(d, site) < SameSiteRadius)
-                    {
-                        seen = true;
-                        break;
-                    }
-                }
-                if (!seen)
-                {
-                    distinct.Add(site);
-                }
-            }
-            return distinct;
-        }
-
-        internal static bool HasQuestNear(Player player, Vector3 site)
-        {
-            return FindNear(player, site) != null || IsClaimedNear(site);
         }
 
         // A quest this player has at that site whose reward is not claimed
@@ -674,11 +194,6 @@ namespace DvergrRedux
             return QuestStatus.Active;
         }
 
-        internal static bool IsSiteFriendly(Vector3 site)
-        {
-            return DvergrFriendship.IsNearFriendlySite(site, SameSiteRadius);
-        }
-
         // ----- Quest lifecycle -----------------------------------------------
 
         // Sites made friendly elsewhere end any quest still running there.
@@ -711,6 +226,7 @@ namespace DvergrRedux
                     continue;
                 }
                 string bossRaw = Read(player, id, FieldBossId);
+                // Only an Active kill record still has a living boss to remove.
                 if (status == QuestStatus.Active && bossRaw != null)
                 {
                     DvergrNetwork.SendBossRemove(bossRaw);
@@ -720,42 +236,13 @@ namespace DvergrRedux
                 {
                     ReleaseClaims(Read(player, id, FieldSiteKey));
                 }
+                // Completed without the Ended flag, so logs show a finished quest rather than an
+                // ended one.
                 Write(player, id, FieldStatus, QuestStatus.Completed.ToString());
                 QuestTracker.InvalidateMarker();
                 HaldorQuestPanel.RefreshIfOpen();
                 DvergrRedux.Log.LogInfo("The Dvergr at " + site
                     + " were made friendly by someone else; the quest there is complete.");
-            }
-        }
-
-        // ----- Per-quest randomisation ---------------------------------------
-        private static string nameOverride;
-
-        internal static string CurrentBossName()
-        {
-            if (!string.IsNullOrEmpty(nameOverride))
-            {
-                return nameOverride;
-            }
-            Player player = Player.m_localPlayer;
-            string name;
-            return player != null
-                && player.m_customData.TryGetValue(OfferNameKey, out name)
-                && name.Length > 0 ? name : "creature";
-        }
-
-        private static string Format(string template, string bossName)
-        {
-            // The override only lasts for this one call. The finally block restores it even if
-            // formatting throws, so CurrentBossName falls back to the held offer again.
-            nameOverride = bossName;
-            try
-            {
-                return BossQuestSettings.Format(template);
-            }
-            finally
-            {
-                nameOverride = null;
             }
         }
 
@@ -807,98 +294,6 @@ namespace DvergrRedux
             return Format(shaped, bossName);
         }
 
-        // The places this install may ask to have cleared, for one biome.
-        private static List<ClearPlace> ParsePlaces(string raw)
-        {
-            var places = new List<ClearPlace>();
-            foreach (string part in (raw ?? string.Empty).Split(','))
-            {
-                string[] fields = part.Split(':');
-                string prefab = fields[0].Trim();
-                if (prefab.Length == 0)
-                {
-                    continue;
-                }
-                int kills = 1;
-                int parsed;
-                if (fields.Length > 1 && int.TryParse(fields[1].Trim(), NumberStyles.Integer,
-                    CultureInfo.InvariantCulture, out parsed))
-                {
-                    // Any count below 1 becomes 1, so a place always needs at least one kill. A
-                    // missing or unparsable count also means 1.
-                    kills = Mathf.Max(1, parsed);
-                }
-                string display = fields.Length > 2 && fields[2].Trim().Length > 0
-                    ? fields[2].Trim() : prefab;
-                // Only a fourth field of exactly "outdoor" (in any case) marks the place as
-                // outdoor. For example, "Cave:8:Infested Cave:outdoor".
-                bool outdoor = fields.Length > 3
-                    && string.Equals(fields[3].Trim(), "outdoor", StringComparison.OrdinalIgnoreCase);
-                places.Add(new ClearPlace { Prefab = prefab, Kills = kills, Display = display, Outdoor = outdoor });
-            }
-            return places;
-        }
-
-        private static List<ClearPlace> AllPlaces()
-        {
-            List<ClearPlace> places = ParsePlaces(QuestVarietySettings.MinePlaces.Value);
-            places.AddRange(ParsePlaces(QuestVarietySettings.AshlandsPlaces.Value));
-            return places;
-        }
-
-        private static ClearPlace FindPlace(string prefab)
-        {
-            if (!string.IsNullOrEmpty(prefab))
-            {
-                foreach (ClearPlace candidate in AllPlaces())
-                {
-                    if (string.Equals(candidate.Prefab, prefab, StringComparison.OrdinalIgnoreCase))
-                    {
-                        return candidate;
-                    }
-                }
-            }
-            // An unknown or empty place still gives a usable entry that needs one kill. An empty
-            // name is shown as "place".
-            return new ClearPlace { Prefab = prefab ?? string.Empty, Kills = 1, Display = string.IsNullOrEmpty(prefab) ? "place" : prefab };
-        }
-
-        private static bool IsAshlands(Vector3 position)
-        {
-            return WorldGenerator.instance != null
-                && WorldGenerator.instance.GetBiome(position) == Heightmap.Biome.AshLands;
-        }
-
-        private static string TitleTemplate(QuestKind kind)
-        {
-            switch (kind)
-            {
-                case QuestKind.Mine: return QuestVarietySettings.MineTitle.Value;
-                case QuestKind.Supply: return QuestVarietySettings.SupplyTitle.Value;
-                default: return BossQuestSettings.Title.Value;
-            }
-        }
-
-        private static string OfferTemplate(QuestKind kind)
-        {
-            switch (kind)
-            {
-                case QuestKind.Mine: return QuestVarietySettings.MineOfferText.Value;
-                case QuestKind.Supply: return QuestVarietySettings.SupplyOfferText.Value;
-                default: return BossQuestSettings.OfferText.Value;
-            }
-        }
-
-        private static string ObjectiveTemplate(QuestKind kind)
-        {
-            switch (kind)
-            {
-                case QuestKind.Mine: return QuestVarietySettings.MineObjectiveText.Value;
-                case QuestKind.Supply: return QuestVarietySettings.SupplyObjectiveText.Value;
-                default: return BossQuestSettings.ObjectiveText.Value;
-            }
-        }
-
         private static string ReadyObjectiveTemplate(QuestKind kind)
         {
             switch (kind)
@@ -909,26 +304,6 @@ namespace DvergrRedux
                 // describe.
                 case QuestKind.Supply: return QuestVarietySettings.SupplyObjectiveText.Value;
                 default: return BossQuestSettings.ReadyObjectiveText.Value;
-            }
-        }
-
-        private static string TurnInTemplate(QuestKind kind)
-        {
-            switch (kind)
-            {
-                case QuestKind.Mine: return QuestVarietySettings.MineTurnInText.Value;
-                case QuestKind.Supply: return QuestVarietySettings.SupplyObjectiveText.Value;
-                default: return BossQuestSettings.TurnInText.Value;
-            }
-        }
-
-        private static string CompletedTemplate(QuestKind kind)
-        {
-            switch (kind)
-            {
-                case QuestKind.Mine: return QuestVarietySettings.MineCompletedText.Value;
-                case QuestKind.Supply: return QuestVarietySettings.SupplyCompletedText.Value;
-                default: return BossQuestSettings.CompletedText.Value;
             }
         }
 
@@ -954,63 +329,8 @@ namespace DvergrRedux
                 && StatusOf(player, id) == QuestStatus.Active;
         }
 
-        // The title of whichever quest the giver itself is talking about.
-        internal static string DialogTitle(Player player, Character giver)
-        {
-            return FormatFor(player, giver, "{title}");
-        }
-
-        internal static string DialogBody(Player player, Character giver, QuestStatus status)
-        {
-            QuestKind kind = KindFor(player, giver);
-            string template;
-            switch (status)
-            {
-                case QuestStatus.Active: template = ObjectiveTemplate(kind); break;
-                case QuestStatus.ReadyToTurnIn: template = TurnInTemplate(kind); break;
-                case QuestStatus.Completed: template = CompletedTemplate(kind); break;
-                default: template = OfferTemplate(kind); break;
-            }
-            return FormatFor(player, giver, template);
-        }
-
-        private static HashSet<string> ParseExcluded()
-        {
-            var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (string part in BossQuestSettings.ExcludedEnemies.Value.Split(','))
-            {
-                string trimmed = part.Trim();
-                if (trimmed.Length > 0)
-                {
-                    set.Add(trimmed);
-                }
-            }
-            return set;
-        }
-
-        private static List<BossChoice> GetChoices(Vector3 origin)
-        {
-            bool ashlands = WorldGenerator.instance != null
-                && WorldGenerator.instance.GetBiome(origin) == Heightmap.Biome.AshLands;
-            if (BossQuestSettings.RandomFromBiomes.Value)
-            {
-                // In the Ashlands the random pool always comes from the AshLands biome, whatever
-                // RandomBiomes lists.
-                return BuildBiomeChoices(ashlands ? "AshLands" : BossQuestSettings.RandomBiomes.Value);
-            }
-            string list = BossQuestSettings.BossPrefab.Value;
-            // An Ashlands list that yields no valid prefab falls back to the general list.
-            if (ashlands && BossQuestSettings.BossPrefabAshlands.Value.Trim().Length > 0)
-            {
-                List<BossChoice> ashChoices = ParseChoices(BossQuestSettings.BossPrefabAshlands.Value, true);
-                if (ashChoices.Count > 0)
-                {
-                    return ashChoices;
-                }
-            }
-            return ParseChoices(list, true);
-        }
-
+        // Every loaded spawner creature belonging to the chosen biomes, from the spawn lists: modded
+        // creatures are in the pool too, as long as their spawners are not disabled
         private static List<BossChoice> BuildBiomeChoices(string biomeList)
         {
             var choices = new List<BossChoice>();
@@ -1034,6 +354,8 @@ namespace DvergrRedux
                 return choices;
             }
 
+            // Private SpawnSystem fields, reached through reflection. If either field is missing,
+            // the pool stays empty.
             FieldInfo instancesField = AccessTools.Field(typeof(SpawnSystem), "m_instances");
             FieldInfo listsField = AccessTools.Field(typeof(SpawnSystem), "m_spawnLists");
             var spawnSystems = instancesField != null
@@ -1072,6 +394,7 @@ namespace DvergrRedux
                                 if (character != null && !character.m_boss
                                     && spawn.m_prefab.GetComponent<MonsterAI>() != null)
                                 {
+                                    // Every pooled creature gets the default star count.
                                     choices.Add(new BossChoice
                                     {
                                         Prefab = name,
@@ -1085,72 +408,6 @@ namespace DvergrRedux
             }
             DvergrRedux.Log.LogInfo("Random enemy pool for " + biome + ": " + choices.Count + " creatures.");
             return choices;
-        }
-
-        private static List<BossChoice> ParseChoices(string list, bool validOnly)
-        {
-            var choices = new List<BossChoice>();
-            HashSet<string> excluded = ParseExcluded();
-            foreach (string rawPart in list.Split(','))
-            {
-                string part = rawPart.Trim();
-                if (part.Length == 0)
-                {
-                    continue;
-                }
-                int stars = BossQuestSettings.Stars.Value;
-                int colon = part.IndexOf(':');
-                if (colon >= 0)
-                {
-                    int parsed;
-                    if (int.TryParse(part.Substring(colon + 1).Trim(), NumberStyles.Integer,
-                        CultureInfo.InvariantCulture, out parsed))
-                    {
-                        // Stars from the list are kept within 0–4. For example, "Troll:9" gives 4
-                        // stars, and an unparsable count falls back to the configured Stars.
-                        stars = Mathf.Clamp(parsed, 0, 4);
-                    }
-                    part = part.Substring(0, colon).Trim();
-                }
-                if (excluded.Contains(part))
-                {
-                    continue;
-                }
-                if (validOnly && (ZNetScene.instance == null || ZNetScene.instance.GetPrefab(part) == null))
-                {
-                    DvergrRedux.Log.LogWarning("Boss prefab '" + part + "' was not found and will be skipped. Check Boss Quest.BossPrefab.");
-                    continue;
-                }
-                choices.Add(new BossChoice { Prefab = part, Stars = stars });
-            }
-            return choices;
-        }
-
-        private static bool TryParseChoice(string raw, out BossChoice choice)
-        {
-            choice = default(BossChoice);
-            if (string.IsNullOrEmpty(raw))
-            {
-                return false;
-            }
-            // The stored offer is "prefab;stars", as written in PickAndStoreChoice. For example,
-            // "Troll;1".
-            string[] fields = raw.Split(';');
-            int stars;
-            if (fields.Length != 2 || fields[0].Length == 0
-                || !int.TryParse(fields[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out stars))
-            {
-                return false;
-            }
-            choice = new BossChoice { Prefab = fields[0], Stars = stars };
-            return true;
-        }
-
-        private static bool TryReadOffer(Player player, out BossChoice choice)
-        {
-            choice = default(BossChoice);
-            string raw;
-            return player.m_customData.TryGetValue(OfferPrefabKey, out raw) && TryParseChoice(raw, out choice);
         }
 
         private static bool PickAndStoreChoice(Player player, Vector3 origin)
@@ -1172,68 +429,6 @@ namespace DvergrRedux
             player.m_customData[OfferPrefabKey] = choice.Prefab + ";" + choice.Stars.ToString(CultureInfo.InvariantCulture);
             player.m_customData[OfferNameKey] = name;
             return true;
-        }
-
-        // The offer for a giver's site is rolled once and kept until the
-        // player talks to a giver at another site. A mine offer whose
-        // search has no answer yet is searched again.
-        public static void PrepareOffer(Player player, Character giver)
-        {
-            // An existing quest with this giver keeps its own record, so no offer is prepared.
-            if (FindFor(player, giver) != null || ZNetScene.instance == null)
-            {
-                return;
-            }
-            Vector3 site = ResolveSite(player, giver);
-            string siteKey = SiteKeyOf(site);
-            string offeredSite;
-            if (player.m_customData.TryGetValue(OfferSiteKey, out offeredSite)
-                && offeredSite == siteKey && HasValidOffer(player))
-            {
-                // A mine offer with no found place and no search running is searched again, but it
-                // is not re-rolled.
-                if (OfferKind(player) == QuestKind.Mine
-                    && !player.m_customData.ContainsKey(OfferMineKey) && mineAnswersPending == 0)
-                {
-                    StartMineSearch(player, giver.transform.position, site);
-                }
-                return;
-            }
-            RollOffer(player, giver.transform.position, site, true);
-        }
-
-        private static Vector3 ResolveSite(Player player, Character giver)
-        {
-            Vector3 position = giver.transform.position;
-            Vector3 target;
-            if (DvergrTowerQuest.TryGetTarget(player, out target)
-                && DvergrTowerQuest.PlanarDistance(target, position) <= DvergrRedux.SiteRadius.Value)
-            {
-                return target;
-            }
-            Vector3 site;
-            if (TryFindSiteNear(position, out site))
-            {
-                return site;
-            }
-            return position;
-        }
-
-        private static bool HasValidOffer(Player player)
-        {
-            QuestKind kind = OfferKind(player);
-            if (kind == QuestKind.Mine)
-            {
-                // The mine branch decides validity from the presence of OfferKindKey.
-                return player.m_customData.ContainsKey(OfferKindKey);
-            }
-            if (kind == QuestKind.Supply)
-            {
-                string items;
-                return player.m_customData.TryGetValue(OfferItemsKey, out items) && items.Length > 0;
-            }
-            BossChoice choice;
-            return TryReadOffer(player, out choice);
         }
 
         // A mine quest needs a weight above zero and at least one place to
@@ -1292,6 +487,9 @@ namespace DvergrRedux
             }
             // When no creature could be picked, ask for supplies instead if
             // there are any.
+            // With no items either, the kind stays Kill without a fresh choice. TryAccept then
+            // tries to roll a creature again and fails with the spawn failure message if none
+            // exists.
             if (kind == QuestKind.Kill && !PickAndStoreChoice(player, origin) && needs != null)
             {
                 kind = QuestKind.Supply;
@@ -1306,25 +504,6 @@ namespace DvergrRedux
                 StartMineSearch(player, origin, site);
             }
             DvergrRedux.Log.LogInfo("The Dvergr at " + site + " will ask for a " + kind + " quest.");
-        }
-
-        private static bool IsPlaceLocation(Location location, out ClearPlace place)
-        {
-            place = default(ClearPlace);
-            if (location == null)
-            {
-                return false;
-            }
-            string name = location.gameObject.name.Replace("(Clone)", string.Empty).Trim();
-            foreach (ClearPlace candidate in AllPlaces())
-            {
-                if (string.Equals(candidate.Prefab, name, StringComparison.OrdinalIgnoreCase))
-                {
-                    place = candidate;
-                    return true;
-                }
-            }
-            return false;
         }
 
         // One search per place; the nearest answer wins. When every one
@@ -1403,14 +582,8 @@ namespace DvergrRedux
             return true;
         }
 
-        private static void CheckMineSearchTimeout()
-        {
-            if (mineAnswersPending > 0 && Time.unscaledTime > mineDeadline)
-            {
-                FinishMineSearch();
-            }
-        }
-
+        // A place within range, found for the offer the search was started for, becomes the mining
+        // site; otherwise another kind is offered
         private static void FinishMineSearch()
         {
             // Pending is cleared before anything else. A timeout that lands after this point, or a
@@ -1419,7 +592,7 @@ namespace DvergrRedux
             Player player = Player.m_localPlayer;
             if (player == null || OfferKind(player) != QuestKind.Mine)
             {
-                return;
+                return; // the offer changed meanwhile
             }
             string offeredSite;
             // The player may have talked to a giver at another site since the search began. The
@@ -1487,59 +660,11 @@ namespace DvergrRedux
             return needs;
         }
 
-        private static string FormatItems(List<SupplyNeed> needs)
-        {
-            var parts = new List<string>();
-            foreach (SupplyNeed need in needs)
-            {
-                parts.Add(need.Prefab + ":" + need.Amount.ToString(CultureInfo.InvariantCulture));
-            }
-            return string.Join(",", parts.ToArray());
-        }
-
         private static ItemDrop ItemDropOf(string prefab)
         {
             GameObject gameObject = ObjectDB.instance != null
                 ? ObjectDB.instance.GetItemPrefab(prefab) : null;
             return gameObject != null ? gameObject.GetComponent<ItemDrop>() : null;
-        }
-
-        // Asks for one item from the biome's list, or sometimes for all of
-        // them at a larger amount.
-        private static string RollItems(Vector3 origin)
-        {
-            // A supply weight of zero or less returns null, which keeps Supply out of the roll
-            // entirely.
-            if (QuestVarietySettings.SupplyWeight.Value <= 0)
-            {
-                return null;
-            }
-            List<SupplyNeed> choices = ParseItems(
-                IsAshlands(origin)
-                    ? QuestVarietySettings.AshlandsSupplyItems.Value
-                    : QuestVarietySettings.SupplyItems.Value, true);
-            if (choices.Count == 0)
-            {
-                return null;
-            }
-            if (choices.Count > 1
-                && UnityEngine.Random.value * 100.0f < QuestVarietySettings.SupplyAllChance.Value)
-            {
-                var all = new List<SupplyNeed>();
-                foreach (SupplyNeed choice in choices)
-                {
-                    // Each amount is scaled and rounded up, and never falls below 1. For example,
-                    // 5 items with a multiplier of 1.5 gives 7.5, which becomes 8. A multiplier of
-                    // 0 still asks for 1.
-                    int amount = Mathf.Max(1, Mathf.CeilToInt(
-                        choice.Amount * QuestVarietySettings.SupplyAllMultiplier.Value));
-                    all.Add(new SupplyNeed { Prefab = choice.Prefab, Amount = amount });
-                }
-                return FormatItems(all);
-            }
-            var one = new List<SupplyNeed>();
-            one.Add(choices[UnityEngine.Random.Range(0, choices.Count)]);
-            return FormatItems(one);
         }
 
         private static string ItemName(string prefab)
@@ -1552,74 +677,6 @@ namespace DvergrRedux
             return Localization.instance != null
                 ? Localization.instance.Localize(itemDrop.m_itemData.m_shared.m_name)
                 : itemDrop.m_itemData.m_shared.m_name;
-        }
-
-        private static string DescribeNeeds(List<SupplyNeed> needs)
-        {
-            var parts = new List<string>();
-            foreach (SupplyNeed need in needs)
-            {
-                parts.Add(need.Amount.ToString(CultureInfo.InvariantCulture) + " " + ItemName(need.Prefab));
-            }
-            if (parts.Count == 0)
-            {
-                return string.Empty;
-            }
-            if (parts.Count == 1)
-            {
-                return parts[0];
-            }
-            // Joins every name but the last with commas and the last with "and". For example,
-            // three needs give "2 Iron, 3 Wood and 1 Coal".
-            return string.Join(", ", parts.GetRange(0, parts.Count - 1).ToArray()) + " and " + parts[parts.Count - 1];
-        }
-
-        private static string DescribeItems(string raw)
-        {
-            return DescribeNeeds(ParseItems(raw, false));
-        }
-
-        // All-or-nothing: either the whole request is in hand or nothing
-        // changes hands at all.
-        private static bool TakeSupplies(Player player, string id)
-        {
-            Inventory inventory = player.GetInventory();
-            var needs = ParseItems(Read(player, id, FieldItems), false);
-            var missing = new List<SupplyNeed>();
-            foreach (SupplyNeed need in needs)
-            {
-                ItemDrop itemDrop = ItemDropOf(need.Prefab);
-                // An item prefab that no longer exists counts as none held, so a request naming it
-                // can never be handed over.
-                int held = itemDrop != null
-                    ? inventory.CountItems(itemDrop.m_itemData.m_shared.m_name) : 0;
-                if (held < need.Amount)
-                {
-                    // Only the shortfall is reported. For example, asking for 10 while holding 4
-                    // reports 6.
-                    missing.Add(new SupplyNeed { Prefab = need.Prefab, Amount = need.Amount - held });
-                }
-            }
-            // Nothing is removed until every need is known to be met, so a failed hand-over leaves
-            // the inventory untouched.
-            if (missing.Count > 0)
-            {
-                player.Message(MessageHud.MessageType.Center,
-                    QuestVarietySettings.SupplyMissingMessage.Value.Replace("{items}", DescribeNeeds(missing)));
-                return false;
-            }
-            // CountItems matches Item.m_shared.m_name, which is what
-            // RemoveItem looks for, so the counts taken here are exactly
-            // what gets removed.
-            foreach (SupplyNeed need in needs)
-            {
-                ItemDrop itemDrop = ItemDropOf(need.Prefab);
-                if (itemDrop != null)
-                {
-                    inventory.RemoveItem(itemDrop.m_itemData.m_shared.m_name, need.Amount);
-                }
-            }
-            return true;
         }
 
         // ----- Accepting a quest ---------------------------------------------
@@ -1663,6 +720,8 @@ namespace DvergrRedux
             }
             string prefab = choice.Prefab;
             Vector3 point;
+            // The spawn point is picked before anything is written, so a failure here leaves no
+            // record or claim behind.
             if (!TryPickSpawnPoint(giver.transform.position, out point))
             {
                 DvergrRedux.Log.LogWarning("No valid spawn point found near the Dvergr after "
@@ -1689,6 +748,8 @@ namespace DvergrRedux
             }
             string offerPrefab;
             string offerName;
+            // The stored offer prefab is the "prefab;stars" pair, and the record keeps it in that
+            // form, so TrySpawnPending can read the stars back with TryParseChoice.
             player.m_customData.TryGetValue(OfferPrefabKey, out offerPrefab);
             player.m_customData.TryGetValue(OfferNameKey, out offerName);
             // The missing-prefab warning is shown again once for each new quest.
@@ -1717,10 +778,13 @@ namespace DvergrRedux
 
             // Usually the player is standing right next to the spot, so try
             // straight away instead of waiting for the next quest tick.
+            // Spawned stays false until this succeeds. If the area is not loaded yet, Tick
+            // retries.
             TrySpawnPending(player, questId);
             return true;
         }
 
+        // Mining and supply offers: a mining offer needs its found place first, a supply offer its items
         private static bool TryAcceptOther(Player player, Character giver, QuestKind kind,
             out string failureMessage)
         {
@@ -1759,6 +823,8 @@ namespace DvergrRedux
                 }
             }
 
+            // Mining and supply records start with Spawned true, because nothing spawns for them.
+            // A mining record's point is the place that was found.
             string questId = CreateRecord(player, QuestStatus.Active, point, site, player.GetPlayerID(),
                 FormatZdoId(giver.GetZDOID()), string.Empty, string.Empty, true, kind, questItems, noun);
             if (ZoneSystem.instance != null)
@@ -1803,6 +869,9 @@ namespace DvergrRedux
             }
             // Mine quests carry the place name in the shared items argument. Every other kind
             // carries the supply list there.
+            // Shared records start with Spawned true, keep the sharer as owner and have no boss
+            // id. This player therefore never spawns a second boss, and the record completes
+            // through the owner's boss death or clear report.
             string questId = kind == QuestKind.Mine
                 ? CreateRecord(player, QuestStatus.Active, point, site, ownerId, giverId, prefabKey, bossName, true, kind, null, items)
                 : CreateRecord(player, QuestStatus.Active, point, site, ownerId, giverId, prefabKey, bossName, true, kind, items, null);
@@ -1819,67 +888,6 @@ namespace DvergrRedux
             QuestTracker.InvalidateMarker();
             HaldorQuestPanel.RefreshIfOpen();
             DvergrRedux.Log.LogInfo(fromName + " shared the boss quest with you.");
-        }
-
-        // ----- Spawning ------------------------------------------------------
-
-        // Called every quest tick: every running kill quest's creature is
-        // created as soon as its spawn point's area is loaded.
-        public static void Tick(Player player)
-        {
-            SyncWithWorld(player);
-            CheckEmptySites(player);
-            CheckMineSearchTimeout();
-            CheckMines(player);
-            RefreshBossPins(player);
-            var awaitingCheck = new List<string>();
-            foreach (string id in ReadIds(player))
-            {
-                if (StatusOf(player, id) == QuestStatus.Active
-                    && KindOf(player, id) == QuestKind.Kill)
-                {
-                    awaitingCheck.Add(id);
-                }
-            }
-            if (awaitingCheck.Count == 0)
-            {
-                return;
-            }
-            // The flag is set before the loop, so within a session only the first tick that finds
-            // running kill quests asks the server.
-            bool firstCheck = !existenceChecked;
-            existenceChecked = true;
-            foreach (string id in awaitingCheck)
-            {
-                if (firstCheck)
-                {
-                    RequestBossCheck(player, id);
-                }
-                // A quest the server reported missing has Spawned reset to "false", so it is
-                // picked up here on the same or a later tick.
-                if (Read(player, id, FieldSpawned) != "true")
-                {
-                    TrySpawnPending(player, id);
-                }
-            }
-        }
-
-        internal static void Reset(Player player)
-        {
-            foreach (string id in ReadIds(player))
-            {
-                RemoveRecord(player, id, true);
-            }
-            player.m_customData.Remove(IdsKey);
-            player.m_customData.Remove(NextKey);
-            player.m_customData.Remove(KnownKey);
-            player.m_customData.Remove(OfferPrefabKey);
-            player.m_customData.Remove(OfferNameKey);
-            player.m_customData.Remove(OfferKindKey);
-            player.m_customData.Remove(OfferItemsKey);
-            player.m_customData.Remove(OfferMineKey);
-            player.m_customData.Remove(OfferSiteKey);
-            player.m_customData.Remove(OfferPlaceKey);
         }
 
         // Next login: check again whether the boss is still there.
@@ -1969,105 +977,7 @@ namespace DvergrRedux
             }
         }
 
-        internal static string FormatZdoId(ZDOID id)
-        {
-            return id.UserID.ToString(CultureInfo.InvariantCulture) + ";" + id.ID.ToString(CultureInfo.InvariantCulture);
-        }
-
-        internal static bool TryParseZdoId(string raw, out ZDOID id)
-        {
-            id = default(ZDOID);
-            string[] parts = raw.Split(';');
-            if (parts.Length != 2)
-            {
-                return false;
-            }
-            long user;
-            uint localId;
-            if (!long.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out user)
-                || !uint.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out localId))
-            {
-                return false;
-            }
-            id = new ZDOID(user, localId);
-            return true;
-        }
-
-        private static string ClaimKey(string siteKey, long owner)
-        {
-            return ClaimPrefix + siteKey + "_" + owner.ToString(CultureInfo.InvariantCulture);
-        }
-
-        private static bool TryFindClaim(string siteKey, out long owner)
-        {
-            owner = 0;
-            if (string.IsNullOrEmpty(siteKey) || ZoneSystem.instance == null)
-            {
-                return false;
-            }
-            string stem = ClaimPrefix + siteKey + "_";
-            foreach (string key in ZoneSystem.instance.GetGlobalKeys())
-            {
-                if (key.StartsWith(stem, StringComparison.Ordinal)
-                    && long.TryParse(key.Substring(stem.Length), NumberStyles.Integer,
-                        CultureInfo.InvariantCulture, out owner))
-                {
-                    return true;
-                }
-            }
-            return false;
-        }
-
-        // Is there already a boss quest at this Dvergr site? It reads the
-        // world's global keys, so it works on any client.
-        internal static bool IsClaimedNear(Vector3 position)
-        {
-            if (ZoneSystem.instance == null)
-            {
-                return false;
-            }
-            // Uses whichever radius is larger.
-            float radius = Mathf.Max(DvergrRedux.SiteRadius.Value, SameSiteRadius);
-            foreach (string key in ZoneSystem.instance.GetGlobalKeys())
-            {
-                if (!key.StartsWith(ClaimPrefix, StringComparison.Ordinal))
-                {
-                    continue;
-                }
-                // dvergrredux_boss_<x>_<z>_<owner>
-                string[] parts = key.Substring(ClaimPrefix.Length).Split('_');
-                float x;
-                float z;
-                // The claim's x and z are whole metres from SiteKeyOf. The match radius is the
-                // larger of SiteRadius and SameSiteRadius, so a claim still matches when the giver
-                // stands a little away from the rounded site point.
-                if (parts.Length == 3
-                    && float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x)
-                    && float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out z)
-                    && DvergrTowerQuest.PlanarDistance(new Vector3(x, 0f, z), position) <= radius)
-                {
-                    return true;
-                }
-            }
-            return false;
-        }
-
-        private static void ReleaseClaims(string siteKey)
-        {
-            if (string.IsNullOrEmpty(siteKey) || ZoneSystem.instance == null)
-            {
-                return;
-            }
-            string stem = ClaimPrefix + siteKey + "_";
-            foreach (string key in ZoneSystem.instance.GetGlobalKeys())
-            {
-                if (key.StartsWith(stem, StringComparison.Ordinal))
-                {
-                    ZoneSystem.instance.RemoveGlobalKey(key);
-                }
-            }
-        }
-
+        /// <summary>Spawns the boss of a quest record at the record's own spawn point.</summary>
         private static void TrySpawnPending(Player player, string questId)
         {
             if (ZoneSystem.instance == null || ZNetScene.instance == null)
@@ -2150,14 +1060,14 @@ namespace DvergrRedux
                 }
                 // Not even the retries found clear ground: above the
                 // accepted spot.
-                spawn = new Vector3(target.x, groundHeight + SpawnHeightAboveGround + 3f, target.z);
+                spawn = new Vector3(target.x, groundHeight + SpawnHeightAboveGround + FallbackSpawnLift, target.z);
                 DvergrRedux.Log.LogWarning("No clear ground found near " + target + "; spawning above the ground there.");
             }
             // Cleared once a spawn goes ahead, so a later respawn of the same quest starts
             // counting from zero.
             spawnRetries.Remove(questId);
 
-            Quaternion rotation = Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f);
+            Quaternion rotation = Quaternion.Euler(0f, UnityEngine.Random.Range(0f, FullTurnDegrees), 0f);
             GameObject boss = UnityEngine.Object.Instantiate(bossPrefab, spawn, rotation);
 
             // Stars go through the game's own level-up, which is what sets
@@ -2205,6 +1115,8 @@ namespace DvergrRedux
 
             // The claim keeps other players from spawning a second creature
             // at this site.
+            // This path also runs for records re-armed by HandleBossCheck, not only right after
+            // accept, so the claim is set again here.
             if (ZoneSystem.instance != null && !string.IsNullOrEmpty(siteKey))
             {
                 // Set again at spawn time. A quest shared to this player spawns under this
@@ -2212,158 +1124,10 @@ namespace DvergrRedux
                 ZoneSystem.instance.SetGlobalKey(ClaimKey(siteKey, player.GetPlayerID()));
             }
 
+            // Written last, so every early return above leaves the record pending and the next
+            // Tick tries again.
             Write(player, questId, FieldSpawned, "true");
             DvergrRedux.Log.LogInfo("Spawned '" + prefab + "' (" + choice.Stars + " star) at " + spawn + ".");
-        }
-
-        // A genuinely open spot near the accepted target. The walkable top
-        // must not rise too far above the terrain (which keeps arches and
-        // overhangs out), and the space above it must be free of anything
-        // solid, so nothing can be rock, wall or roof.
-        private static bool TryFindClearSpawn(Vector3 target, float groundHeight,
-            GameObject prefab, out Vector3 spawn)
-        {
-            spawn = Vector3.zero;
-            float radius = 0.8f;
-            float bodyHeight = MaxRiseAboveGround;
-            CapsuleCollider capsule = prefab.GetComponentInChildren<CapsuleCollider>();
-            if (capsule != null)
-            {
-                // The larger horizontal scale is used so a wide creature is not fitted into a gap
-                // that only suits its narrower side. The defaults of 0.8 m and 2.5 m are lower
-                // bounds.
-                float scale = Mathf.Max(prefab.transform.lossyScale.x, prefab.transform.lossyScale.z);
-                radius = Mathf.Max(radius, capsule.radius * scale);
-                bodyHeight = Mathf.Max(bodyHeight, capsule.height * prefab.transform.lossyScale.y);
-            }
-
-            int layerMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "vegetation", "terrain");
-            int blockers = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "vegetation");
-
-            for (int attempt = 0; attempt < ClearSearchAttempts; attempt++)
-            {
-                float x;
-                float z;
-                if (attempt == 0)
-                {
-                    x = target.x;
-                    z = target.z;
-                }
-                else
-                {
-                    float angle = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
-                    // The search ring widens with each attempt. Attempt 1 is about 1.4 m out,
-                    // attempt 15 is lerp(1, 12, 0.5) = 6.5 m, and attempt 29 is about 11.6 m.
-                    // Attempt 0 is the target itself.
-                    float distance = Mathf.Lerp(1f, ClearSearchRadius, attempt / (float)ClearSearchAttempts);
-                    x = target.x + Mathf.Cos(angle) * distance;
-                    z = target.z + Mathf.Sin(angle) * distance;
-                }
-                float groundHere = groundHeight;
-                if (attempt > 0)
-                {
-                    // Away from the target the ground height has to come
-                    // from the loaded zones.
-                    if (!ZoneSystem.instance.GetGroundHeight(new Vector3(x, groundHeight, z), out groundHere))
-                    {
-                        continue;
-                    }
-                }
-                // The top of whatever stands here, terrain included.
-                float walkableTop = groundHere;
-                RaycastHit carpet;
-                // Casts from 60 m above the ground over 120 m, so it reaches 60 m below as well.
-                // It finds the top surface of anything on the listed layers, terrain included.
-                if (Physics.Raycast(new Vector3(x, groundHere + 60f, z), Vector3.down, out carpet, 120f, layerMask, QueryTriggerInteraction.Ignore))
-                {
-                    walkableTop = carpet.point.y;
-                }
-                // Rejects a top more than MaxRiseAboveGround (2.5 m) above the terrain. For
-                // example, a roof 4 m up is skipped, while a 1 m rock is accepted.
-                if (walkableTop - groundHere > MaxRiseAboveGround)
-                {
-                    continue;
-                }
-                // Never below the terrain itself.
-                walkableTop = Mathf.Max(walkableTop, groundHere);
-                // The clear space starts a body radius plus WaterMargin above the top, so the
-                // capsule's lower sphere does not touch the surface the creature will stand on.
-                Vector3 clearBottom = new Vector3(x, walkableTop + radius + WaterMargin, z);
-                // At least as tall as the body height, and never shorter than a capsule made of
-                // two spheres. For example, with radius 0.8 the top is at least 2.1 m above
-                // walkableTop.
-                Vector3 clearTop = new Vector3(x, walkableTop + Mathf.Max(bodyHeight, radius * 2f + WaterMargin), z);
-                // No collider in the way, so it doesn't wedge between rocks
-                // or spawn in an overhang.
-                if (Physics.CheckCapsule(clearBottom, clearTop, radius + 0.4f,
-                    blockers, QueryTriggerInteraction.Ignore))
-                {
-                    continue;
-                }
-                spawn = new Vector3(x, walkableTop + SpawnHeightAboveGround, z);
-                return true;
-            }
-            return false;
-        }
-
-        // ----- Killing the boss ----------------------------------------------
-
-        // True for a Dvergr boss-quest boss, on whichever client has it.
-        // The tag is a ZDO field, so every client sees it.
-        public static bool IsBoss(Component component)
-        {
-            if (component == null)
-            {
-                return false;
-            }
-            var view = component.GetComponent<ZNetView>();
-            var zdo = view != null ? view.GetZDO() : null;
-            // A tag of 0 means the creature is not a quest boss. A missing ZDO also gives false.
-            return zdo != null && zdo.GetLong(BossTag, 0L) != 0L;
-        }
-
-        // Runs when a creature dies. A boss death is sent on to its owner;
-        // a kill at a place to clear is reported too.
-        public static void OnCharacterDeath(Character character)
-        {
-            if (character == null || character is Player)
-            {
-                return;
-            }
-            var view = character.GetComponent<ZNetView>();
-            var zdo = view != null ? view.GetZDO() : null;
-            if (zdo == null)
-            {
-                return;
-            }
-            long ownerId = zdo.GetLong(BossTag, 0L);
-            if (ownerId != 0L)
-            {
-                // A boss kill returns here, so it is never also counted as a kill at a place to
-                // clear.
-                DvergrNetwork.SendBossDied(ownerId, zdo.GetString(SiteTag, string.Empty));
-                return;
-            }
-            // A kill is only counted when it is in one of the places a mine
-            // quest asks to have cleared.
-            Vector3 killedAt = character.transform.position;
-            ClearPlace place;
-            if (IsMineCreature(character)
-                && IsPlaceLocation(Location.GetLocation(killedAt, true), out place))
-            {
-                // Only the position is sent. Each receiving client decides which of its own mine
-                // quests the kill falls in.
-                DvergrNetwork.SendMineKill(killedAt);
-            }
-        }
-
-        // A hostile creature: not a player, not tamed, not a Dvergr.
-        private static bool IsMineCreature(Character character)
-        {
-            return character != null && !character.IsPlayer()
-                && !character.IsTamed() && character.m_faction != Character.Faction.Players
-                && character.m_faction != Character.Faction.Dverger
-                && character.GetComponent<MonsterAI>() != null;
         }
 
         // A hostile creature died at a place to clear: counted against each
@@ -2423,55 +1187,6 @@ namespace DvergrRedux
             // Interior and outdoor places are told apart by the same test. A point in an indoor
             // place must be inside, and a point in an outdoor place must be outside.
             return Character.InInterior(position) != place.Outdoor;
-        }
-
-        // Once enough kills are counted and the player stands in the place,
-        // the quest is cleared when no hostile creature is left there.
-        private static void CheckMines(Player player)
-        {
-            Vector3 playerPosition = player.transform.position;
-            foreach (string id in ReadIds(player))
-            {
-                ClearPlace place;
-                if (KindOf(player, id) != QuestKind.Mine
-                    || StatusOf(player, id) != QuestStatus.Active
-                    || !InPlace(player, id, playerPosition, out place)
-                    || KillsOf(player, id) < place.Kills)
-                {
-                    continue;
-                }
-                if (AnyMineCreatureAlive(player, id))
-                {
-                    // The warning about creatures still in the place is shown once per quest. The
-                    // Notified flag is never cleared here.
-                    if (Read(player, id, FieldNotified) != "true")
-                    {
-                        Write(player, id, FieldNotified, "true");
-                        player.Message(MessageHud.MessageType.TopLeft, FormatRecord(player, id, QuestVarietySettings.MineLurkingMessage.Value));
-                    }
-                    continue;
-                }
-                MarkMineCleared(player, id);
-                // Other clients holding the same shared quest match on owner and site key in
-                // HandleMineCleared.
-                DvergrNetwork.SendMineCleared(Read(player, id, FieldOwner), Read(player, id, FieldSiteKey));
-            }
-        }
-
-        // Counts only hostile creatures, so a Dvergr or a player's tame
-        // can't keep the place "occupied" after the hostile ones are gone.
-        private static bool AnyMineCreatureAlive(Player player, string id)
-        {
-            foreach (Character character in Character.GetAllCharacters())
-            {
-                ClearPlace place;
-                if (IsMineCreature(character) && !character.IsDead()
-                    && InPlace(player, id, character.transform.position, out place))
-                {
-                    return true;
-                }
-            }
-            return false;
         }
 
         private static void MarkMineCleared(Player player, string id)
@@ -2568,29 +1283,6 @@ namespace DvergrRedux
             return text.ToString();
         }
 
-        private static void CheckEmptySites(Player player)
-        {
-            string emptyId = DvergrRedux.AbandonEnabled.Value ? FindEmptySite(player) : null;
-            // The timer only runs while the same quest stays empty on consecutive ticks. Any
-            // change, or a tick with none, restarts it.
-            if (emptyId == null || emptyId != emptySiteId)
-            {
-                emptySiteId = emptyId;
-                emptySiteSince = emptyId == null ? -1f : Time.unscaledTime;
-                return;
-            }
-            // For example, with a 60 s delay the quest ends on the first tick at least 60 s after
-            // its site was first seen empty.
-            if (Time.unscaledTime - emptySiteSince < DvergrRedux.AbandonDelaySeconds.Value)
-            {
-                return;
-            }
-
-            emptySiteId = null;
-            emptySiteSince = -1f;
-            EndAtEmptySite(player, emptyId);
-        }
-
         private static string FindEmptySite(Player player)
         {
             foreach (string id in ReadIds(player))
@@ -2638,6 +1330,7 @@ namespace DvergrRedux
             }
             // Ended is set as well as Completed, so Describe can tell a quest that ended at an
             // empty site from one that was turned in.
+            // Ended marks a quest closed without being done, and no friendship is granted.
             Write(player, id, FieldStatus, QuestStatus.Completed.ToString());
             Write(player, id, FieldEnded, "true");
             RefreshBossPins(player);
@@ -2783,20 +1476,6 @@ namespace DvergrRedux
             }
         }
 
-        private static void ForgetBossPin(string id)
-        {
-            Minimap.PinData pin;
-            if (!bossPins.TryGetValue(id, out pin))
-            {
-                return;
-            }
-            if (Minimap.instance != null)
-            {
-                Minimap.instance.RemovePin(pin);
-            }
-            bossPins.Remove(id);
-        }
-
         // ----- Killing the boss ----------------------------------------------
 
         private static void OnBossKilled(Player player, string id)
@@ -2862,15 +1541,6 @@ namespace DvergrRedux
             return true;
         }
 
-        public static void RememberGiver(Player player, Character giver)
-        {
-            string id = FindFor(player, giver);
-            if (id != null)
-            {
-                Write(player, id, FieldGiver, FormatZdoId(giver.GetZDOID()));
-            }
-        }
-
         // Whether this character gave the player a quest that is still
         // running.
         public static bool IsRememberedGiver(Player player, Character character)
@@ -2892,64 +1562,6 @@ namespace DvergrRedux
                 }
             }
             return false;
-        }
-
-        // Random spot between the configured distances from the Dvergr,
-        // ground height fetched from the world generator (same approach as
-        // the tower quest, so no loaded zone is needed).
-        private static bool TryPickSpawnPoint(Vector3 origin, out Vector3 point)
-        {
-            point = Vector3.zero;
-            WorldGenerator generator = WorldGenerator.instance;
-            // The min and max settings are read in either order, so swapped values still give a
-            // valid range.
-            float minDistance = Mathf.Min(BossQuestSettings.MinSpawnDistance.Value, BossQuestSettings.MaxSpawnDistance.Value);
-            float maxDistance = Mathf.Max(BossQuestSettings.MinSpawnDistance.Value, BossQuestSettings.MaxSpawnDistance.Value);
-            Heightmap.Biome biome = generator.GetBiome(origin);
-            bool sameBiomeOnly = BossQuestSettings.SameBiomeOnly.Value;
-
-            for (int attempt = 0; attempt < BossQuestSettings.SpawnAttempts.Value; attempt++)
-            {
-                float angle = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
-                float distance = UnityEngine.Random.Range(minDistance, maxDistance);
-                float x = origin.x + Mathf.Cos(angle) * distance;
-                float z = origin.z + Mathf.Sin(angle) * distance;
-                float height = generator.GetHeight(x, z);
-                // At or below the water line.
-                if (height <= 30.5f)
-                {
-                    continue;
-                }
-                if (sameBiomeOnly && generator.GetBiome(new Vector3(x, height, z)) != biome)
-                {
-                    continue;
-                }
-                // Raised 1 m above the generated height. The exact ground is settled again when
-                // the creature spawns.
-                point = new Vector3(x, height + 1f, z);
-                return true;
-            }
-            return false;
-        }
-
-        private struct BossChoice
-        {
-            public string Prefab;
-            public int Stars;
-        }
-
-        private struct ClearPlace
-        {
-            public string Prefab;
-            public int Kills;
-            public string Display;
-            public bool Outdoor;
-        }
-
-        private struct SupplyNeed
-        {
-            public string Prefab;
-            public int Amount;
         }
     }
 }

@@ -20,7 +20,7 @@ namespace DvergrRedux
     /// DvergrRedux.Quest.dvergr_boss.&lt;id&gt;.*, so several Dvergr sites can have quests at once.
     /// A quest whose site has no Dvergr left ends after a delay; a finished quest makes the site friendly.
     /// </summary>
-    internal static class DvergrBossQuest
+    internal static partial class DvergrBossQuest
     {
         private const string Prefix = "DvergrRedux.Quest.dvergr_boss.";
         private const string IdsKey = Prefix + "Ids";
@@ -135,13 +135,6 @@ namespace DvergrRedux
             return raw != null && Enum.TryParse(raw, out kind) ? kind : QuestKind.Kill;
         }
 
-        private static int KillsOf(Player player, string id)
-        {
-            string raw = Read(player, id, FieldKills);
-            int kills;
-            return raw != null && int.TryParse(raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out kills) ? kills : 0;
-        }
-
         // The kind rolled for the next quest
         private static QuestKind OfferKind(Player player)
         {
@@ -232,18 +225,6 @@ namespace DvergrRedux
             // counter starts at 1.
             player.m_customData[NextKey] = (next + 1).ToString(CultureInfo.InvariantCulture);
             return next.ToString(CultureInfo.InvariantCulture);
-        }
-
-        private static string TakeLegacy(Player player, string name)
-        {
-            string key = Prefix + name;
-            string raw;
-            if (!player.m_customData.TryGetValue(key, out raw))
-            {
-                return null;
-            }
-            player.m_customData.Remove(key);
-            return raw;
         }
 
         /// <summary>Folds a quest written in the older single-quest format into the lists as a new record.</summary>
@@ -370,54 +351,6 @@ namespace DvergrRedux
             }
         }
 
-        /// <summary>The quest to show for this giver: the record for it, else the record whose site
-        /// it stands at. This is what keeps dialogs honest while several quests are open: a second
-        /// Dvergr shows its own quest, or no quest at all, never another Dvergr's.</summary>
-        private static string FindFor(Player player, Character giver)
-        {
-            if (player == null || giver == null)
-            {
-                return null;
-            }
-            string best = null;
-            int bestRank = -1;
-            ZDOID giverId = giver.GetZDOID();
-            foreach (string id in ReadIds(player))
-            {
-                // A record belongs to this giver when it names the giver's ZDOID, or when its site
-                // lies within SiteRadius of where the giver stands.
-                bool mine = false;
-                string rawGiver = Read(player, id, FieldGiver);
-                ZDOID parsed;
-                if (!string.IsNullOrEmpty(rawGiver) && TryParseZdoId(rawGiver, out parsed)
-                    && parsed.UserID == giverId.UserID && parsed.ID == giverId.ID)
-                {
-                    mine = true;
-                }
-                Vector3 site;
-                if (!mine && TryReadPosition(player, id, FieldSite, out site)
-                    && DvergrTowerQuest.PlanarDistance(site, giver.transform.position) <= DvergrRedux.SiteRadius.Value)
-                {
-                    mine = true;
-                }
-                if (!mine)
-                {
-                    continue;
-                }
-                // Several records can claim one giver: the active one matters more than a
-                // lingering completed record from another quest at the same site
-                int rank = Rank(StatusOf(player, id));
-                // Strictly greater, so among equal ranks the record earliest in the id list wins.
-                // bestRank starts at -1, so even an Available record can be returned.
-                if (rank > bestRank)
-                {
-                    best = id;
-                    bestRank = rank;
-                }
-            }
-            return best;
-        }
-
         private const int RankReadyToTurnIn = 3;
         private const int RankActive = 2;
         private const int RankCompleted = 1;
@@ -459,26 +392,6 @@ namespace DvergrRedux
 
         #region Quest sites
 
-        private static List<Vector3> ReadKnown(Player player)
-        {
-            List<Vector3> sites = new List<Vector3>();
-            string raw;
-            if (player.m_customData.TryGetValue(KnownKey, out raw))
-            {
-                // A part that does not parse is dropped, and it disappears for good at the next
-                // WriteKnown.
-                foreach (string part in raw.Split('|'))
-                {
-                    Vector3 site;
-                    if (DvergrTowerQuest.TryParsePosition(part, out site))
-                    {
-                        sites.Add(site);
-                    }
-                }
-            }
-            return sites;
-        }
-
         private static void WriteKnown(Player player, List<Vector3> sites)
         {
             if (sites.Count == 0)
@@ -510,23 +423,6 @@ namespace DvergrRedux
             sites.Add(site);
             WriteKnown(player, sites);
             return true;
-        }
-
-        /// <summary>Remembers a site another player shared, unless it is friendly already or known.</summary>
-        internal static void OnSiteShared(Player player, Vector3 site, string fromName)
-        {
-            // Friendly sites are never added to the known list.
-            if (IsSiteFriendly(site))
-            {
-                return;
-            }
-            if (!RememberSite(player, site))
-            {
-                return;
-            }
-            DvergrTowerQuest.PlacePin(site);
-            player.Message(MessageHud.MessageType.TopLeft, DvergrRedux.SiteSharedMessage.Value.Replace("{player}", fromName));
-            QuestTracker.InvalidateMarker();
         }
 
         /// <summary>The quest site within arrival range of the player, built or remembered.</summary>
@@ -683,23 +579,6 @@ namespace DvergrRedux
             return FindNear(player, site) != null || IsClaimedNear(site);
         }
 
-        /// <summary>The first tracked site: a quest ready to turn in, or an active supply run.</summary>
-        internal static bool TryGetTurnInSite(Player player, out Vector3 site)
-        {
-            site = Vector3.zero;
-            foreach (string id in ReadIds(player))
-            {
-                QuestStatus status = StatusOf(player, id);
-                bool tracked = status == QuestStatus.Active && KindOf(player, id) == QuestKind.Supply;
-                // The first matching record in id order, which is the oldest one.
-                if ((status == QuestStatus.ReadyToTurnIn || tracked) && TryReadPosition(player, id, FieldSite, out site))
-                {
-                    return true;
-                }
-            }
-            return false;
-        }
-
         /// <summary>Every tracked site of this player: ready quests turn in, supply runs point at
         /// their site until they are fulfilled.</summary>
         internal static List<Vector3> TurnInSites(Player player)
@@ -718,75 +597,9 @@ namespace DvergrRedux
             return sites;
         }
 
-        public static QuestStatus GetStatus(Player player, Character giver)
-        {
-            string id = FindFor(player, giver);
-            if (id != null)
-            {
-                return StatusOf(player, id);
-            }
-            // A closed Dvergr site is a friendly hospitality destination now, not a re-armed quest site.
-            if (giver != null && DvergrFriendship.IsNearFriendlySite(giver.transform.position, DvergrRedux.SiteRadius.Value))
-            {
-                return QuestStatus.Completed;
-            }
-            // A claim by any player within range shows the site as Active, so a giver whose site
-            // is held by another player's quest offers nothing.
-            return giver != null && IsClaimedNear(giver.transform.position) ? QuestStatus.Active : QuestStatus.Available;
-        }
-
         internal static bool IsSiteFriendly(Vector3 site)
         {
             return DvergrFriendship.IsNearFriendlySite(site, SameSiteRadius);
-        }
-
-        /// <summary>Forgets friendly remembered sites and ends quests whose site is now a friendly settlement.</summary>
-        private static void SyncWithWorld(Player player)
-        {
-            List<Vector3> known = ReadKnown(player);
-            if (known.Count > 0)
-            {
-                int counted = known.Count;
-                // The list is rewritten only when something was removed.
-                known.RemoveAll(IsSiteFriendly);
-                if (known.Count != counted)
-                {
-                    WriteKnown(player, known);
-                }
-            }
-
-            foreach (string id in ReadIds(player))
-            {
-                QuestStatus status = StatusOf(player, id);
-                // Completed and Available records are left alone. Open records at a site that has
-                // turned friendly are completed here.
-                if (status == QuestStatus.Completed || status == QuestStatus.Available)
-                {
-                    continue;
-                }
-                Vector3 site;
-                if (!TryReadPosition(player, id, FieldSite, out site) || !IsSiteFriendly(site))
-                {
-                    continue;
-                }
-
-                string bossId = Read(player, id, FieldBossId);
-                // Only an Active kill record still has a living boss to remove.
-                if (status == QuestStatus.Active && bossId != null)
-                {
-                    DvergrNetwork.SendBossRemove(bossId);
-                }
-                // Only the owner releases the site claims.
-                if (Read(player, id, FieldOwner) == player.GetPlayerID().ToString(CultureInfo.InvariantCulture))
-                {
-                    ReleaseClaims(Read(player, id, FieldSiteKey));
-                }
-                // Completed without the Ended flag, so logs show a finished quest rather than an
-                // ended one.
-                Write(player, id, FieldStatus, QuestStatus.Completed.ToString());
-                QuestTracker.InvalidateMarker();
-                HaldorQuestPanel.RefreshIfOpen();
-            }
         }
 
         #endregion
@@ -795,45 +608,6 @@ namespace DvergrRedux
 
         // Name shown for the current boss quest: the tokens inside templates build on these token values
         private static string nameOverride;
-
-        /// <summary>Fills a template for this giver: from its quest record, else from the offer on hand.</summary>
-        internal static string FormatFor(Player player, Character giver, string template)
-        {
-            string id = FindFor(player, giver);
-            return id != null ? FormatRecord(player, id, template) : FormatOffer(player, template);
-        }
-
-        private static string FormatRecord(Player player, string id, string template)
-        {
-            return FormatQuest(template, KindOf(player, id), Read(player, id, FieldName), Read(player, id, FieldItems),
-                KillsOf(player, id), Read(player, id, FieldPlace));
-        }
-
-        private static string FormatOffer(Player player, string template)
-        {
-            string name;
-            player.m_customData.TryGetValue(OfferNameKey, out name);
-            string items;
-            player.m_customData.TryGetValue(OfferItemsKey, out items);
-            string place;
-            player.m_customData.TryGetValue(OfferPlaceKey, out place);
-            return FormatQuest(template, OfferKind(player), name, items, 0, place);
-        }
-
-        private static string FormatQuest(string template, QuestKind kind, string bossName, string items, int kills, string place)
-        {
-            ClearPlace clearPlace = FindPlace(place);
-            // {title} is replaced first because the title templates can carry {items}, {place},
-            // {kills} and {required} themselves, and the later replacements fill those. The boss
-            // tokens are filled last, by Format. With 31 kills at a 30-kill place, {kills} shows
-            // 30.
-            return Format((template ?? string.Empty)
-                .Replace("{title}", TitleTemplate(kind))
-                .Replace("{items}", DescribeItems(items))
-                .Replace("{place}", clearPlace.Display)
-                .Replace("{kills}", Mathf.Min(kills, clearPlace.Kills).ToString(CultureInfo.InvariantCulture))
-                .Replace("{required}", clearPlace.Kills.ToString(CultureInfo.InvariantCulture)), bossName);
-        }
 
         /// <summary>The whole dialog of one giver: shown title and body, current quest texts first.</summary>
         internal static string DialogTitle(Player player, Character giver)
@@ -907,81 +681,6 @@ namespace DvergrRedux
                 }
             }
             return ParseChoices(list, true);
-        }
-
-        // Every loaded spawner creature belonging to the chosen biomes, from the spawn lists: modded
-        // creatures are in the pool too, as long as their spawners are not disabled
-        private static List<BossChoice> BuildBiomeChoices(string biomeList)
-        {
-            List<BossChoice> choices = new List<BossChoice>();
-            Heightmap.Biome biomes = 0;
-            foreach (string raw in biomeList.Split(','))
-            {
-                Heightmap.Biome biome;
-                // Biome names compare case-insensitively. None is skipped because it adds no flag.
-                // The biomes are OR'd into one mask, and a spawner matches when it shares any flag
-                // with it.
-                if (Enum.TryParse(raw.Trim(), true, out biome) && biome != Heightmap.Biome.None)
-                {
-                    biomes |= biome;
-                }
-                else if (raw.Trim().Length > 0)
-                {
-                    DvergrRedux.Log.LogWarning("Unknown biome '" + raw.Trim() + "' in Boss Quest.RandomBiomes.");
-                }
-            }
-            if (biomes == 0 || ZNetScene.instance == null)
-            {
-                return choices;
-            }
-
-            // Private SpawnSystem fields, reached through reflection. If either field is missing,
-            // the pool stays empty.
-            FieldInfo instancesField = AccessTools.Field(typeof(SpawnSystem), "m_instances");
-            FieldInfo spawnListsField = AccessTools.Field(typeof(SpawnSystem), "m_spawnLists");
-            List<SpawnSystem> instances = instancesField != null
-                ? instancesField.GetValue(null) as List<SpawnSystem>
-                : null;
-            if (instances == null || spawnListsField == null)
-            {
-                return choices;
-            }
-
-            HashSet<string> excluded = ParseExcluded();
-            HashSet<string> seen = new HashSet<string>();
-            foreach (SpawnSystem system in instances)
-            {
-                List<SpawnSystemList> lists = system != null ? spawnListsField.GetValue(system) as List<SpawnSystemList> : null;
-                if (lists == null)
-                {
-                    continue;
-                }
-                foreach (SpawnSystemList list in lists)
-                {
-                    foreach (SpawnSystem.SpawnData data in list.m_spawners)
-                    {
-                        if (!data.m_enabled || data.m_prefab == null || (data.m_biome & biomes) == 0)
-                        {
-                            continue;
-                        }
-                        string prefabName = data.m_prefab.name;
-                        // seen keeps each prefab only once across all spawn systems and lists.
-                        if (excluded.Contains(prefabName) || !seen.Add(prefabName))
-                        {
-                            continue;
-                        }
-                        Character character = data.m_prefab.GetComponent<Character>();
-                        // Bosses and creatures without a monster AI are never picked
-                        if (character == null || character.m_boss || data.m_prefab.GetComponent<MonsterAI>() == null)
-                        {
-                            continue;
-                        }
-                        // Every pooled creature gets the default star count.
-                        choices.Add(new BossChoice { Prefab = prefabName, Stars = BossQuestSettings.Stars.Value });
-                    }
-                }
-            }
-            return choices;
         }
 
         /// <summary>Builds choices from a Prefab:Stars list. Entries are excluded when they match
@@ -1063,28 +762,6 @@ namespace DvergrRedux
             return false;
         }
 
-        private static bool PickAndStoreChoice(Player player, Vector3 origin)
-        {
-            List<BossChoice> choices = GetChoices(origin);
-            if (choices.Count == 0)
-            {
-                return false;
-            }
-
-            // Every choice has the same chance.
-            BossChoice pick = choices[UnityEngine.Random.Range(0, choices.Count)];
-            GameObject prefabObj = ZNetScene.instance.GetPrefab(pick.Prefab);
-            Character character = prefabObj != null ? prefabObj.GetComponent<Character>() : null;
-            // The boss name is the creature's own localized name, else its prefab name
-            string pickName = character != null && Localization.instance != null
-                ? Localization.instance.Localize(character.m_name)
-                : pick.Prefab;
-
-            player.m_customData[OfferPrefabKey] = pick.Prefab + ";" + pick.Stars.ToString(CultureInfo.InvariantCulture);
-            player.m_customData[OfferNameKey] = pickName;
-            return true;
-        }
-
         /// <summary>Rolls an offer for the giver's site unless a valid one is stored for it. A giver
         /// that already has a quest keeps it; sites are stored by position, so removing locations from
         /// the list cannot make another site inherit the offer.</summary>
@@ -1151,74 +828,6 @@ namespace DvergrRedux
             }
         }
 
-        private static bool MineAllowedAt(Vector3 origin)
-        {
-            // Mining needs a positive weight, a running game for the location search, and at least
-            // one place for this biome.
-            return QuestVarietySettings.MineWeight.Value > 0 && Game.instance != null && PlacesFor(origin).Count > 0;
-        }
-
-        private static List<ClearPlace> PlacesFor(Vector3 origin)
-        {
-            return ParsePlaces(IsAshlands(origin) ? QuestVarietySettings.AshlandsPlaces.Value : QuestVarietySettings.MinePlaces.Value);
-        }
-
-        private static void RollOffer(Player player, Vector3 origin, Vector3 site, bool allowMine)
-        {
-            // The site key is stored first and the site-bound parts are cleared, so a mining
-            // result or items from an earlier roll can never join this offer.
-            player.m_customData[OfferSiteKey] = SiteKeyOf(site);
-            player.m_customData.Remove(OfferMineKey);
-            player.m_customData.Remove(OfferPlaceKey);
-            player.m_customData.Remove(OfferItemsKey);
-
-            int killWeight = Mathf.Max(0, QuestVarietySettings.KillWeight.Value);
-            int mineWeight = allowMine && MineAllowedAt(origin) ? Mathf.Max(0, QuestVarietySettings.MineWeight.Value) : 0;
-            // Rolled even when another kind wins, because a kill offer may fall back to a supply
-            // run.
-            string items = RollItems(origin);
-            int supplyWeight = items != null ? Mathf.Max(0, QuestVarietySettings.SupplyWeight.Value) : 0;
-
-            QuestKind kind = QuestKind.Kill;
-            int total = killWeight + mineWeight + supplyWeight;
-            // Example: weights of kill 5, mine 2 and supply 3 give a total of 10. Rolls 0–1 pick
-            // mining, 2–4 supply and 5–9 kill. Mining weighs 0 when it is off or no place exists
-            // here, and supply weighs 0 when no items could be rolled. When all weights are 0 the
-            // kind stays Kill.
-            if (total > 0)
-            {
-                int roll = UnityEngine.Random.Range(0, total);
-                if (roll < mineWeight)
-                {
-                    kind = QuestKind.Mine;
-                }
-                else if (roll < mineWeight + supplyWeight)
-                {
-                    kind = QuestKind.Supply;
-                }
-            }
-            // A kill offer without any creature to pick falls back to the supply run
-            if (kind == QuestKind.Kill && !PickAndStoreChoice(player, origin))
-            {
-                // With no items either, the kind stays Kill without a fresh choice. TryAccept then
-                // tries to roll a creature again and fails with the spawn failure message if none
-                // exists.
-                if (items != null)
-                {
-                    kind = QuestKind.Supply;
-                }
-            }
-            player.m_customData[OfferKindKey] = kind.ToString();
-            if (kind == QuestKind.Supply)
-            {
-                player.m_customData[OfferItemsKey] = items;
-            }
-            else if (kind == QuestKind.Mine)
-            {
-                StartMineSearch(player, origin, site);
-            }
-        }
-
         private static bool IsPlaceLocation(Location location, out ClearPlace place)
         {
             place = default(ClearPlace);
@@ -1237,8 +846,6 @@ namespace DvergrRedux
             }
             return false;
         }
-
-        private static int mineRequest;
         private static int mineAnswersPending;
         private static float mineDeadline;
         private static bool mineFound;
@@ -1248,153 +855,12 @@ namespace DvergrRedux
         private static string mineSiteKey;
         private static string[] minePlaceNames = new string[0];
 
-        // Asks for the closest location of every place; each answer comes back as a pin named after
-        // the request and the place index
-        private static void StartMineSearch(Player player, Vector3 origin, Vector3 site)
-        {
-            List<ClearPlace> places = PlacesFor(origin);
-            if (places.Count == 0 || Game.instance == null)
-            {
-                // RollOffer with allowMine false never calls this method again, so this recursion
-                // ends after one step.
-                RollOffer(player, origin, site, false); // the biome lost its places: offer another kind
-                return;
-            }
-
-            // Only one search runs at a time across all givers. Raising the request number leaves
-            // answers from an earlier search unmatched. Answers come back as pins tagged, for
-            // example, "DvergrReduxMine|7|2" for request 7, place index 2.
-            mineRequest++;
-            mineOrigin = site;
-            mineSiteKey = SiteKeyOf(site);
-            mineFound = false;
-            mineBestPlace = null;
-            mineAnswersPending = places.Count;
-            // Unscaled time, so a changed time scale does not move the deadline.
-            mineDeadline = Time.unscaledTime + DvergrRedux.SearchTimeoutSeconds.Value;
-            minePlaceNames = new string[places.Count];
-            for (int i = 0; i < places.Count; i++)
-            {
-                minePlaceNames[i] = places[i].Prefab;
-                string tag = MineTagPrefix + mineRequest.ToString(CultureInfo.InvariantCulture) + "|" + i.ToString(CultureInfo.InvariantCulture);
-                Game.instance.DiscoverClosestLocation(places[i].Prefab, site, tag, (int)QuestVarietySettings.MinePinType.Value, false, false);
-            }
-        }
-
-        internal static bool TryHandleMineResponse(string pinName, Vector3 position)
-        {
-            if (pinName == null || !pinName.StartsWith(MineTagPrefix, StringComparison.Ordinal))
-            {
-                return false;
-            }
-            string tag = pinName.Substring(MineTagPrefix.Length);
-            string[] parts = tag.Split('|');
-            int request;
-            int index;
-            if (parts.Length != 2 || !int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out request)
-                || !int.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out index))
-            {
-                // Returns true for any pin that carries the prefix, even a malformed or stale one,
-                // so the caller treats it as handled. It returns false only for pins from
-                // elsewhere.
-                return true;
-            }
-            // A stale request number means the answer belongs to an earlier search. Pending at 0
-            // means the search already finished or timed out. Both kinds of answer are swallowed.
-            if (request != mineRequest || mineAnswersPending <= 0 || index < 0 || index >= minePlaceNames.Length)
-            {
-                return true;
-            }
-            mineAnswersPending--;
-            // Keeps the answer closest to the site, measured in the plane, across all places that
-            // were asked for.
-            if (!mineFound || DvergrTowerQuest.PlanarDistance(position, mineOrigin) < DvergrTowerQuest.PlanarDistance(mineBest, mineOrigin))
-            {
-                mineBest = position;
-                mineBestPlace = minePlaceNames[index];
-                mineFound = true;
-            }
-            if (mineAnswersPending == 0)
-            {
-                FinishMineSearch();
-            }
-            return true;
-        }
-
         private static void CheckMineSearchTimeout()
         {
             if (mineAnswersPending > 0 && Time.unscaledTime > mineDeadline)
             {
                 FinishMineSearch();
             }
-        }
-
-        // A place within range, found for the offer the search was started for, becomes the mining
-        // site; otherwise another kind is offered
-        private static void FinishMineSearch()
-        {
-            // Zeroed first, so answers that still arrive for this request are dropped by
-            // TryHandleMineResponse.
-            mineAnswersPending = 0;
-            Player player = Player.m_localPlayer;
-            // The result is applied only while the stored offer is still a mining offer for the
-            // same site key. A player who moved on to another Dvergr meanwhile holds a newer
-            // offer.
-            if (player == null || OfferKind(player) != QuestKind.Mine)
-            {
-                return; // the offer changed meanwhile
-            }
-            string storedSite;
-            if (!player.m_customData.TryGetValue(OfferSiteKey, out storedSite) || storedSite != mineSiteKey)
-            {
-                return;
-            }
-
-            float distance = mineFound ? DvergrTowerQuest.PlanarDistance(mineBest, mineOrigin) : float.MaxValue;
-            if (distance <= QuestVarietySettings.MineMaxDistance.Value)
-            {
-                player.m_customData[OfferMineKey] = DvergrTowerQuest.FormatPosition(mineBest);
-                player.m_customData[OfferPlaceKey] = mineBestPlace;
-                DvergrDialog.RebuildIfOpen();
-                return;
-            }
-            // No place within MineMaxDistance, or no answer before the deadline: the offer is
-            // rolled again without mining, using the site position for both the biome and the
-            // site, so no further search can start from here.
-            RollOffer(player, mineOrigin, mineOrigin, false);
-            DvergrDialog.RebuildIfOpen();
-        }
-
-        private static List<SupplyNeed> ParseItems(string raw, bool validOnly)
-        {
-            List<SupplyNeed> needs = new List<SupplyNeed>();
-            if (string.IsNullOrEmpty(raw))
-            {
-                return needs;
-            }
-            foreach (string part in raw.Split(','))
-            {
-                string[] pair = part.Split(':');
-                if (pair.Length != 2)
-                {
-                    continue;
-                }
-                string prefab = pair[0].Trim();
-                int amount;
-                // Entries look like "X:20,Y:5". An entry without exactly one colon, with an empty
-                // name, or with a non-positive or unparsable amount is skipped.
-                if (prefab.Length == 0 || !int.TryParse(pair[1].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out amount) || amount <= 0)
-                {
-                    continue;
-                }
-                if (validOnly && ItemDropOf(prefab) == null)
-                {
-                    DvergrRedux.Log.LogWarning("Supply item '" + prefab + "' was not found and will be skipped. Check Supply Quest.Items.");
-                    continue;
-                }
-                needs.Add(new SupplyNeed { Prefab = prefab, Amount = amount });
-            }
-            return needs;
         }
 
         private static string FormatItems(List<SupplyNeed> needs)
@@ -1405,12 +871,6 @@ namespace DvergrRedux
                 parts.Add(need.Prefab + ":" + need.Amount.ToString(CultureInfo.InvariantCulture));
             }
             return string.Join(",", parts.ToArray());
-        }
-
-        private static ItemDrop ItemDropOf(string prefab)
-        {
-            GameObject prefabObj = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefab) : null;
-            return prefabObj != null ? prefabObj.GetComponent<ItemDrop>() : null;
         }
 
         /// <summary>Rolls the items of a supply offer from the biome's list: usually one entry, sometimes
@@ -1441,18 +901,6 @@ namespace DvergrRedux
                 return FormatItems(scaled);
             }
             return FormatItems(new List<SupplyNeed> { pool[UnityEngine.Random.Range(0, pool.Count)] });
-        }
-
-        private static string ItemName(string prefab)
-        {
-            ItemDrop drop = ItemDropOf(prefab);
-            if (drop == null)
-            {
-                return prefab;
-            }
-            return Localization.instance != null
-                ? Localization.instance.Localize(drop.m_itemData.m_shared.m_name)
-                : drop.m_itemData.m_shared.m_name;
         }
 
         private static string DescribeNeeds(List<SupplyNeed> needs)
@@ -1515,187 +963,11 @@ namespace DvergrRedux
             return true;
         }
 
-        public static bool TryAccept(Player player, Character giver, out string failureMessage)
-        {
-            failureMessage = null;
-            if (ZNetScene.instance == null || WorldGenerator.instance == null || giver == null)
-            {
-                failureMessage = "The world is not ready yet.";
-                return false;
-            }
-            // One quest per site: never a second record on a site that already has one
-            if (FindFor(player, giver) != null || IsClaimedNear(giver.transform.position))
-            {
-                failureMessage = BossQuestSettings.SpawnFailedMessage.Value;
-                return false;
-            }
-
-            QuestKind offerKind = OfferKind(player);
-            if (offerKind != QuestKind.Kill)
-            {
-                return TryAcceptOther(player, giver, offerKind, out failureMessage);
-            }
-
-            // Existing offers reuse their stored boss. Missing or unresolvable prefabs are rerolled
-            // like an offer that never got prepared.
-            BossChoice choice;
-            if (!TryReadOffer(player, out choice) || ZNetScene.instance.GetPrefab(choice.Prefab) == null)
-            {
-                if (!PickAndStoreChoice(player, giver.transform.position) || !TryReadOffer(player, out choice))
-                {
-                    failureMessage = BossQuestSettings.SpawnFailedMessage.Value;
-                    return false;
-                }
-            }
-
-            Vector3 point;
-            // The spawn point is picked before anything is written, so a failure here leaves no
-            // record or claim behind.
-            if (!TryPickSpawnPoint(giver.transform.position, out point))
-            {
-                DvergrRedux.Log.LogWarning("No valid spawn point found near the Dvergr after " + BossQuestSettings.SpawnAttempts.Value + " attempts.");
-                failureMessage = BossQuestSettings.SpawnFailedMessage.Value;
-                return false;
-            }
-
-            Vector3 site = giver.transform.position;
-            Vector3 knownSite;
-            if (DvergrTowerQuest.TryGetTarget(player, out knownSite) && DvergrTowerQuest.PlanarDistance(knownSite, site) <= DvergrRedux.SiteRadius.Value)
-            {
-                site = knownSite;
-            }
-            else
-            {
-                Vector3 zonedSite;
-                if (TryFindSiteNear(giver.transform.position, out zonedSite))
-                {
-                    site = zonedSite;
-                }
-            }
-
-            string prefab, name;
-            // The stored offer prefab is the "prefab;stars" pair, and the record keeps it in that
-            // form, so TrySpawnPending can read the stars back with TryParseChoice.
-            player.m_customData.TryGetValue(OfferPrefabKey, out prefab);
-            player.m_customData.TryGetValue(OfferNameKey, out name);
-            // A new quest may log a missing prefab once again.
-            missingPrefabLogged = false;
-
-            string id = CreateRecord(player, QuestStatus.Active, point, site, player.GetPlayerID(),
-                FormatZdoId(giver.GetZDOID()), prefab, name, false);
-            if (ZoneSystem.instance != null)
-            {
-                // The claim is set on accept, before the boss exists, so other players see the
-                // site as taken right away.
-                ZoneSystem.instance.SetGlobalKey(ClaimKey(SiteKeyOf(site), player.GetPlayerID()));
-            }
-            if (BossQuestSettings.SitePinEnabled.Value)
-            {
-                DvergrTowerQuest.PlacePin(site);
-            }
-            RefreshBossPins(player);
-            player.Message(MessageHud.MessageType.Center, Format(BossQuestSettings.AcceptedMessage.Value, name));
-            DvergrNetwork.SendBossShare(player, giver, site, point, prefab ?? string.Empty, name ?? string.Empty,
-                QuestKind.Kill.ToString(), string.Empty);
-            // Spawned stays false until this succeeds. If the area is not loaded yet, Tick
-            // retries.
-            TrySpawnPending(player, id);
-            return true;
-        }
-
-        // Mining and supply offers: a mining offer needs its found place first, a supply offer its items
-        private static bool TryAcceptOther(Player player, Character giver, QuestKind kind, out string failureMessage)
-        {
-            failureMessage = null;
-            Vector3 site = ResolveSite(player, giver);
-            Vector3 point = site;
-            string items = null;
-            string place = null;
-            if (kind == QuestKind.Mine)
-            {
-                player.m_customData.TryGetValue(OfferPlaceKey, out place);
-                string raw;
-                if (!player.m_customData.TryGetValue(OfferMineKey, out raw) || !DvergrTowerQuest.TryParsePosition(raw, out point))
-                {
-                    // A search that is already running will answer on its own; meanwhile the
-                    // player is told to try again.
-                    if (mineAnswersPending == 0)
-                    {
-                        StartMineSearch(player, giver.transform.position, site);
-                    }
-                    failureMessage = QuestVarietySettings.MineSearchingMessage.Value;
-                    return false;
-                }
-            }
-            else
-            {
-                player.m_customData.TryGetValue(OfferItemsKey, out items);
-                if (string.IsNullOrEmpty(items))
-                {
-                    failureMessage = BossQuestSettings.SpawnFailedMessage.Value;
-                    return false;
-                }
-            }
-
-            // Mining and supply records start with Spawned true, because nothing spawns for them.
-            // A mining record's point is the place that was found.
-            string name = CreateRecord(player, QuestStatus.Active, point, site, player.GetPlayerID(),
-                FormatZdoId(giver.GetZDOID()), string.Empty, string.Empty, true, kind, items, place);
-            if (ZoneSystem.instance != null)
-            {
-                ZoneSystem.instance.SetGlobalKey(ClaimKey(SiteKeyOf(site), player.GetPlayerID()));
-            }
-            if (BossQuestSettings.SitePinEnabled.Value)
-            {
-                DvergrTowerQuest.PlacePin(site);
-            }
-            // Removing the offer's site key makes the next visit roll a fresh offer.
-            player.m_customData.Remove(OfferSiteKey);
-            RefreshBossPins(player);
-            player.Message(MessageHud.MessageType.Center, FormatRecord(player, name, BossQuestSettings.AcceptedMessage.Value));
-            // The last share field carries the place for mining and the items for supply.
-            DvergrNetwork.SendBossShare(player, giver, site, point, string.Empty, string.Empty, kind.ToString(), kind == QuestKind.Mine ? (place ?? string.Empty) : (items ?? string.Empty));
-            return true;
-        }
-
-        internal static void OnBossShared(Player player, long ownerId, Vector3 site, Vector3 point,
-            string giverId, string prefabKey, string bossName, string fromName,
-            string kindRaw, string items)
-        {
-            if (FindNear(player, site) != null || !DvergrTowerQuest.AcceptSharedSite(player, site))
-            {
-                return; // already known, or neither quest line nor the settings allow taking it
-            }
-
-            QuestKind kind;
-            if (!Enum.TryParse(kindRaw ?? string.Empty, out kind))
-            {
-                kind = QuestKind.Kill;
-            }
-            // For mining, the shared payload is the place name, so it goes into the place field.
-            // Shared records start with Spawned true, keep the sharer as owner and have no boss
-            // id. This player therefore never spawns a second boss, and the record completes
-            // through the owner's boss death or clear report.
-            string name = kind == QuestKind.Mine
-                ? CreateRecord(player, QuestStatus.Active, point, site, ownerId, giverId, prefabKey, bossName, true, kind, null, items)
-                : CreateRecord(player, QuestStatus.Active, point, site, ownerId, giverId, prefabKey, bossName, true, kind, items, null);
-            if (BossQuestSettings.SitePinEnabled.Value)
-            {
-                DvergrTowerQuest.PlacePin(site);
-            }
-            RefreshBossPins(player);
-            player.Message(MessageHud.MessageType.Center, FormatRecord(player, name, BossQuestSettings.AcceptedMessage.Value));
-            player.Message(MessageHud.MessageType.TopLeft, DvergrRedux.SharedMessage.Value.Replace("{player}", fromName).Replace("{title}", FormatRecord(player, name, "{title}")));
-            QuestTracker.InvalidateMarker();
-            HaldorQuestPanel.RefreshIfOpen();
-        }
-
         #endregion
 
         #region Tick and death handling
 
         private static bool missingPrefabLogged;
-        private static bool existenceChecked;
 
         // Runs for the local player: world sync, empty sites, mining searches and kills, pins,
         // and the boss checks and spawns of active kill quests
@@ -1762,94 +1034,6 @@ namespace DvergrRedux
             player.m_customData.Remove(OfferPlaceKey);
         }
 
-        public static void OnPlayerGone()
-        {
-            existenceChecked = false;
-        }
-
-        private static void RequestBossCheck(Player player, string id)
-        {
-            // A record without a spawned boss or without a boss id, such as a shared one, has
-            // nothing to check.
-            if (Read(player, id, FieldSpawned) != "true")
-            {
-                return;
-            }
-            string raw = Read(player, id, FieldBossId);
-            ZDOID zdo;
-            if (raw == null || !TryParseZdoId(raw, out zdo))
-            {
-                return;
-            }
-            DvergrNetwork.SendBossCheck(raw);
-        }
-
-        public static void HandleBossCheck(string bossId, bool exists)
-        {
-            Player player = Player.m_localPlayer;
-            if (player == null || exists)
-            {
-                return;
-            }
-
-            foreach (string id in ReadIds(player))
-            {
-                // Only Active records tied to this boss id are re-armed; the next Tick spawns a
-                // new boss for them.
-                if (StatusOf(player, id) != QuestStatus.Active || Read(player, id, FieldBossId) != bossId)
-                {
-                    continue;
-                }
-                // The tagged ZDO is gone (world removal, etc.): allow this record to re-spawn instead
-                // of counting it forever
-                Write(player, id, FieldSpawned, "false");
-                player.m_customData.Remove(Field(id, FieldBossId));
-            }
-        }
-
-        public static void HandleBossDied(long ownerId, string siteKey)
-        {
-            Player player = Player.m_localPlayer;
-            if (player == null)
-            {
-                return;
-            }
-            string owner = ownerId.ToString(CultureInfo.InvariantCulture);
-            // Without a site key, every active kill record of this owner completes.
-            bool bySite = !string.IsNullOrEmpty(siteKey);
-            foreach (string id in ReadIds(player))
-            {
-                if (Read(player, id, FieldOwner) != owner)
-                {
-                    continue;
-                }
-                // The killed boss names its own site: a same-owner record at another site is a different boss still working
-                if (bySite && Read(player, id, FieldSiteKey) != siteKey)
-                {
-                    continue;
-                }
-                if (StatusOf(player, id) != QuestStatus.Active || KindOf(player, id) != QuestKind.Kill)
-                {
-                    continue;
-                }
-                // Claims are released before the status changes.
-                ReleaseClaims(Read(player, id, FieldSiteKey));
-                OnBossKilled(player, id);
-                if (bySite)
-                {
-                    return; // a boss named by its site belongs to one record
-                }
-            }
-        }
-
-        private static void OnBossKilled(Player player, string id)
-        {
-            Write(player, id, FieldStatus, QuestStatus.ReadyToTurnIn.ToString());
-            RefreshBossPins(player);
-            player.Message(MessageHud.MessageType.Center, Format(BossQuestSettings.ReadyMessage.Value, Read(player, id, FieldName)));
-            QuestTracker.InvalidateMarker();
-        }
-
         internal static string FormatZdoId(ZDOID id)
         {
             // Example: UserID 123456789 and ID 42 give "123456789;42".
@@ -1877,11 +1061,9 @@ namespace DvergrRedux
 
         #region Site claims
 
-        private const string ClaimPrefix = "dvergrredux_boss_";
         private const float ClearSearchRadius = 12f;
         private const int ClearSearchAttempts = 30;
         private const int MaxSpawnRetries = 15;
-        private const float MaxRiseAboveGround = 2.5f;
         private const float Percent = 100f;
         private const float FallbackSpawnLift = 3f;
         private const float FullTurnDegrees = 360f;
@@ -1980,138 +1162,6 @@ namespace DvergrRedux
         /// Failed clear-spawn attempts per record id, kept in memory only.
         /// </summary>
         private static readonly Dictionary<string, int> spawnRetries = new Dictionary<string, int>();
-
-        /// <summary>Spawns the boss of a quest record at the record's own spawn point.</summary>
-        private static void TrySpawnPending(Player player, string questId)
-        {
-            if (ZoneSystem.instance == null || ZNetScene.instance == null)
-            {
-                return;
-            }
-            Vector3 stored;
-            if (!TryReadPosition(player, questId, FieldTarget, out stored))
-            {
-                return;
-            }
-
-            float groundHeight;
-            if (!ZoneSystem.instance.GetGroundHeight(stored, out groundHeight))
-            {
-                return; // Area not loaded yet; retried on a later tick.
-            }
-
-            BossChoice choice;
-            // A record without a readable "prefab;stars" pair falls back to the first entry of the
-            // configured list. The prefab lookup below handles an entry that does not resolve.
-            if (!TryParseChoice(Read(player, questId, FieldPrefab), out choice))
-            {
-                List<BossChoice> choices = ParseChoices(BossQuestSettings.BossPrefab.Value, false);
-                if (choices.Count == 0)
-                {
-                    return;
-                }
-                choice = choices[0];
-            }
-
-            // Claims are site-scoped: the same boss of the same player may defend several sites at once.
-            string siteKey = Read(player, questId, FieldSiteKey);
-            long claimOwner;
-            // Claims are per site key and owner. A claim by this same player never blocks a spawn;
-            // only another player's claim does.
-            if (TryFindClaim(siteKey, out claimOwner) && claimOwner != player.GetPlayerID())
-            {
-                // Another player's boss already holds this site: follow that owner instead of
-                // spawning a second boss
-                Write(player, questId, FieldOwner, claimOwner.ToString(CultureInfo.InvariantCulture));
-                Write(player, questId, FieldSpawned, "true");
-                player.m_customData.Remove(Field(questId, FieldBossId));
-                return;
-            }
-
-            string prefabName = choice.Prefab;
-            GameObject prefab = ZNetScene.instance.GetPrefab(prefabName);
-            if (prefab == null)
-            {
-                // Logged only once until the next accept resets the flag; the record stays
-                // pending.
-                if (!missingPrefabLogged)
-                {
-                    DvergrRedux.Log.LogWarning("Boss prefab '" + prefabName + "' was not found. Check Boss Quest.BossPrefab.");
-                    missingPrefabLogged = true;
-                }
-                return;
-            }
-
-            Vector3 point;
-            if (!TryFindClearSpawn(stored, groundHeight, prefab, out point))
-            {
-                // Retried on later ticks; after MaxSpawnRetries the boss spawns above the stored point instead
-                int retries;
-                spawnRetries.TryGetValue(questId, out retries);
-                spawnRetries[questId] = retries + 1;
-                // Example with 15 retries: failing calls 1 to 14 return here, and the 15th spawns
-                // at the fallback point, groundHeight + 1 + 3, which is 4 m above the terrain. The
-                // count is kept per record id, lives only in memory and restarts after a
-                // successful spawn.
-                if (retries + 1 < MaxSpawnRetries)
-                {
-                    return;
-                }
-                point = new Vector3(stored.x, groundHeight + SpawnHeightAboveGround + FallbackSpawnLift, stored.z);
-                DvergrRedux.Log.LogWarning("No clear ground found near " + stored + "; spawning above the ground there.");
-            }
-            spawnRetries.Remove(questId);
-            Quaternion rotation = Quaternion.Euler(0f, UnityEngine.Random.Range(0f, FullTurnDegrees), 0f);
-            GameObject spawned = UnityEngine.Object.Instantiate(prefab, point, rotation);
-            Character spawnedCharacter = spawned.GetComponent<Character>();
-            if (spawnedCharacter != null)
-            {
-                // SetLevel adds (level - 1) stars to the base level, so star N maps to SetLevel(N + 1)
-                spawnedCharacter.SetLevel(choice.Stars + 1);
-            }
-            ZNetView netView = spawned.GetComponent<ZNetView>();
-            ZDO zdo = netView != null ? netView.GetZDO() : null;
-            if (zdo != null)
-            {
-                // Persistent keeps the boss in the world save. The owner id tag marks it as a
-                // quest boss for IsBoss and for the death report, and the site key tag lets
-                // HandleBossDied tell the owner's sites apart.
-                zdo.Persistent = true;
-                zdo.Set(BossTag, player.GetPlayerID());
-                zdo.Set(SiteTag, Read(player, questId, FieldSiteKey) ?? string.Empty);
-                Write(player, questId, FieldBossId, FormatZdoId(zdo.m_uid));
-            }
-            else
-            {
-                player.m_customData.Remove(Field(questId, FieldBossId));
-                DvergrRedux.Log.LogWarning("Spawned boss has no ZDO; completing the quest will not be detected.");
-            }
-            MonsterAI ai = spawned.GetComponent<MonsterAI>();
-            if (ai != null)
-            {
-                // The boss stays through daylight. Both the AI field and the synced ZDO value are
-                // cleared, so the event-creature flag is off in both places.
-                ai.SetDespawnInDay(false);
-
-                // The quest boss is no event creature
-                Traverse.Create(ai).Field("m_eventCreature").SetValue(false);
-            }
-            if (zdo != null)
-            {
-                zdo.Set(ZDOVars.s_eventCreature, false);
-            }
-            // This path also runs for records re-armed by HandleBossCheck, not only right after
-            // accept, so the claim is set again here.
-            if (ZoneSystem.instance != null && !String.IsNullOrEmpty(siteKey))
-            {
-                // The site carries the claim, so other players' records follow this boss
-                ZoneSystem.instance.SetGlobalKey(ClaimKey(siteKey, player.GetPlayerID()));
-            }
-
-            // Written last, so every early return above leaves the record pending and the next
-            // Tick tries again.
-            Write(player, questId, FieldSpawned, "true");
-        }
 
         /// <summary>Searches around the stored point for ground a creature-sized capsule fits on:
         /// not inside cliffs or pieces, and not at the top of a structure above the ground.</summary>
@@ -2239,53 +1289,6 @@ namespace DvergrRedux
                 && character.GetComponent<MonsterAI>() != null;
         }
 
-        /// <summary>Counts a mining kill on every matching active record of the local player.</summary>
-        public static void HandleMineKill(Vector3 position)
-        {
-            Player player = Player.m_localPlayer;
-            if (player == null)
-            {
-                return;
-            }
-            string first = null;
-            foreach (string id in ReadIds(player))
-            {
-                ClearPlace place;
-                // Every active mining record whose place holds the kill counts it, so two records
-                // at one place both advance.
-                if (KindOf(player, id) != QuestKind.Mine || StatusOf(player, id) != QuestStatus.Active || !InPlace(player, id, position, out place))
-                {
-                    continue;
-                }
-                // Kills keep counting past the requirement; only the progress message stops.
-                int kills = KillsOf(player, id) + 1;
-                Write(player, id, FieldKills, kills.ToString(CultureInfo.InvariantCulture));
-                if (first == null && kills <= place.Kills) // 31/30 is no progress to shout about
-                {
-                    first = FormatRecord(player, id, QuestVarietySettings.MineProgressMessage.Value);
-                }
-            }
-            if (first != null)
-            {
-                player.Message(MessageHud.MessageType.TopLeft, first);
-            }
-        }
-
-        private static bool InPlace(Player player, string id, Vector3 position, out ClearPlace place)
-        {
-            place = FindPlace(Read(player, id, FieldPlace));
-            Vector3 target;
-            if (!TryReadPosition(player, id, FieldTarget, out target))
-            {
-                return false;
-            }
-            float radius = place.Outdoor ? QuestVarietySettings.OutdoorRadius.Value : QuestVarietySettings.MineRadius.Value;
-            // Indoor places count only positions inside an interior, and outdoor places only
-            // positions outside, each within its own radius of the record's point.
-            return DvergrTowerQuest.PlanarDistance(target, position) <= radius
-                && Character.InInterior(position) != place.Outdoor;
-        }
-
         /// <summary>Marks the player's mining records cleared once the kills are reached while the
         /// player is in the place and no mine creature is left there.</summary>
         private static void CheckMines(Player player)
@@ -2333,34 +1336,6 @@ namespace DvergrRedux
                 }
             }
             return false;
-        }
-
-        private static void MarkMineCleared(Player player, string id)
-        {
-            Write(player, id, FieldStatus, QuestStatus.ReadyToTurnIn.ToString());
-            RefreshBossPins(player);
-            player.Message(MessageHud.MessageType.Center, FormatRecord(player, id, QuestVarietySettings.MineReadyMessage.Value));
-            QuestTracker.InvalidateMarker();
-            HaldorQuestPanel.RefreshIfOpen();
-        }
-
-        // Another player cleared a shared mining quest: only still active records complete
-        public static void HandleMineCleared(string owner, string siteKey)
-        {
-            Player player = Player.m_localPlayer;
-            if (player == null || String.IsNullOrEmpty(owner))
-            {
-                return;
-            }
-            foreach (string id in ReadIds(player))
-            {
-                // Records that are no longer Active are left alone.
-                if (KindOf(player, id) == QuestKind.Mine && StatusOf(player, id) == QuestStatus.Active
-                    && Read(player, id, FieldOwner) == owner && Read(player, id, FieldSiteKey) == siteKey)
-                {
-                    MarkMineCleared(player, id);
-                }
-            }
         }
 
         #endregion
@@ -2468,74 +1443,9 @@ namespace DvergrRedux
 
         #endregion
 
-        /// <summary>Body text for the quest page: every open quest, or the latest completed one when none is open.</summary>
-        public static string Describe(Player player)
-        {
-            List<string> order = new List<string>();
-            string ended = null;
-            foreach (string id in ReadIds(player))
-            {
-                QuestStatus status = StatusOf(player, id);
-                // The last completed record in id order, shown only when no quest is open.
-                if (status == QuestStatus.Completed)
-                {
-                    ended = id;
-                }
-                else if (status != QuestStatus.Available)
-                {
-                    order.Add(id);
-                }
-            }
-            if (order.Count == 0 && ended != null)
-            {
-                order.Add(ended);
-            }
-            if (order.Count == 0)
-            {
-                return null;
-            }
-
-            StringBuilder text = new StringBuilder();
-            for (int i = 0; i < order.Count; i++)
-            {
-                if (i > 0)
-                {
-                    text.Append("\n\n");
-                }
-                string id = order[i];
-                QuestStatus status = StatusOf(player, id);
-                QuestKind kind = KindOf(player, id);
-                text.Append(DvergrTowerQuest.Highlight(FormatRecord(player, id, "{title}"), true)).Append("\n");
-                bool finished = Read(player, id, FieldEnded) == "true";
-                // An ended record shows "Ended"; the field name doubles as its label.
-                string label = finished ? FieldEnded : DvergrTowerQuest.StatusLabel(status);
-                text.Append(DvergrTowerQuest.Highlight("Status: " + label, false)).Append("\n\n");
-                string template;
-                if (finished)
-                {
-                    template = BossQuestSettings.EmptySiteLogText.Value;
-                }
-                else if (status == QuestStatus.Active)
-                {
-                    template = ObjectiveTemplate(kind);
-                }
-                else if (status == QuestStatus.ReadyToTurnIn)
-                {
-                    template = ReadyObjectiveTemplate(kind);
-                }
-                else
-                {
-                    template = CompletedTemplate(kind);
-                }
-                text.Append(FormatRecord(player, id, template));
-            }
-            return text.ToString();
-        }
-
         #region Empty sites
 
         private const float NotEmpty = -1f;
-        private static string emptySiteId;
         private static float emptySiteSince = NotEmpty;
 
         // A quest site the player stands at without any Dvergr ends after the configured delay
@@ -2561,51 +1471,6 @@ namespace DvergrRedux
             EndAtEmptySite(player, id);
         }
 
-        private static string FindEmptySite(Player player)
-        {
-            foreach (string id in ReadIds(player))
-            {
-                QuestStatus status = StatusOf(player, id);
-                if (status != QuestStatus.Active && status != QuestStatus.ReadyToTurnIn)
-                {
-                    continue;
-                }
-                Vector3 site;
-                // Picks the first open record in id order whose site is within arrival range of
-                // the player and has no Dvergr within SiteRadius.
-                if (TryReadPosition(player, id, FieldSite, out site)
-                    && DvergrTowerQuest.PlanarDistance(player.transform.position, site) <= DvergrRedux.AbandonArrivalRadius.Value
-                    && !DvergrTowerQuest.AnyDvergrNear(site, DvergrRedux.SiteRadius.Value))
-                {
-                    return id;
-                }
-            }
-            return null;
-        }
-
-        private static void EndAtEmptySite(Player player, string id)
-        {
-            // Only the owner removes the boss and releases the claims; a shared record simply ends
-            // for this player.
-            bool owned = Read(player, id, FieldOwner) == player.GetPlayerID().ToString(CultureInfo.InvariantCulture);
-            string bossId = Read(player, id, FieldBossId);
-            if (owned && StatusOf(player, id) == QuestStatus.Active && bossId != null)
-            {
-                DvergrNetwork.SendBossRemove(bossId);
-            }
-            if (owned)
-            {
-                ReleaseClaims(Read(player, id, FieldSiteKey));
-            }
-            Write(player, id, FieldStatus, QuestStatus.Completed.ToString());
-            // Ended marks a quest closed without being done, and no friendship is granted.
-            Write(player, id, FieldEnded, "true");
-            RefreshBossPins(player);
-            player.Message(MessageHud.MessageType.Center, Format(BossQuestSettings.EmptySiteMessage.Value, Read(player, id, FieldName)));
-            QuestTracker.InvalidateMarker();
-            HaldorQuestPanel.RefreshIfOpen();
-        }
-
         #endregion
 
         #region Boss pins
@@ -2615,132 +1480,7 @@ namespace DvergrRedux
         /// </summary>
         private static readonly AccessTools.FieldRef<Minimap, List<Minimap.PinData>> MapPins =
             AccessTools.FieldRefAccess<Minimap, List<Minimap.PinData>>("m_pins");
-        private static readonly Dictionary<string, Minimap.PinData> bossPins = new Dictionary<string, Minimap.PinData>();
         private static Minimap bossPinsMap;
-
-        private static bool WantsBossPin(Player player, string id)
-        {
-            QuestKind kind = KindOf(player, id);
-            if (kind == QuestKind.Supply)
-            {
-                return false;
-            }
-            if (kind == QuestKind.Mine)
-            {
-                // Mining pins show only while the place is still being cleared.
-                return QuestVarietySettings.MinePinEnabled.Value && StatusOf(player, id) == QuestStatus.Active;
-            }
-            if (!BossQuestSettings.PinEnabled.Value)
-            {
-                return false;
-            }
-            QuestStatus status = StatusOf(player, id);
-            // Kill pins show while the boss lives, and after the kill too unless RemovePinOnKill
-            // is set.
-            return status == QuestStatus.Active
-                || (status == QuestStatus.ReadyToTurnIn && !BossQuestSettings.RemovePinOnKill.Value);
-        }
-
-        // Keeps one unsaved map pin per record that wants one, and drops pins that are no longer wanted
-        private static void RefreshBossPins(Player player)
-        {
-            Minimap map = Minimap.instance;
-            if (map != bossPinsMap)
-            {
-                bossPins.Clear();
-                bossPinsMap = map;
-            }
-            if (map == null || player == null)
-            {
-                return;
-            }
-            List<Minimap.PinData> mapPins = MapPins(map);
-            List<string> ids = ReadIds(player);
-            RemoveSavedBossPins(player, ids, mapPins);
-
-            HashSet<string> wanted = new HashSet<string>();
-            foreach (string id in ids)
-            {
-                if (WantsBossPin(player, id))
-                {
-                    wanted.Add(id);
-                }
-            }
-            List<string> stale = new List<string>();
-            foreach (KeyValuePair<string, Minimap.PinData> pair in bossPins)
-            {
-                // A pin the player deleted counts as stale and is added again below while it is
-                // still wanted.
-                if (!wanted.Contains(pair.Key) || !mapPins.Contains(pair.Value))
-                {
-                    stale.Add(pair.Key);
-                }
-            }
-            foreach (string id in stale)
-            {
-                ForgetBossPin(id);
-            }
-            foreach (string id in wanted)
-            {
-                Vector3 target;
-                if (bossPins.ContainsKey(id) || !TryReadPosition(player, id, FieldTarget, out target))
-                {
-                    continue;
-                }
-                bool mine = KindOf(player, id) == QuestKind.Mine;
-                string pinName = mine
-                    ? FormatRecord(player, id, QuestVarietySettings.MinePinName.Value)
-                    : Format(BossQuestSettings.PinName.Value, Read(player, id, FieldName));
-                Minimap.PinType pinType = mine ? QuestVarietySettings.MinePinType.Value : BossQuestSettings.PinType.Value;
-                // Added with save set to false, so the pin is not written with the map and is
-                // rebuilt from the records.
-                Minimap.PinData pin = map.AddPin(target, pinType, pinName, false, false, 0L, default(PlatformUserID));
-                if (pin != null)
-                {
-                    bossPins[id] = pin;
-                }
-            }
-        }
-
-        // Saved pins of the boss pin type on a kill quest's spawn point are removed; the quest's own pins are never saved
-        private static void RemoveSavedBossPins(Player player, List<string> ids, List<Minimap.PinData> mapPins)
-        {
-            List<Vector3> targets = new List<Vector3>();
-            foreach (string id in ids)
-            {
-                Vector3 target;
-                if (KindOf(player, id) == QuestKind.Kill && TryReadPosition(player, id, FieldTarget, out target))
-                {
-                    targets.Add(target);
-                }
-            }
-            if (targets.Count == 0)
-            {
-                return;
-            }
-            // Collected first and removed afterwards, so mapPins is not changed while it is being
-            // iterated.
-            List<Minimap.PinData> saved = new List<Minimap.PinData>();
-            foreach (Minimap.PinData pin in mapPins)
-            {
-                if (!pin.m_save || pin.m_type != BossQuestSettings.PinType.Value)
-                {
-                    continue;
-                }
-                foreach (Vector3 target in targets)
-                {
-                    if (Utils.DistanceXZ(pin.m_pos, target) < 5f)
-                    {
-                        saved.Add(pin);
-                        break;
-                    }
-                }
-            }
-            foreach (Minimap.PinData pin in saved)
-            {
-                Minimap.instance.RemovePin(pin);
-            }
-        }
 
         private static void ForgetBossPin(string id)
         {
@@ -2854,18 +1594,6 @@ namespace DvergrRedux
             }
         }
 
-        private static string ReadyObjectiveTemplate(QuestKind kind)
-        {
-            switch (kind)
-            {
-                case QuestKind.Mine: return QuestVarietySettings.MineReadyObjectiveText.Value;
-                // Supply quests go from Active to Completed at hand-over, so their ready and
-                // turn-in texts reuse the objective text.
-                case QuestKind.Supply: return QuestVarietySettings.SupplyObjectiveText.Value;
-                default: return BossQuestSettings.ReadyObjectiveText.Value;
-            }
-        }
-
         private static string TurnInTemplate(QuestKind kind)
         {
             switch (kind)
@@ -2886,75 +1614,7 @@ namespace DvergrRedux
             }
         }
 
-        // The kind of the giver's record, else the kind on offer, else the kill default at a friendly
-        // site, so the right texts show at every point of the dialog flow
-        internal static QuestKind KindFor(Player player, Character giver)
-        {
-            string id = FindFor(player, giver);
-            if (id != null)
-            {
-                return KindOf(player, id);
-            }
-            return GetStatus(player, giver) == QuestStatus.Completed ? QuestKind.Kill : OfferKind(player);
-        }
-
-        internal static bool CanHandOver(Player player, Character giver)
-        {
-            string id = FindFor(player, giver);
-            return id != null && KindOf(player, id) == QuestKind.Supply && StatusOf(player, id) == QuestStatus.Active;
-        }
-
         #region Turn-in
-
-        /// <summary>The quest this giver hands over: its own record, else any record whose site the giver stands at.</summary>
-        public static bool TurnIn(Player player, Character giver)
-        {
-            string id = FindFor(player, giver);
-            if (id == null)
-            {
-                return false;
-            }
-
-            QuestKind kind = KindOf(player, id);
-            QuestStatus status = StatusOf(player, id);
-            // A supply quest completes in one step at hand-over; every other kind must be
-            // ReadyToTurnIn.
-            if (kind == QuestKind.Supply && status == QuestStatus.Active)
-            {
-                if (!TakeSupplies(player, id))
-                {
-                    return false;
-                }
-            }
-            else if (status != QuestStatus.ReadyToTurnIn)
-            {
-                return false;
-            }
-
-            Write(player, id, FieldStatus, QuestStatus.Completed.ToString());
-            // Kill quests released their claims when the boss died. Mining and supply quests
-            // release them here, and only for the owner.
-            if (kind != QuestKind.Kill && Read(player, id, FieldOwner) == player.GetPlayerID().ToString(CultureInfo.InvariantCulture))
-            {
-                ReleaseClaims(Read(player, id, FieldSiteKey));
-            }
-            RefreshBossPins(player);
-
-            // Friendship goes to the quest's site, else to where the giver or the player stands
-            Vector3 completedAt = giver != null ? giver.transform.position : player.transform.position;
-            Vector3 turnInSite;
-            if (TryReadPosition(player, id, FieldSite, out turnInSite))
-            {
-                completedAt = turnInSite;
-            }
-            DvergrFriendship.Grant(player, completedAt);
-            player.Message(MessageHud.MessageType.Center, FormatRecord(player, id, BossQuestSettings.CompletedMessage.Value));
-            if (BossQuestSettings.FriendshipEnabled.Value)
-            {
-                player.Message(MessageHud.MessageType.TopLeft, BossQuestSettings.FriendlyMessage.Value);
-            }
-            return true;
-        }
 
         /// <summary>Stores the entered giver as the zdoid remembered by that quest's site.</summary>
         public static void RememberGiver(Player player, Character giver)
@@ -2965,28 +1625,6 @@ namespace DvergrRedux
                 // The record follows the giver most recently talked to at its site.
                 Write(player, id, FieldGiver, FormatZdoId(giver.GetZDOID()));
             }
-        }
-
-        public static bool IsRememberedGiver(Player player, Character character)
-        {
-            ZDOID id = character.GetZDOID();
-            foreach (string record in ReadIds(player))
-            {
-                QuestStatus status = StatusOf(player, record);
-                // Only open records count.
-                if (status != QuestStatus.Active && status != QuestStatus.ReadyToTurnIn)
-                {
-                    continue;
-                }
-                string raw = Read(player, record, FieldGiver);
-                ZDOID parsed;
-                if (!string.IsNullOrEmpty(raw) && TryParseZdoId(raw, out parsed)
-                    && id.UserID == parsed.UserID && id.ID == parsed.ID)
-                {
-                    return true;
-                }
-            }
-            return false;
         }
 
         #endregion

@@ -9,6 +9,10 @@ namespace DvergrRedux
     /// Custom modal dialog built on a Jotunn wood panel, with a title, a body text
     /// and accept/turn-in, decline or close buttons, styled by <see cref="JatifyStyle.Skin"/>
     /// and kept on top by <see cref="JatifyCompat.DrawOnTop"/>.
+    /// Dialog shown when talking to a Dvergr: it offers the quest, lets the
+    /// player turn in or hand over a finished one, or simply closes. The
+    /// dialog closes on Escape, when either side dies, or when the player
+    /// walks too far away.
     /// </summary>
     internal static class DvergrDialog
     {
@@ -54,6 +58,8 @@ namespace DvergrRedux
             }
 
             Player player = Player.m_localPlayer;
+            // Bail out before touching giver or quest state, so a failed open leaves nothing half
+            // set.
             if (player == null || GUIManager.Instance == null || GUIManager.CustomGUIFront == null)
             {
                 return;
@@ -63,6 +69,7 @@ namespace DvergrRedux
             // reflect whatever they change.
             giver = character;
             captive = false;
+            // Opening the dialog counts as talking to the Dvergr.
             DvergrTowerQuest.CompleteTalk(player);
             DvergrBossQuest.RememberGiver(player, character);
             DvergrBossQuest.PrepareOffer(player, character);
@@ -163,12 +170,19 @@ namespace DvergrRedux
 
             // Runs after the null checks above, since it dereferences both player and giver.
             float maxDistance = DialogSettings.CloseDistance.Value;
+            // Distance is full 3D, so climbing far above or below the giver also closes the
+            // dialog.
             if (Vector3.Distance(player.transform.position, giver.transform.position) > maxDistance)
             {
                 Close();
             }
         }
 
+        /// <summary>
+        /// Block the player's input while the dialog is up, so walking,
+        /// attacking and other key handling can't fight with the panel.
+        /// Called with false again when the panel closes.
+        /// </summary>
         private static void SetInputBlocked(bool blocked)
         {
             if (blocked)
@@ -227,8 +241,11 @@ namespace DvergrRedux
             // clamped to 100.
             float innerWidth = Mathf.Max(100f, panelWidth - (SideMargin * 2f));
 
-            Vector2 anchorTop = Layout.TopCentre;
-            Vector2 anchorBottom = Layout.BottomCentre;
+            // Top-centre anchor: text offsets are measured downward from the panel top, hence the
+            // negative y.
+            Vector2 anchorTop = Anchor.TopCentre;
+            // Bottom-centre anchor: button offsets are measured upward from the panel bottom.
+            Vector2 anchorBottom = Anchor.BottomCentre;
 
             // The panel is anchored at the configured position and moved by OffsetX/OffsetY from there.
             // Title and body both anchor relative to this panel, so they move together.
@@ -263,6 +280,7 @@ namespace DvergrRedux
                 titleColour,
                 true,
                 Color.black,
+                // Label width leaves a 35px margin on each side.
                 Mathf.Max(100f, panelWidth - 70f),
                 40f,
                 false);

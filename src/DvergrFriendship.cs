@@ -6,6 +6,9 @@ using UnityEngine;
 namespace DvergrRedux
 {
     /// <summary>
+    /// Towers that have been revealed make the Dvergr near them friendly,
+    /// for everyone on the world, and their wards may allow building.
+    ///
     /// Friendly tower sites are stored as world global keys, so they are shared and persist with
     /// the world. towers is a local cache rebuilt from them by Refresh.
     /// </summary>
@@ -14,6 +17,8 @@ namespace DvergrRedux
         /// <summary>
         /// Key format: prefix + rounded x + "_" + rounded z. A tower at (1234.6, 30, -87.2) gives
         /// "dvergrredux_friendly_1235_-87".
+        /// Matched case-insensitively; the rest of the key must be exactly "x_z" to be read back as
+        /// a tower.
         /// </summary>
         private const string KeyPrefix = "dvergrredux_friendly_";
 
@@ -46,6 +51,9 @@ namespace DvergrRedux
                 return;
             }
 
+            // Positions are rounded to whole units, for example (1234.6, 40, -87.2) gives
+            // "dvergrredux_friendly_1235_-87"; a negative z still splits into two parts because
+            // the minus sign is not an underscore.
             string key = KeyPrefix
                        + Mathf.RoundToInt(towerPosition.x).ToString(System.Globalization.CultureInfo.InvariantCulture)
                        + "_"
@@ -55,6 +63,8 @@ namespace DvergrRedux
             // The cache keeps the exact position until the next Refresh replaces it with the
             // rounded key values.
             towers.Add(towerPosition);
+            DvergrRedux.Log.LogInfo("The Dvergr near " + towerPosition
+                + " are now friendly to everyone on this world.");
         }
 
         public static void Refresh()
@@ -81,6 +91,7 @@ namespace DvergrRedux
                     float.TryParse(parts[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float z))
                 {
                     // Height is not stored in the key, so it comes back as 0.
+                    // All tower checks use planar distance.
                     towers.Add(new Vector3(x, 0f, z));
                 }
             }
@@ -122,6 +133,8 @@ namespace DvergrRedux
         public static bool HasFriendlySites => towers.Count > 0;
         public static bool IsNearFriendlySite(Vector3 point, float radius) => IsNearTower(point, radius);
 
+        /// <summary>True when ward damage is ignored and the point lies within
+        /// the ward radius of a friendly tower.</summary>
         public static bool IsInsideFriendlyWard(Vector3 point)
         {
             return BossQuestSettings.IgnoreWardDamage.Value
@@ -176,6 +189,8 @@ namespace DvergrRedux
             return givers;
         }
 
+        /// <summary>True when a Dvergr should leave the player alone: it is the
+        /// player's quest giver, or it stands near a friendly tower.</summary>
         public static bool IsPacified(Character dvergr, Character playerCharacter)
         {
             // Only a Dverger creature facing a Player can be pacified; anything else returns
@@ -213,11 +228,15 @@ namespace DvergrRedux
                    IsNearTower(dvergr.transform.position, BossQuestSettings.FriendlyRadius.Value);
         }
 
+        /// <summary>True when build permission is granted and the ward belongs
+        /// to a friendly tower.</summary>
         public static bool AllowsWard(PrivateArea area)
         {
             return BossQuestSettings.GrantBuildPermission.Value && IsSiteWard(area);
         }
 
+        /// <summary>True for a ward without a player creator that lies within
+        /// the ward radius of a friendly tower.</summary>
         public static bool IsSiteWard(PrivateArea area)
         {
             if (area == null || towers.Count == 0)

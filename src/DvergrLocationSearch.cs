@@ -9,6 +9,13 @@ using UnityEngine;
 namespace DvergrRedux
 {
     /// <summary>Searches the world for a Dvergr location through the server's discovery request.</summary>
+    /// <remarks>
+    /// Asks the server for the closest location of a configured Dvergr tower
+    /// name. The request carries a tagged pin name, so the answer can be told
+    /// apart from other pins. Answers that are already explored or already
+    /// offered trigger a new search from a random origin, up to a set number
+    /// of attempts; the first answer is kept as a fallback.
+    /// </remarks>
     internal static class DvergrLocationSearch
     {
         /// <summary>
@@ -33,6 +40,9 @@ namespace DvergrRedux
         private static int pendingRequestId;
         private static string pendingLocationName;
         private static float pendingDeadline;
+
+        // Attempts made in the current search, and the first location found,
+        // kept as a fallback.
         private static int attemptsMade;
         private static bool hasFallback;
         private static Vector3 fallbackPosition;
@@ -95,8 +105,12 @@ namespace DvergrRedux
             if (!(IsSearching && int.TryParse(pinName.Substring(RequestTagPrefix.Length), out int requestId)
                   && requestId == pendingRequestId))
             {
+                DvergrRedux.Log.LogDebug("Ignoring stale tower response '" + pinName + "'.");
                 return true;
             }
+
+            DvergrRedux.Log.LogInfo("Server found '" + pendingLocationName + "' at " + position
+                + " (attempt " + attemptsMade + ").");
 
             // Checked before adding, or the new position would always match itself.
             bool alreadyTried = triedPositions.Exists(tried => DvergrTowerQuest.PlanarDistance(tried, position) < SamePlaceRadius);
@@ -116,11 +130,14 @@ namespace DvergrRedux
                 // and up to two retries.
                 if (attemptsMade < DvergrRedux.MaxSearchAttempts.Value)
                 {
+                    DvergrRedux.Log.LogInfo("That location is already explored or was already offered; looking for another.");
                     SendRequest(RandomSearchOrigin());
                     return true;
                 }
 
                 // Giving up: a tower already explored still counts as found.
+                DvergrRedux.Log.LogInfo("No unexplored location found after " + attemptsMade
+                    + " attempts; using the first one found.");
                 position = fallbackPosition;
             }
 
@@ -141,6 +158,8 @@ namespace DvergrRedux
                 $"No answer for '{pendingLocationName}' within {DvergrRedux.SearchTimeoutSeconds.Value}s. " +
                 "The location name may be wrong, or the server hasn't generated it.");
 
+            // If an earlier pass found a location that was already known,
+            // offer that - it is still better than nothing.
             if (hasFallback)
             {
                 Deliver(fallbackPosition);
@@ -167,6 +186,7 @@ namespace DvergrRedux
         private static void Fail()
         {
             Clear();
+            DvergrTowerQuest.LogLocalCandidatesIfAvailable();
             DvergrTowerQuest.OnSearchFailed(Player.m_localPlayer,
                 "Haldor can't tell you where a Dvergr tower is right now.");
         }
@@ -179,6 +199,8 @@ namespace DvergrRedux
 
         private static string[] GetNames()
         {
+            // Empty entries are dropped, for example "A, ,B" gives two names; TryBegin refuses
+            // when none remain.
             return DvergrRedux.DvergrLocationNames.Value
                 .Split(',')
                 .Select(name => name.Trim())
@@ -189,6 +211,8 @@ namespace DvergrRedux
         private static void SendRequest(Vector3 origin)
         {
             string[] names = GetNames();
+            // Each attempt picks a random name from the list, so repeat attempts may search for
+            // different towers.
             string name = names[UnityEngine.Random.Range(0, names.Length)];
 
             // lastRequestId is never reset, so late answers to earlier requests or searches never
@@ -199,6 +223,7 @@ namespace DvergrRedux
             pendingDeadline = Time.unscaledTime + DvergrRedux.SearchTimeoutSeconds.Value;
             attemptsMade++;
 
+            DvergrRedux.Log.LogInfo("Searching for '" + name + "' (request " + pendingRequestId + ", attempt " + attemptsMade + ").");
             Game.instance.DiscoverClosestLocation(
                 name,
                 origin,
@@ -230,6 +255,10 @@ namespace DvergrRedux
             return (bool)isExploredMethod.Invoke(Minimap.instance, new object[] { position });
         }
 
+        /// <summary>
+        /// Only the pending request is cleared; the attempt count and fallback stay until the next
+        /// TryBegin resets them.
+        /// </summary>
         private static void Clear()
         {
             pendingRequestId = 0;

@@ -101,6 +101,8 @@ internal static class DvergrNetwork
         ZRoutedRpc.instance.InvokeRoutedRPC(0L, QuestShareRpc, payload);
     }
 
+    // Shares an active boss quest with players who are close to whoever took it.
+    // Mirrors SendQuestShare for normal quests.
     public static void SendBossShare(Player player, Character giver, Vector3 site,
         Vector3 spawnPoint, string prefabKey, string bossName, string kind, string detail)
     {
@@ -124,6 +126,7 @@ internal static class DvergrNetwork
     }
 
     // Broadcast just the site pin (no boss give).
+    // Shares a Dvergr site a player has just found with all clients.
     public static void SendSiteFound(Player player, Vector3 site)
     {
         if (ZRoutedRpc.instance == null || player == null || !DvergrRedux.ShareEnabled.Value)
@@ -189,6 +192,7 @@ internal static class DvergrNetwork
             return;
         }
 
+        // Kind and detail are optional and may be missing from the payload.
         var kind = fields.Length > BossShareField.Kind ? fields[BossShareField.Kind] : String.Empty;
         var detail = fields.Length > BossShareField.Detail ? fields[BossShareField.Detail] : String.Empty;
         DvergrBossQuest.OnBossShared(player, ownerId, site, spawnPoint,

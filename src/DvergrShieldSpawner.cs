@@ -34,7 +34,7 @@ internal class DvergrShieldSpawner : MonoBehaviour
         try { done = Place(); }
         catch (System.Exception ex)
         {
-            Log.LogWarning("Could not place the Dvergr shield generator: " + ex.Message);
+            DvergrRedux.Log.LogWarning("Could not place the Dvergr shield generator: " + ex.Message);
             // A thrown error counts as done, so it is not retried every 2 seconds.
             done = true;
         }
@@ -60,7 +60,7 @@ internal class DvergrShieldSpawner : MonoBehaviour
         var prefab = ZNetScene.instance.GetPrefab(AshlandsSettings.ShieldGeneratorPrefab.Value.Trim());
         if (prefab == null)
         {
-            Log.LogWarning($"Shield generator prefab '{AshlandsSettings.ShieldGeneratorPrefab.Value}' not found.");
+            DvergrRedux.Log.LogWarning($"Shield generator prefab '{AshlandsSettings.ShieldGeneratorPrefab.Value}' not found.");
             return true;
         }
 

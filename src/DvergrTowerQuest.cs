@@ -11,12 +11,15 @@ namespace DvergrRedux
     /// The content layer of the Haldor quest: what it says, the state keys it stores on the
     /// player, and what "accept" and "talk" actually do. The store screen glue lives in
     /// <see cref="HaldorQuestPanel"/>, the tower search in <see cref="DvergrLocationSearch"/>.
-    /// The state is kept in the player's custom data.
+    /// Quest state lives in the player's m_customData as strings. Status holds a QuestStatus name,
+    /// Target holds "x;y;z", Paid holds "true", and Abandoned holds "true" or "killed".
     /// </summary>
     internal static class DvergrTowerQuest
     {
         /// <summary>Personal history, kept separate from the objective below.</summary>
-        private const string Backstory = "Haldor has lost contact with the Dvergr he once knew. He wants someone brave enough to find one of their towers and see what became of them.";
+        private const string Backstory =
+            "Haldor has lost contact with the Dvergr he once knew. " +
+            "He wants someone brave enough to find one of their towers and see what became of them.";
 
         private const string StatusKey = "DvergrRedux.Quest.dvergr_tower.Status";
         private const string TargetKey = "DvergrRedux.Quest.dvergr_tower.Target";
@@ -28,6 +31,9 @@ namespace DvergrRedux
 
         internal const float PinRemoveRadius = 5f;
 
+        /// <summary>
+        /// These read the setting each time, so a renamed title or pin shows up without a restart.
+        /// </summary>
         public static string Title => DvergrRedux.QuestTitle.Value;
         /// <summary>Name of the pin and the place under quest, e.g. "Dvergr Tower" or "Lighthouse".</summary>
         public static string SiteName => DvergrRedux.TowerPinName.Value;
@@ -140,6 +146,9 @@ namespace DvergrRedux
         /// <summary>
         /// Ends the quest once the player stands at the site and no Dvergr have been seen
         /// there for the configured delay.
+        /// There are two cases here. An Active quest at an empty site ends as plain abandoned. A
+        /// Completed quest that isn't marked abandoned ends as killed, unless a boss quest is near
+        /// the target. Every other state resets the timer.
         /// </summary>
         internal static void CheckEmptySite(Player player)
         {
@@ -162,6 +171,8 @@ namespace DvergrRedux
                 return;
             }
 
+            // Arrival is measured from the player to the target, but Dvergr are counted around the
+            // target itself. The defaults are 40 m for arrival and 50 m for the site.
             var distance = PlanarDistance(player.transform.position, target);
             // Only horizontal distance counts, so a player on a tower floor above or below the
             // target still counts as arrived.
@@ -172,6 +183,8 @@ namespace DvergrRedux
                 return;
             }
 
+            // emptySince is one static timer, not one per player. -1 can't be a real start because
+            // Time.unscaledTime is never negative.
             // Starts the empty-site timer on the first tick the player stands at a site with no
             // Dvergr; every earlier exit resets it to -1, so the delay counts only unbroken time
             // spent there.
@@ -199,6 +212,9 @@ namespace DvergrRedux
         /// <summary>
         /// Dvergr are present again at a site that was marked abandoned: the quest is
         /// available again.
+        /// This only undoes the abandoned mark, and status stays Completed. The quest then counts
+        /// as ended-not-abandoned, so CheckEmptySite can later mark it killed if the site empties
+        /// again.
         /// </summary>
         internal static void CheckRevive(Player player)
         {
@@ -243,6 +259,8 @@ namespace DvergrRedux
             player.m_customData[StatusKey] = QuestStatus.Completed.ToString();
             // Any value other than KilledValue is read as a plain abandonment, both here and in
             // Describe.
+            // "killed" or "true" picks the empty-site message and log text from BossQuestSettings
+            // or from the Quest section.
             player.m_customData[AbandonedKey] = killed ? KilledValue : "true";
             player.Message(MessageHud.MessageType.Center,
                 killed ? BossQuestSettings.EmptySiteMessage.Value : DvergrRedux.AbandonedMessage.Value);
@@ -271,7 +289,9 @@ namespace DvergrRedux
             return false;
         }
 
-        /// <summary>Horizontal distance, ignoring height.</summary>
+        /// <summary>
+        /// Height is ignored. For example, (0,0,0) to (3,100,4) gives 5.
+        /// </summary>
         internal static float PlanarDistance(Vector3 a, Vector3 b)
         {
             var delta = a - b;
@@ -314,30 +334,44 @@ namespace DvergrRedux
 
         public static string Describe(Player player)
         {
-            var status = GetStatus(player);
+            QuestStatus status = GetStatus(player);
+
             if (status == QuestStatus.Available)
             {
                 // Null means nothing to show for a quest not yet started.
                 return null;
             }
 
-            var builder = new StringBuilder();
-            builder.Append(Highlight(Title, bold: true)).Append('\n');
-            builder.Append(Highlight("Status: " + (IsAbandoned(player) ? "Ended" : StatusLabel(status)), bold: false)).Append('\n');
-            builder.Append('\n').Append(Backstory);
+            System.Text.StringBuilder builder = new System.Text.StringBuilder();
+            // The Available case returned null above, so only started quests get a log entry.
+            builder.Append(Highlight(Title, true)).Append("\n");
+
+            // Surface an ended quest as "Ended" rather than as ordinary completed work:
+            // its title says as much, so the panel header should too.
+            builder.Append(Highlight("Status: " + (IsAbandoned(player) ? "Ended" : StatusLabel(status)), false)).Append("\n\n");
+
+            builder.Append(Backstory);
+
             if (status == QuestStatus.Active)
             {
-                builder.Append("\n\nObjective: Find the ").Append(SiteName).Append(" marked on your map and speak to the Dvergr marked with an exclamation mark.");
-            }
-            else if (status == QuestStatus.Completed && IsAbandoned(player))
-            {
-                builder.Append("\n\n").Append(WasKilled(player)
-                    ? BossQuestSettings.EmptySiteLogText.Value
-                    : DvergrRedux.AbandonedLogText.Value);
+                builder.Append("\n\nObjective: Find the ")
+                    .Append(SiteName)
+                    .Append(" marked on your map and speak to the Dvergr marked with an exclamation mark.");
             }
             else if (status == QuestStatus.Completed)
             {
-                builder.Append("\n\nYou found the ").Append(SiteName).Append(" and spoke with the Dvergr there.");
+                if (IsAbandoned(player))
+                {
+                    builder.Append("\n\n").Append(WasKilled(player)
+                        ? BossQuestSettings.EmptySiteLogText.Value
+                        : DvergrRedux.AbandonedLogText.Value);
+                }
+                else
+                {
+                    builder.Append("\n\nYou found the ")
+                        .Append(SiteName)
+                        .Append(" and spoke with the Dvergr there.");
+                }
             }
 
             return builder.ToString();
@@ -346,6 +380,8 @@ namespace DvergrRedux
         /// <summary>Orange text, bold as well where it stands as a heading.</summary>
         internal static string Highlight(string text, bool bold)
         {
+            // These are Unity rich-text tags. The text is not escaped, so a title containing tags
+            // changes the markup.
             var colored = "<color=orange>" + text + "</color>";
             return bold ? "<b>" + colored + "</b>" : colored;
         }
@@ -357,6 +393,7 @@ namespace DvergrRedux
                 case QuestStatus.Active: return "Active";
                 case QuestStatus.ReadyToTurnIn: return "Ready to turn in";
                 case QuestStatus.Completed: return "Completed";
+                // Available and any unlisted status both read as "Not started".
                 default: return "Not started";
             }
         }
@@ -488,8 +525,15 @@ namespace DvergrRedux
                 && float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out position.z);
         }
 
-        private static readonly System.Reflection.MethodInfo haveSimilarPinMethod = AccessTools.Method(
-            typeof(Minimap), "HaveSimilarPin", new Type[] { typeof(Vector3), typeof(Minimap.PinType), typeof(string), typeof(bool) });
+        /// <summary>
+        /// This is looked up by name and parameter types. It is null when no such method exists,
+        /// and then pins are added without the duplicate check.
+        /// </summary>
+        private static readonly System.Reflection.MethodInfo haveSimilarPinMethod =
+            AccessTools.Method(typeof(Minimap), "HaveSimilarPin", new[]
+            {
+                typeof(Vector3), typeof(Minimap.PinType), typeof(string), typeof(bool),
+            });
 
         /// <summary>
         /// Shared by every caller and not saved with the player. Negative means no timer is
@@ -502,6 +546,9 @@ namespace DvergrRedux
     [HarmonyPatch(typeof(StoreGui), "Show")]
     internal static class StoreGuiShowPatch
     {
+        /// <summary>
+        /// A postfix runs after the game's own Show, so the store UI already exists.
+        /// </summary>
         private static void Postfix(StoreGui __instance, Trader trader)
         {
             HaldorQuestPanel.OnStoreShown(__instance, trader);

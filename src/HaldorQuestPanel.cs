@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Text;
 using Jotunn.Managers;
 using TMPro;
 using UnityEngine;
@@ -10,6 +11,10 @@ namespace DvergrRedux
 {
 	// A "Quest" button in Haldor's store and a panel for the single tower quest. The button only
 	// shows while Haldor's shop is open.
+	/// <summary>
+	///     A button on Haldor's shop window that opens our own panel describing the quest.
+	///     Nothing here touches the shop's item lists or the trade screen.
+	/// </summary>
 	internal static class HaldorQuestPanel
 	{
 		// Panel geometry. A fixed interior layout keeps the title on top and the Accept button
@@ -49,6 +54,9 @@ namespace DvergrRedux
 
 		static Trader currentTrader;
 
+		static bool repairMissingLogged;
+		static string loggedRepairName;
+
 		// Under Jatify the button sits left of the coin tally at the tally's height. Width and
 		// gap are given in the tally's own units and scaled along with it.
 		const float QuestButtonWidth = 110f;
@@ -56,6 +64,7 @@ namespace DvergrRedux
 
 		public static void OnStoreShown(StoreGui gui, Trader trader)
 		{
+			DvergrRedux.Log.LogDebug($"Store opened for trader token '{(trader != null ? trader.m_name : "null")}'");
 			// Stored first, because ApplyVisibility and Rebuild both decide from this trader.
 			currentTrader = trader;
 			EnsureCreated(gui);
@@ -155,6 +164,10 @@ namespace DvergrRedux
 
 		// Keep the button docked and its colour right while the store is open. Called every frame
 		// because the price and the player's coins may change while the store is already shown.
+		/// <summary>
+		///     The coin counter can't watch the player's inventory, so it's refreshed if
+		///     coins move while the window is open.
+		/// </summary>
 		public static void Tick()
 		{
 			if (questButton == null || !questButton.activeSelf)
@@ -177,6 +190,8 @@ namespace DvergrRedux
 			}
 			nextCoinCheck = Time.unscaledTime + CoinCheckInterval;
 
+			// The repair button can be created after the store opens, so placement is
+			// re-checked here rather than trusted to whatever ran on ShowShop.
 			if (StoreGui.instance != null)
 			{
 				TryPlaceAboveRepair(StoreGui.instance);
@@ -198,6 +213,10 @@ namespace DvergrRedux
 			return player.GetInventory().CountItems(UiSettings.CostItem.Value);
 		}
 
+		/// <summary>
+		///     The price stays on the button while it applies and is greyed out when you
+		///     can't afford it. After you pay (or accept) it goes for good.
+		/// </summary>
 		static void UpdateButton()
 		{
 			Player player = Player.m_localPlayer;
@@ -216,6 +235,7 @@ namespace DvergrRedux
 				// current culture.
 				line += "\n" + UiSettings.CostLine.Value.Replace("{cost}", cost.ToString(CultureInfo.CurrentCulture));
 			}
+			// Assignments are skipped when nothing changed, since this runs twice a second.
 			if (questButtonLabel.text != line)
 			{
 				questButtonLabel.text = line;
@@ -230,6 +250,10 @@ namespace DvergrRedux
 			}
 		}
 
+		/// <summary>
+		///     Pays if there's a price to pay and you can afford it, then opens the
+		///     window, which says what to do next.
+		/// </summary>
 		static void OnQuestButtonClicked()
 		{
 			Player player = Player.m_localPlayer;
@@ -329,12 +353,17 @@ namespace DvergrRedux
 			JatifyStyle.Skin(questButton, null);
 
 			questButtonLabel = questButton.GetComponentInChildren<Text>();
+			// The original label colour is kept so it can be restored after the grey unaffordable
+			// colour.
 			// Read after skinning, so the colour restored when the player can afford the price is
 			// the skinned one.
 			labelColor = questButtonLabel != null ? questButtonLabel.color : Color.white;
 			if (questButtonLabel != null)
 			{
+				// The label takes the shop's buy button text settings.
 				MatchBuyButtonText(gui);
+				// A long label shrinks into the fixed cell rather than growing it or
+				// leaving the window to paint outside it.
 				questButtonLabel.resizeTextForBestFit = true;
 				questButtonLabel.resizeTextMinSize = SmallestLabelSize;
 				// The label may only shrink from its current size, down to SmallestLabelSize. This
@@ -351,12 +380,16 @@ namespace DvergrRedux
 			JatifyStyle.Skin(questPanel, null);
 		}
 
+		/// <summary>
+		///     Copies the font, style and size of the shop's buy button text onto our label.
+		/// </summary>
 		static void MatchBuyButtonText(StoreGui gui)
 		{
 			if (gui.m_buyButton == null)
 			{
 				return;
 			}
+			// Legacy Text is looked for first, TMP only as a fallback.
 			Text template = gui.m_buyButton.GetComponentInChildren<Text>(true);
 			if (template != null)
 			{
@@ -369,6 +402,7 @@ namespace DvergrRedux
 				questButtonLabel.fontSize = template.fontSize;
 				return;
 			}
+			// Where the buy button uses TextMeshPro, only its size is taken.
 			TMP_Text tmp = gui.m_buyButton.GetComponentInChildren<TMP_Text>(true);
 			if (tmp != null)
 			{
@@ -395,6 +429,10 @@ namespace DvergrRedux
 
 		// Keep the button size, scale, and anchor in sync. Whether it goes above the repair
 		// button or floats on its own is a live setting too, so flipping it needs no reload.
+		/// <summary>
+		///     Places our button a gap above the store's Repair button, at the Repair
+		///     button's size. Without one, the configured anchor and offset are used.
+		/// </summary>
 		static void TryPlaceAboveRepair(StoreGui gui)
 		{
 			if (questButton == null)
@@ -437,7 +475,7 @@ namespace DvergrRedux
 
 				buttonRect.anchorMin = Vector2.zero;
 				buttonRect.anchorMax = Vector2.zero;
-				buttonRect.pivot = Layout.BottomRightPivot;
+				buttonRect.pivot = Anchor.BottomRightPivot;
 				// The size is already measured in the parent's space, so no extra scale on top.
 				buttonRect.localScale = Vector3.one;
 				buttonRect.sizeDelta = new Vector2(QuestButtonWidth * scale, tallyHeight);
@@ -461,7 +499,7 @@ namespace DvergrRedux
 
 				buttonRect.anchorMin = Vector2.zero;
 				buttonRect.anchorMax = Vector2.zero;
-				buttonRect.pivot = Layout.TopCentre;
+				buttonRect.pivot = Anchor.TopCentre;
 				buttonRect.sizeDelta = new Vector2(
 					UiSettings.ButtonWidth.Value,
 					UiSettings.ButtonHeight.Value);
@@ -473,6 +511,8 @@ namespace DvergrRedux
 			else if (repairRect != null)
 			{
 				Vector3[] repairCorners = new Vector3[4];
+				// The repair corners are converted into the parent's local space so size and position
+				// work with any canvas scale.
 				repairRect.GetWorldCorners(repairCorners);
 				Vector3 bottomLeft = buttonParent.InverseTransformPoint(repairCorners[0]);
 				Vector3 topRight = buttonParent.InverseTransformPoint(repairCorners[2]);
@@ -485,6 +525,9 @@ namespace DvergrRedux
 				buttonRect.sizeDelta = new Vector2(
 					topRight.x - bottomLeft.x,
 					topRight.y - bottomLeft.y);
+				// Anchor and pivot are both the parent's bottom-left, so the position is measured from
+				// parent.rect's min corner. The gap puts the button that far above the repair button's
+				// top edge.
 				buttonRect.anchoredPosition = new Vector2(
 					bottomLeft.x - buttonParent.rect.xMin,
 					topRight.y - buttonParent.rect.yMin + UiSettings.RepairGap.Value);
@@ -497,7 +540,7 @@ namespace DvergrRedux
 				Vector2 anchor = UiSettings.AnchorVector(UiSettings.ButtonAnchor.Value);
 				buttonRect.anchorMin = anchor;
 				buttonRect.anchorMax = anchor;
-				buttonRect.pivot = Layout.Centre;
+				buttonRect.pivot = Anchor.Centre;
 				buttonRect.sizeDelta = new Vector2(
 					UiSettings.ButtonWidth.Value,
 					UiSettings.ButtonHeight.Value);
@@ -518,41 +561,57 @@ namespace DvergrRedux
 		// Find the vanilla repair button; skips our own button and anything inactive.
 		static RectTransform FindRepairButton(StoreGui gui)
 		{
-			Button[] candidates = gui.GetComponentsInChildren<Button>(true);
-			foreach (Button candidate in candidates)
+			Button[] buttons = gui.GetComponentsInChildren<Button>(true);
+			foreach (Button button in buttons)
 			{
-				// The first active button whose name or any label contains "repair", in any case,
-				// wins, in hierarchy order.
-				if (candidate.gameObject == questButton || !candidate.gameObject.activeInHierarchy)
+				// Our own button is skipped because its label could contain the word as well.
+				if (button.gameObject == questButton || !button.gameObject.activeInHierarchy)
 				{
 					continue;
 				}
 
-				bool byName = candidate.name.IndexOf("repair", StringComparison.OrdinalIgnoreCase) >= 0;
-				bool byLabel = false;
-
-				Text[] texts = candidate.GetComponentsInChildren<Text>(true);
-				foreach (Text t in texts)
+				// A button matches on either its object name or any label text, in any case; the first
+				// match in hierarchy order wins.
+				bool nameMatches = button.name.IndexOf("repair", StringComparison.OrdinalIgnoreCase) >= 0;
+				bool textMatches = false;
+				foreach (Text text in button.GetComponentsInChildren<Text>(true))
 				{
-					if (t.text != null && t.text.IndexOf("repair", StringComparison.OrdinalIgnoreCase) >= 0)
+					if (text.text != null && text.text.IndexOf("repair", StringComparison.OrdinalIgnoreCase) >= 0)
 					{
-						byLabel = true;
+						textMatches = true;
+					}
+				}
+				foreach (TMPro.TMP_Text tmp in button.GetComponentsInChildren<TMPro.TMP_Text>(true))
+				{
+					if (tmp.text != null && tmp.text.IndexOf("repair", StringComparison.OrdinalIgnoreCase) >= 0)
+					{
+						textMatches = true;
 					}
 				}
 
-				TMP_Text[] tmps = candidate.GetComponentsInChildren<TMP_Text>(true);
-				foreach (TMP_Text t in tmps)
+				if (nameMatches || textMatches)
 				{
-					if (t.text != null && t.text.IndexOf("repair", StringComparison.OrdinalIgnoreCase) >= 0)
+					// The log is written only when the chosen button changes, since this runs every
+					// half second.
+					if (loggedRepairName != button.name)
 					{
-						byLabel = true;
+						loggedRepairName = button.name;
+						DvergrRedux.Log.LogInfo($"Placing the Quests button above '{button.name}'.");
 					}
+					return button.GetComponent<RectTransform>();
 				}
+			}
 
-				if (byName || byLabel)
+			// The missing-button log, with the list of button names, is written once per session.
+			if (!repairMissingLogged)
+			{
+				repairMissingLogged = true;
+				var names = new StringBuilder();
+				foreach (Button button in buttons)
 				{
-					return candidate.GetComponent<RectTransform>();
+					names.Append(button.name).Append(", ");
 				}
+				DvergrRedux.Log.LogInfo($"No Repair button found in the shop window. Buttons there: {names}");
 			}
 			return null;
 		}
@@ -568,8 +627,8 @@ namespace DvergrRedux
 			// Text rows span the panel less the side margins, but never narrower than 100.
 			float statusFontSize = Mathf.Max(StatusCenterFromBottom, width - 70f);
 
-			Vector2 top = Layout.TopCentre;
-			Vector2 bottom = Layout.BottomCentre;
+			Vector2 top = Anchor.TopCentre;
+			Vector2 bottom = Anchor.BottomCentre;
 
 			Color titleColor = UiSettings.ResolveColor(UiSettings.TitleColor, gui.ValheimOrange);
 			Color bodyColor = UiSettings.ResolveColor(UiSettings.BodyColor, gui.ValheimBeige);
@@ -661,9 +720,14 @@ namespace DvergrRedux
 
 			acceptButton.onClick.AddListener(OnAcceptClicked);
 
+			// The panel starts hidden; OpenQuestPanel shows it.
 			questPanel.SetActive(false);
 		}
 
+		/// <summary>
+		///     Refreshes the panel's state, places it next to the button when that's
+		///     configured, and shows it.
+		/// </summary>
 		static void OpenQuestPanel()
 		{
 			// Texts and position are set before the panel is shown, so it never appears with stale
@@ -708,7 +772,7 @@ namespace DvergrRedux
 				Vector3 bottomRight = buttonParent.InverseTransformPoint(corners[3]);
 				panelRect.anchorMin = Vector2.zero;
 				panelRect.anchorMax = Vector2.zero;
-				panelRect.pivot = Layout.TopRightPivot;
+				panelRect.pivot = Anchor.TopRightPivot;
 				panelRect.anchoredPosition = new Vector2(
 					bottomRight.x - buttonParent.rect.xMin,
 					bottomRight.y - buttonParent.rect.yMin - PanelGapBelowButton);
@@ -742,6 +806,7 @@ namespace DvergrRedux
 				{
 					// Start the search for the quest site. The unlock gate is checked again, since
 					// the panel can stay open while it changes.
+					// On failure the search gives a reason, which is shown to the player.
 					string blocked;
 					// While the gate is locked, Accept does nothing and shows no message. Refresh
 					// below still runs.
@@ -767,6 +832,10 @@ namespace DvergrRedux
 			Refresh();
 		}
 
+		/// <summary>
+		///     Re-checks quest state while the panel is open, so it stays right if the
+		///     quest moves on with the panel still on screen.
+		/// </summary>
 		public static void RefreshIfOpen()
 		{
 			// Once the quest is underway and HideAfterAccept is on, the button and panel are both
@@ -778,6 +847,8 @@ namespace DvergrRedux
 				return;
 			}
 
+			// The cost label is tied to paying and progress, both of which can move while
+			// the window is open, so it's re-checked here whether or not it's showing.
 			UpdateButton();
 			if (questPanel != null && questPanel.activeSelf && statusText != null)
 			{
@@ -813,6 +884,10 @@ namespace DvergrRedux
 					statusText.text = "Active: find the " + DvergrTowerQuest.SiteName + " marked on your map.";
 					acceptLabel.text = UiSettings.ShowOnMapLabel.Value;
 					acceptButton.interactable = true;
+					break;
+
+				case QuestStatus.ReadyToTurnIn:
+					// This state leaves the status and button as they were.
 					break;
 
 				case QuestStatus.Completed:

@@ -35,6 +35,10 @@ internal static class MistBonus
     // The force field's "endRange" property, looked up on the first force field found.
     private static PropertyInfo endRangeProperty;
 
+    /// <summary>
+    /// Woken force fields stay on for at least this many seconds, or longer if the light's own
+    /// delay is longer.
+    /// </summary>
     private const float ForceFieldWakeSeconds = 20f;
     private const float Percent = 100f;
     private const float FullHealthTolerance = 0.01f;
@@ -45,6 +49,8 @@ internal static class MistBonus
         if (!BossQuestSettings.HealEnabled.Value || !DvergrFriendship.HasFriendlySites)
             return wards;
         // Site wards, and world wards near a friendly site.
+        // The list of all wards is a private static field, read by reflection; if it can't be
+        // read, nobody is healed.
         if (allAreasField?.GetValue(null) is not
             List<PrivateArea> areas)
         {
@@ -79,6 +85,8 @@ internal static class MistBonus
                 !character.gameObject.name.StartsWith("Dverger",
                     StringComparison.OrdinalIgnoreCase)) continue;
             // Only the instance that owns a character heals it.
+            // Dvergr are only healed by the client that owns them, so each one is healed once
+            // rather than once per client.
             if (!character.IsOwner()) continue;
             HealIfInside(character, lights, fraction);
         }
@@ -88,6 +96,7 @@ internal static class MistBonus
         List<KeyValuePair<Vector3, float>> lights, float fraction)
     {
         if (character == null || character.IsDead()) return;
+        // Nearly full health is treated as full, so tiny float leftovers don't trigger a heal.
         float missing = character.GetMaxHealth() - character.GetHealth();
         if (missing <= FullHealthTolerance) return;
         Vector3 position = character.transform.position;
@@ -103,6 +112,7 @@ internal static class MistBonus
     }
 
     /// <summary>
+    ///     Turns the force field on so a changed range shows, and keeps it on for a while.
     /// Switches the field on and reschedules its disable for at least 20 seconds. The pending
     /// disable is cancelled first so it cannot cut the shown change short.
     /// </summary>
@@ -116,9 +126,15 @@ internal static class MistBonus
             Mathf.Max(demister.m_disableForcefieldDelay, ForceFieldWakeSeconds));
     }
 
+    /// <summary>
+    ///     A light that belongs to a location or is a placed mist ball, not one carried
+    ///     by a player or lying on the ground as an item.
+    /// </summary>
     private static bool IsSiteLight(Demister demister)
     {
         if (demister == null) return false;
+        // Carried and dropped lights are excluded before the location check, because either can
+        // sit under a location.
         if (demister.GetComponentInParent<Player>() != null ||
             demister.GetComponentInParent<ItemDrop>() !=
             null) // held or dropped: never a site's own
@@ -144,6 +160,7 @@ internal static class MistBonus
             object field = enforced[i].Key;
             // Unity's null check treats destroyed fields as null, so they are skipped.
             if (field as UnityEngine.Object == null) continue;
+            // Only ranges that drifted away from the boosted value are written back.
             if (Mathf.Approximately((float)endRangeProperty.GetValue(field, null), enforced[i].Value)) continue;
             endRangeProperty.SetValue(field, enforced[i].Value, null);
         }
@@ -178,6 +195,7 @@ internal static class MistBonus
             float current = (float)endRangeProperty.GetValue(field, null);
             // The range is recorded only on first sight. Later targets come from the record, so
             // repeated refreshes never compound the bonus.
+            // For example, a base of 10 with 50% gives 15, not 22.5.
             if (!originalRanges.TryGetValue(id, out float original))
             {
                 original = current;
@@ -185,6 +203,8 @@ internal static class MistBonus
             }
 
             bool friendlySite = active && DvergrFriendship.IsNearFriendlySite(demister.transform.position, radius);
+            // When the bonus turns off or the light isn't near a friendly site, its range goes
+            // back to the stored base.
             float target = friendlySite ? original * multiplier : original;
             // Written and woken only on change, so an unchanged field is not re-woken every
             // refresh.
@@ -200,6 +220,8 @@ internal static class MistBonus
 
         enforced = updated;
         if (heal) HealNearby(CollectWards());
+        // Base ranges for lights not found this pass are dropped, so a reused instance id starts
+        // again from its own range.
         // Collected first, because the dictionary cannot be changed while its keys are being
         // enumerated.
         List<int> gone = new();

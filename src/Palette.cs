@@ -44,5 +44,8 @@ namespace DvergrRedux
         internal static readonly Vector2 TopCentre  = new Vector2(0.5f, 1f);
         internal static readonly Vector2 MiddleLeft = new Vector2(0f, 0.5f);
         internal static readonly Vector2 BottomLeft = new Vector2(0f, 0f);
+        internal static readonly Vector2 BottomCentre     = new Vector2(0.5f, 0f);
+        internal static readonly Vector2 TopRightPivot    = new Vector2(1f, 1f);
+        internal static readonly Vector2 BottomRightPivot = new Vector2(1f, 0f);
     }
 }

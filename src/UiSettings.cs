@@ -54,6 +54,7 @@ namespace DvergrRedux {
         /// </summary>
         public static ConfigEntry<bool> ButtonVisible;
         public static ConfigEntry<bool> HideAfterAccept;
+        public static ConfigEntry<string> RequiredKey;
         public static ConfigEntry<UiAnchor> ButtonAnchor;
         /// <summary>
         /// Horizontal offset from the anchor, in pixels. Positive moves right.
@@ -149,6 +150,8 @@ namespace DvergrRedux {
                 "Show the Quests button on Haldor's shop window.");
             HideAfterAccept = config.Bind(ButtonSection, "HideAfterAccept", true,
                 "Remove the Quests button from Haldor's shop once you have accepted his quest.");
+            RequiredKey = config.Bind(ButtonSection, "RequiredKey", "",
+                "World global key or player unique key needed before the Quests button shows. Leave empty for no requirement.");
             // BepInEx clamps a value read from the file into 0 to 100000, so the price is never
             // negative.
             QuestCost = config.Bind(ButtonSection, "Cost", 100,
