@@ -53,7 +53,8 @@ namespace DvergrRedux.Tests
             }
 
             Assert.Contains(CommandManager.Instance.CustomCommands, c => c.Name == "dvergr_reset");
-            Assert.True(Terminal.commands.ContainsKey("dvergr_reset"));
+            Assert.True(Host.Command("dvergr_reset"));
+            Assert.Contains(Host.ConsoleOutput, l => l.Contains("Usage: dvergr_reset <site|boss|quests|friendship|all>"));
 
             var rpcs = (IDictionary)Traverse.Create(ZRoutedRpc.instance).Field("m_functions").GetValue();
             foreach (string name in new[] { "BossDied", "BossCheck", "BossCheckResult", "BossRemove", "QuestShare", "BossShare", "SiteFound", "MineKill", "MineCleared", "CaptorKill" })
