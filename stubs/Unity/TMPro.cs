@@ -44,7 +44,6 @@ namespace TMPro
     [Flags]
     public enum FontStyles
     {
-        Normal = 0,
         Bold = 1
     }
 
@@ -61,8 +60,8 @@ namespace TMPro
 
     public enum TextOverflowModes
     {
-        Overflow,
-        Ellipsis
+        Overflow = 0,
+        Ellipsis = 1
     }
 
     public enum TextWrappingModes

@@ -43,10 +43,8 @@ namespace UnityEngine.UI
     {
         public enum Type
         {
-            Simple,
-            Sliced,
-            Tiled,
-            Filled
+            Simple = 0,
+            Sliced = 1
         }
 
         public Sprite sprite;
@@ -81,10 +79,7 @@ namespace UnityEngine.UI
     {
         public enum Transition
         {
-            None,
-            ColorTint,
-            SpriteSwap,
-            Animation
+            ColorTint = 1
         }
 
         public bool interactable = true;
@@ -111,9 +106,8 @@ namespace UnityEngine.UI
     {
         public enum MovementType
         {
-            Unrestricted,
-            Elastic,
-            Clamped
+            Elastic = 1,
+            Clamped = 2
         }
 
         public RectTransform viewport;

@@ -58,8 +58,6 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object target) { }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)StandInLoop.Clone(original, null, true, null, null);
-
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
             => (T)StandInLoop.Clone(original, parent, worldPositionStays, null, null);
 
@@ -125,10 +123,6 @@ namespace UnityEngine
         private bool selfActive = true;
         public Transform transform { get; internal set; }
 
-        public GameObject() : this("New Game Object") { }
-
-        public GameObject(string name) : this(name, new Type[0]) { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -145,8 +139,6 @@ namespace UnityEngine
                 }
             }
         }
-
-        public GameObject gameObject => this;
 
         public bool activeSelf => selfActive;
 
@@ -384,7 +376,7 @@ namespace UnityEngine
                     continue;
                 }
                 invokes.Remove(inv);
-                if (inv.target && inv.target.isActiveAndEnabled)
+                if (inv.target)
                 {
                     Call(inv.target, inv.method);
                 }
@@ -422,9 +414,9 @@ namespace UnityEngine
             destroys.Clear();
         }
 
-        public static IEnumerable<GameObject> LiveObjects() => objects.ToList();
+        internal static IEnumerable<GameObject> LiveObjects() => objects.ToList();
 
-        public static bool Call(object target, string method)
+        internal static bool Call(object target, string method)
         {
             MethodInfo m = Find(target.GetType(), method);
             if (m == null)
@@ -466,9 +458,9 @@ namespace UnityEngine
             }
         }
 
-        public static void Register(GameObject go) => objects.Add(go);
+        internal static void Register(GameObject go) => objects.Add(go);
 
-        public static void Added(MonoBehaviour mb)
+        internal static void Added(MonoBehaviour mb)
         {
             behaviours.Add(mb);
             if (mb.gameObject.activeInHierarchy)
@@ -490,7 +482,7 @@ namespace UnityEngine
             }
         }
 
-        public static void ActiveChanged(GameObject go, bool active)
+        internal static void ActiveChanged(GameObject go, bool active)
         {
             foreach (Component c in go.components.ToList())
             {
@@ -515,15 +507,15 @@ namespace UnityEngine
             }
         }
 
-        public static void AddInvoke(MonoBehaviour target, string method, float time)
+        internal static void AddInvoke(MonoBehaviour target, string method, float time)
             => invokes.Add(new PendingInvoke { target = target, method = method, due = Time.time + time });
 
-        public static void CancelInvoke(MonoBehaviour target, string method)
+        internal static void CancelInvoke(MonoBehaviour target, string method)
             => invokes.RemoveAll(i => (object)i.target == target && i.method == method);
 
-        public static void ScheduleDestroy(Object obj, float due) => destroys.Add(new KeyValuePair<Object, float>(obj, due));
+        internal static void ScheduleDestroy(Object obj, float due) => destroys.Add(new KeyValuePair<Object, float>(obj, due));
 
-        public static void DestroyNow(Object obj)
+        internal static void DestroyNow(Object obj)
         {
             if (obj is GameObject go)
             {
@@ -589,7 +581,7 @@ namespace UnityEngine
             c.destroyed = true;
         }
 
-        public static Object Clone(Object original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation)
+        internal static Object Clone(Object original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation)
         {
             if (!(original is GameObject) && !(original is Component))
             {
