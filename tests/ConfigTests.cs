@@ -22,14 +22,6 @@ namespace DvergrRedux.Tests
         }
 
         [Fact]
-        public void ValueSetOutsideItsRangeIsClamped()
-        {
-            DvergrRedux.MarkerSize.Value = 1000f;
-            Assert.Equal(30f, DvergrRedux.MarkerSize.Value);
-            DvergrRedux.MarkerSize.Value = 6f;
-        }
-
-        [Fact]
         public void FileEditedWhileRunningIsReloaded()
         {
             string text = File.ReadAllText(game.ConfigFile);

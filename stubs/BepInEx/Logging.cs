@@ -58,13 +58,9 @@ namespace BepInEx.Logging
 
         public void Log(LogLevel level, object data) => Logger.Dispatch(this, new LogEventArgs(data, level, this));
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
-
         public void LogError(object data) => Log(LogLevel.Error, data);
 
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
 
         public void LogInfo(object data) => Log(LogLevel.Info, data);
 

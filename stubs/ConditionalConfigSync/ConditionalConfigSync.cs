@@ -39,7 +39,6 @@ namespace ConditionalConfigSync
         public ConfigEntry<bool> LockingEntry { get; private set; }
 
         /// Locked while the locking entry is on: then only the server's values count.
-        public bool IsLocked => LockingEntry != null && LockingEntry.Value;
 
         public void AddLockingConfigEntry(ConfigEntry<bool> lockingConfig)
         {

@@ -32,9 +32,6 @@ namespace Jotunn.Managers
             }
         }
 
-        /// True while anything holds the player's input blocked.
-        public static bool InputBlocked => inputBlockers > 0;
-
         /// Each call with true blocks the player's input until a matching call with false.
         public static void BlockInput(bool state)
         {

@@ -48,14 +48,6 @@ namespace UnityEngine
             }
         }
 
-        public static void DestroyImmediate(Object obj)
-        {
-            if (IsAlive(obj))
-            {
-                StandInLoop.DestroyNow(obj);
-            }
-        }
-
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
