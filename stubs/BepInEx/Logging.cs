@@ -81,8 +81,10 @@ namespace BepInEx.Logging
         public static ICollection<ILogListener> Listeners => listeners;
 
         /// Runs the static constructor when the loader's assembly loads, so Unity's log is forwarded from the start.
+#pragma warning disable CA2255
         [ModuleInitializer]
         internal static void Start() { }
+#pragma warning restore CA2255
 
         internal static void Dispatch(object sender, LogEventArgs eventArgs)
         {
