@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using StandIn;
 using UnityEngine;
@@ -27,15 +28,16 @@ namespace Example
             Host.Spawn("Dverger", new Vector3(498f, 0f, 102f));
             Host.AddTrader("$npc_haldor", new Vector3(2f, 0f, 2f));
 
+            var plugins = new List<Type> { typeof(DvergrRedux.DvergrRedux) };
             if (args.Contains("--configsync"))
             {
-                Host.LoadPlugin(typeof(ConditionalConfigSync.ConfigSyncPlugin));
+                plugins.Add(typeof(ConditionalConfigSync.ConfigSyncPlugin));
             }
             if (args.Contains("--jatify"))
             {
-                Host.LoadPlugin(typeof(Jatify.UI.Plugin));
+                plugins.Add(typeof(Jatify.UI.Plugin));
             }
-            Host.LoadPlugin(typeof(DvergrRedux.DvergrRedux));
+            Host.LoadPlugins(plugins.ToArray());
             Host.StartGame();
             Run(1f);
 

@@ -1406,9 +1406,9 @@ namespace DvergrRedux
                 ItemDrop pickaxe = ItemDropOf("PickaxeBlackMetal");
                 return pickaxe != null ? pickaxe.m_itemData.GetIcon() : null;
             }
-            string prefab = Read(player, id, FieldPrefab);
-            GameObject mob = !string.IsNullOrEmpty(prefab) && ZNetScene.instance != null
-                ? ZNetScene.instance.GetPrefab(prefab)
+            BossChoice choice;
+            GameObject mob = TryParseChoice(Read(player, id, FieldPrefab), out choice) && ZNetScene.instance != null
+                ? ZNetScene.instance.GetPrefab(choice.Prefab)
                 : null;
             CharacterDrop drops = mob != null ? mob.GetComponent<CharacterDrop>() : null;
             if (drops != null)

@@ -16,6 +16,7 @@ namespace DvergrRedux
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     [BepInDependency(Jotunn.Main.ModGuid)]
     [BepInDependency("_shudnal.ConditionalConfigSync", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(JatifyCompat.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     [Jotunn.Utils.NetworkCompatibility(
         CompatibilityLevel.EveryoneMustHaveMod,
         VersionStrictness.Minor)]

@@ -18,6 +18,13 @@ namespace DvergrRedux.Tests
         public readonly string ConfigPath = Path.Combine(Path.GetTempPath(), "dvergrredux-tests-" + Guid.NewGuid().ToString("N"));
         public readonly List<LogEventArgs> Log = new List<LogEventArgs>();
 
+#if WITH_MODS
+        /// This test assembly runs with ConditionalConfigSync and Jatify installed, listed after the plug-in.
+        private static readonly Type[] Plugins = { typeof(DvergrRedux), typeof(Jatify.UI.Plugin), typeof(ConditionalConfigSync.ConfigSyncPlugin) };
+#else
+        private static readonly Type[] Plugins = { typeof(DvergrRedux) };
+#endif
+
         public string ConfigFile => Path.Combine(ConfigPath, DvergrRedux.PluginGuid + ".cfg");
 
         public GameFixture()
@@ -27,7 +34,7 @@ namespace DvergrRedux.Tests
             // Edited before the start: one value in range, one past its AcceptableValueRange.
             File.WriteAllText(ConfigFile, "[Quest]\nSiteRadius = 75\nMaxSearchAttempts = 99\n");
             Host.Start(ConfigPath);
-            Host.LoadPlugin(typeof(DvergrRedux));
+            Host.LoadPlugins(Plugins);
             Host.StartGame();
             Host.Run(1f);
         }

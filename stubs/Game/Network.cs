@@ -268,7 +268,7 @@ public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     private double m_netTime = 2340.0;
-    private long m_worldUID;
+    public long m_worldUID;
 
     private void Awake()
     {

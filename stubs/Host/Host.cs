@@ -19,6 +19,9 @@ namespace StandIn
         private static SpawnSystemList spawnList;
         private static readonly HashSet<KeyCode> pendingKeys = new HashSet<KeyCode>();
         private static readonly HashSet<string> pendingButtons = new HashSet<string>();
+        private static readonly List<GameObject> prefabs = new List<GameObject>();
+        private static readonly List<GameObject> items = new List<GameObject>();
+        private static Dictionary<string, string> profile = new Dictionary<string, string>();
 
         public static Player Player => Player.m_localPlayer;
 
@@ -39,7 +42,18 @@ namespace StandIn
             Directory.CreateDirectory(configPath);
             prefabRoot = new GameObject("_Prefabs");
             prefabRoot.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(prefabRoot);
+            BuildWorld();
+        }
+
+        private static void BuildWorld()
+        {
             new GameObject("_NetworkManager", typeof(ZNet), typeof(ZNetScene), typeof(ZoneSystem), typeof(ObjectDB));
+            foreach (GameObject prefab in prefabs)
+            {
+                ZNetScene.instance.AddPrefab(prefab);
+            }
+            ObjectDB.instance.m_items.AddRange(items);
             var spawner = new GameObject("_SpawnSystem", typeof(SpawnSystem), typeof(SpawnSystemList));
             spawnList = spawner.GetComponent<SpawnSystemList>();
             spawner.GetComponent<SpawnSystem>().m_spawnLists.Add(spawnList);
@@ -51,26 +65,72 @@ namespace StandIn
             var player = new GameObject("Player", typeof(ZNetView), typeof(Player)).GetComponent<Player>();
             player.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_playerID, LocalPlayerId);
             player.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_playerName, LocalPlayerName);
+            player.m_customData = profile;
             Player.m_localPlayer = player;
         }
 
-        /// Loads a plug-in as BepInEx does, its hard dependencies (found by GUID among loaded assemblies) first.
-        public static BaseUnityPlugin LoadPlugin(Type pluginType)
+        /// The player logs out to the main menu: the world and everything in it go, the plug-ins (kept by
+        /// DontDestroyOnLoad) and the character's profile (its customData) stay.
+        public static void LeaveWorld()
         {
-            foreach (BepInDependency dependency in pluginType.GetCustomAttributes<BepInDependency>())
-            {
-                if ((dependency.Flags & BepInDependency.DependencyFlags.HardDependency) == 0 || Chainloader.PluginInfos.ContainsKey(dependency.DependencyGUID))
-                {
-                    continue;
-                }
-                Type found = PluginTypes().FirstOrDefault(t => t.GetCustomAttribute<BepInPlugin>().GUID == dependency.DependencyGUID);
-                if (found != null)
-                {
-                    LoadPlugin(found);
-                }
-            }
-            return Chainloader.LoadPlugin(pluginType);
+            StandInLoop.UnloadScene();
+            Terminal.m_cheat = false;
+            Frame(0f);
         }
+
+        /// The player enters a world: worldUid 0 is a new one; a new character starts with an empty profile.
+        /// Its managers and the player are built again and the game starts.
+        public static void EnterWorld(long worldUid = 0L, bool newCharacter = false)
+        {
+            if (newCharacter)
+            {
+                profile = new Dictionary<string, string>();
+            }
+            BuildWorld();
+            if (worldUid != 0L)
+            {
+                ZNet.instance.m_worldUID = worldUid;
+            }
+            StartGame();
+        }
+
+        /// A new character in a new world, as each test begins.
+        public static void NewWorld()
+        {
+            LeaveWorld();
+            EnterWorld(0L, true);
+        }
+
+        /// Loads plug-ins in the chainloader's order: each one's dependencies first (soft ones among those given,
+        /// hard ones found among loaded assemblies), otherwise by GUID compared without case; not in the order given.
+        public static void LoadPlugins(params Type[] pluginTypes)
+        {
+            var installed = PluginTypes().Concat(pluginTypes).GroupBy(Guid).ToDictionary(g => g.Key, g => g.First());
+            var given = new HashSet<string>(pluginTypes.Select(Guid));
+            var visited = new HashSet<string>();
+            void Visit(Type type)
+            {
+                if (!visited.Add(Guid(type)))
+                {
+                    return;
+                }
+                foreach (BepInDependency dependency in type.GetCustomAttributes<BepInDependency>().OrderBy(d => d.DependencyGUID, StringComparer.OrdinalIgnoreCase))
+                {
+                    bool hard = (dependency.Flags & BepInDependency.DependencyFlags.HardDependency) != 0;
+                    if ((hard || given.Contains(dependency.DependencyGUID)) && installed.TryGetValue(dependency.DependencyGUID, out Type found))
+                    {
+                        Visit(found);
+                    }
+                }
+                Chainloader.LoadPlugin(type);
+            }
+            foreach (Type type in pluginTypes.OrderBy(Guid, StringComparer.OrdinalIgnoreCase))
+            {
+                Visit(type);
+            }
+        }
+
+        private static string Guid(Type pluginType) => pluginType.GetCustomAttribute<BepInPlugin>().GUID;
 
         private static IEnumerable<Type> PluginTypes()
         {
@@ -162,11 +222,17 @@ namespace StandIn
         /// A hit on a building piece at the point, as a piece reports it to the wards around it.
         public static void DamageBuilding(Vector3 point, Character attacker) => PrivateArea.OnObjectDamaged(point, attacker, false);
 
-        /// Registers a prefab with ZNetScene: an inactive template with a ZNetView and the given components.
+        /// Registers a prefab with ZNetScene: an inactive template with a ZNetView and the given components. One
+        /// already registered under the name is returned as it is.
         public static GameObject AddPrefab(string name, params Type[] components)
         {
+            if (ZNetScene.instance.GetPrefab(name) is GameObject known)
+            {
+                return known;
+            }
             GameObject prefab = Template(name, new[] { typeof(ZNetView) }.Concat(components).ToArray());
             ZNetScene.instance.AddPrefab(prefab);
+            prefabs.Add(prefab);
             return prefab;
         }
 
@@ -249,7 +315,11 @@ namespace StandIn
             ItemDrop.ItemData data = prefab.GetComponent<ItemDrop>().m_itemData;
             data.m_shared = new ItemDrop.ItemData.SharedData { m_name = sharedName, m_itemType = type, m_maxStackSize = maxStackSize };
             data.m_dropPrefab = prefab;
-            ObjectDB.instance.m_items.Add(prefab);
+            if (!items.Contains(prefab))
+            {
+                ObjectDB.instance.m_items.Add(prefab);
+                items.Add(prefab);
+            }
             return prefab;
         }
 

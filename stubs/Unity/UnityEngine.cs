@@ -48,7 +48,7 @@ namespace UnityEngine
             }
         }
 
-        public static void DontDestroyOnLoad(Object target) { }
+        public static void DontDestroyOnLoad(Object target) => StandInLoop.KeepOnLoad(target);
 
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
             => (T)StandInLoop.Clone(original, parent, worldPositionStays, null, null);
@@ -404,6 +404,22 @@ namespace UnityEngine
             }
             invokes.Clear();
             destroys.Clear();
+        }
+
+        private static readonly HashSet<Object> keptOnLoad = new HashSet<Object>();
+
+        internal static void KeepOnLoad(Object target) => keptOnLoad.Add(target is Component c ? c.gameObject : target);
+
+        /// A scene change: every root object not kept by DontDestroyOnLoad is destroyed.
+        public static void UnloadScene()
+        {
+            foreach (GameObject go in objects.Where(g => g.transform.parent == null && !keptOnLoad.Contains(g)).ToList())
+            {
+                if (go)
+                {
+                    DestroyNow(go);
+                }
+            }
         }
 
         internal static IEnumerable<GameObject> LiveObjects() => objects.ToList();
