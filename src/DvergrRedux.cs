@@ -380,6 +380,7 @@ namespace DvergrRedux
             if (definition.Section.StartsWith("Dialog - ", StringComparison.Ordinal) ||
                 definition.Section.StartsWith("UI - ", StringComparison.Ordinal) ||
                 definition.Section == "Boss Quest" ||
+                definition.Section == CaptiveSettings.Section ||
                 QuestVarietySettings.IsSection(definition.Section))
             {
                 isDialogRebuildPending = true;
