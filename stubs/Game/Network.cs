@@ -1,7 +1,8 @@
-// Stand-in for the game's networking (ZNet, ZDOs, net views, the net scene, routed RPCs): one listen server holding the local player, values kept in memory.
+// Stand-in for the game's networking (ZNet, ZDOs, net views, the net scene, routed RPCs): a listen server holding the local player (or a client of a server peer), values kept in memory.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public static partial class StringExtensionMethods
@@ -263,10 +264,23 @@ public partial class ZNetScene : MonoBehaviour
     }
 }
 
-/// The network: a listen server with this peer as its only connected player; world time advances with the frames.
+/// A connected peer: its id, and whether it is the server this peer joined.
+public partial class ZNetPeer
+{
+    public long m_uid;
+    public bool m_server;
+}
+
+/// The network: a listen server with this peer as its player (or, m_isServer off, a client of one peer), the peers
+/// connected to it; world time advances with the frames.
 public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
+    /// Set before a world loads, as the menu does: host a world, or join a server.
+    public static bool m_isServer = true;
+    public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    /// The peer ids the server lists as admins (the game lists their host names).
+    public readonly HashSet<long> m_adminList = new HashSet<long>();
     private double m_netTime = 2340.0;
     public long m_worldUID;
 
@@ -276,7 +290,7 @@ public partial class ZNet : MonoBehaviour
         long session = 1000000L + new System.Random().Next(1, int.MaxValue);
         m_worldUID = 2000000L + new System.Random().Next(1, int.MaxValue);
         new ZDOMan(session);
-        new ZRoutedRpc(true).SetUID(session);
+        new ZRoutedRpc(m_isServer).SetUID(session);
         new WorldGenerator();
     }
 
@@ -293,7 +307,13 @@ public partial class ZNet : MonoBehaviour
 
     private void Update() => m_netTime += Time.deltaTime;
 
-    public bool IsServer() => true;
+    public bool IsServer() => m_isServer;
+
+    /// A peer's connection completed (on the server, a client's; on a client, the server's): it is listed.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPC_PeerInfo(ZNetPeer peer) => m_peers.Add(peer);
+
+    public ZNetPeer GetServerPeer() => m_peers.Find(p => p.m_server);
 
     public double GetTimeSeconds() => m_netTime;
 
@@ -331,7 +351,7 @@ public partial class ZRoutedRpc
 
     public void SetUID(long uid) => m_id = uid;
 
-    public long GetServerPeerID() => m_server ? m_id : 0L;
+    public long GetServerPeerID() => m_server ? m_id : ZNet.instance?.GetServerPeer()?.m_uid ?? 0L;
 
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
 

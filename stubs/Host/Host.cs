@@ -79,14 +79,20 @@ namespace StandIn
         }
 
         /// The player enters a world: worldUid 0 is a new one; a new character starts with an empty profile.
-        /// Its managers and the player are built again and the game starts.
-        public static void EnterWorld(long worldUid = 0L, bool newCharacter = false)
+        /// Its managers and the player are built again and the game starts. With a serverPeerId the player joins
+        /// that peer's server as a client (ZNet.IsServer() false); otherwise it hosts the world.
+        public static void EnterWorld(long worldUid = 0L, bool newCharacter = false, long serverPeerId = 0L)
         {
             if (newCharacter)
             {
                 profile = new Dictionary<string, string>();
             }
+            ZNet.m_isServer = serverPeerId == 0L;
             BuildWorld();
+            if (serverPeerId != 0L)
+            {
+                ZNet.instance.RPC_PeerInfo(new ZNetPeer { m_uid = serverPeerId, m_server = true });
+            }
             if (worldUid != 0L)
             {
                 ZNet.instance.m_worldUID = worldUid;
@@ -209,6 +215,9 @@ namespace StandIn
 
         /// A line typed into the console.
         public static bool Command(string line) => Console.instance.TryRunCommand(line);
+
+        /// Another peer connects to this server: the game lists it, and what runs on a connection runs.
+        public static void ConnectPeer(long peerId) => ZNet.instance.RPC_PeerInfo(new ZNetPeer { m_uid = peerId });
 
         /// An RPC arriving from another peer.
         public static void ReceiveRpc(long sender, string method, params object[] args)

@@ -1,4 +1,4 @@
-// Stand-in for Jotunn, the modding library: its plug-in, console commands handed to the game's console, the network compatibility attribute.
+// Stand-in for Jotunn, the modding library: its plug-in, console commands handed to the game's console, config sync (SynchronizationManager.cs), the network compatibility attribute.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -21,6 +21,7 @@ namespace Jotunn
         {
             _ = CommandManager.Instance;
             _ = GUIManager.Instance;
+            _ = SynchronizationManager.Instance;
         }
     }
 }
