@@ -70,12 +70,12 @@ namespace StandIn
         }
 
         /// The player logs out to the main menu: the world and everything in it go, the plug-ins (kept by
-        /// DontDestroyOnLoad) and the character's profile (its customData) stay.
+        /// DontDestroyOnLoad) and the character's profile (its customData) stay. The main menu shows for a while.
         public static void LeaveWorld()
         {
             StandInLoop.UnloadScene();
             Terminal.m_cheat = false;
-            Frame(0f);
+            Run(1.5f);
         }
 
         /// The player enters a world: worldUid 0 is a new one; a new character starts with an empty profile.
