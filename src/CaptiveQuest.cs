@@ -104,7 +104,7 @@ namespace DvergrRedux
             return Localization.instance == null ? name : Localization.instance.Localize(name);
         }
 
-        private static string Format(string template, string captor, string reward)
+        internal static string Format(string template, string captor, string reward)
         {
             return (template ?? string.Empty).Replace(NewLineToken, "\n")
                 .Replace("{monster}", captor ?? string.Empty)

@@ -102,7 +102,7 @@ namespace DvergrRedux
             if (CaptiveQuest.StatusOf(player, character) == QuestStatus.Available
                 && !CaptiveQuest.TryPickCaptor(character, out offeredCaptor))
             {
-                player.Message(MessageHud.MessageType.Center, CaptiveSettings.NoCaptorMessage.Value);
+                player.Message(MessageHud.MessageType.Center, CaptiveQuest.Format(CaptiveSettings.NoCaptorMessage.Value, null, null));
                 // Nothing was built and input is not blocked yet, so dropping the giver is all the
                 // undo needed.
                 giver = null;

@@ -55,6 +55,9 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => (T)StandInLoop.Clone(original, null, true, position, rotation);
+
+        public static T[] FindObjectsOfType<T>() where T : Object
+            => StandInLoop.LiveObjects().Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).ToArray();
     }
 
     public partial class Component : Object
