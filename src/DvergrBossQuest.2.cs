@@ -452,9 +452,11 @@ namespace DvergrRedux
 
         private static void RollOffer(Player player, Vector3 origin, Vector3 site, bool allowMine)
         {
-            // The site is stamped first and the old mine, place and item answers are cleared, so
-            // nothing from a previous offer survives into this one.
+            // The site is stamped first and the old creature, mine, place and item answers are
+            // cleared, so nothing from a previous offer survives into this one.
             player.m_customData[OfferSiteKey] = SiteKeyOf(site);
+            player.m_customData.Remove(OfferPrefabKey);
+            player.m_customData.Remove(OfferNameKey);
             player.m_customData.Remove(OfferMineKey);
             player.m_customData.Remove(OfferPlaceKey);
             player.m_customData.Remove(OfferItemsKey);
