@@ -17,6 +17,8 @@ namespace DvergrRedux.Tests
     {
         public readonly string ConfigPath = Path.Combine(Path.GetTempPath(), "dvergrredux-tests-" + Guid.NewGuid().ToString("N"));
         public readonly List<LogEventArgs> Log = new List<LogEventArgs>();
+        /// What was logged from the start up to the first test.
+        public readonly List<LogEventArgs> StartLog;
 
 #if WITH_MODS
         /// This test assembly runs with ConditionalConfigSync and Jatify installed, listed after the plug-in.
@@ -37,6 +39,7 @@ namespace DvergrRedux.Tests
             Host.LoadPlugins(Plugins);
             Host.StartGame();
             Host.Run(1f);
+            StartLog = new List<LogEventArgs>(Log);
         }
 
         public void LogEvent(object sender, LogEventArgs e) => Log.Add(e);

@@ -228,7 +228,6 @@ namespace DvergrRedux.Tests
             List<LogEventArgs> warnings = game.Log.Skip(logStart).Where(e => e.Level <= LogLevel.Warning).ToList();
             Assert.Contains(warnings, e => e.Data.ToString().StartsWith("No answer for 'Mistlands_Nowhere' within 1s."));
             Assert.Contains(warnings, e => e.Data.ToString() == "Quest.DvergrLocationNames is empty.");
-            game.Log.RemoveAll(warnings.Contains);
         }
 
         // ---- J9: a shared quest ----

@@ -62,8 +62,7 @@ namespace DvergrRedux.Tests
                 Assert.True(rpcs.Contains("DvergrRedux_" + name), name);
             }
 
-            Host.Run(0.5f);
-            Assert.DoesNotContain(game.Log, e => e.Level <= LogLevel.Warning);
+            Assert.DoesNotContain(game.StartLog, e => e.Level <= LogLevel.Warning);
         }
     }
 }

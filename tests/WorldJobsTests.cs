@@ -217,8 +217,8 @@ namespace DvergrRedux.Tests
                 Host.Run(8f);
             }, (AshlandsSettings.ShieldGeneratorPrefab, "no_such_shield"));
             Assert.Empty(UnityEngine.Object.FindObjectsOfType<ShieldGenerator>());
-            // Warned once, not at every retry; taken out of the shared log, where the start test wants no warning.
-            Assert.Equal(1, game.Log.RemoveAll(e => e.Data.ToString() == "Shield generator prefab 'no_such_shield' not found."));
+            // Warned once, not at every retry.
+            Assert.Equal(1, game.Log.Count(e => e.Data.ToString() == "Shield generator prefab 'no_such_shield' not found."));
         }
 
         [Fact]
