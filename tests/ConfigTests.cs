@@ -26,19 +26,13 @@ namespace DvergrRedux.Tests
         {
             string text = File.ReadAllText(game.ConfigFile);
             File.WriteAllText(game.ConfigFile, text.Replace("AbandonDelaySeconds = 5", "AbandonDelaySeconds = 12"));
-            WaitFor(12f);
-            Assert.Equal(12f, DvergrRedux.AbandonDelaySeconds.Value);
-            File.WriteAllText(game.ConfigFile, text);
-            WaitFor(5f);
-        }
-
-        private static void WaitFor(float delay)
-        {
-            for (int i = 0; i < 100 && DvergrRedux.AbandonDelaySeconds.Value != delay; i++)
+            for (int i = 0; i < 100 && DvergrRedux.AbandonDelaySeconds.Value != 12f; i++)
             {
                 Thread.Sleep(50);
                 Host.Frame();
             }
+            Assert.Equal(12f, DvergrRedux.AbandonDelaySeconds.Value);
+            DvergrRedux.AbandonDelaySeconds.Value = 5f;
         }
     }
 }
