@@ -6,14 +6,15 @@ using Xunit;
 namespace DvergrRedux.Tests
 {
     [Collection("Game")]
-    public class ConfigSyncTests
+    public partial class ConfigSyncTests
     {
         private const long ClientPeer = 3003L;
         private const long ServerPeer = 4004L;
 
         public ConfigSyncTests(GameFixture game) { }
 
-        // Without ConditionalConfigSync, Jotunn syncs the settings that ServerSync tagged admin-only.
+        // Without ConditionalConfigSync, Jotunn syncs the settings that ServerSync tagged admin-only; with it (in
+        // tests/Mods, which compiles this file too), its ConfigSync sends those that ServerSync handed it.
         [Fact]
         public void ServerValuesReachClients()
         {
@@ -22,7 +23,6 @@ namespace DvergrRedux.Tests
             string glyph = DvergrRedux.MarkerGlyph.Value;
             try
             {
-                Assert.False(ServerSync.UsingConfigSync);
                 DvergrRedux.SiteRadius.Value = 120f;
                 DvergrRedux.MarkerGlyph.Value = "X";
                 Host.ConnectPeer(ClientPeer);
@@ -37,9 +37,7 @@ namespace DvergrRedux.Tests
                 Assert.Empty(SentTo(ClientPeer, sent));
 
                 // A client of that server, with values of its own: what the server sent sets the synced setting only.
-                Host.LeaveWorld();
-                Host.EnterWorld(serverPeerId: ServerPeer);
-                Assert.False(ZNet.instance.IsServer());
+                JoinServer();
                 DvergrRedux.SiteRadius.Value = radius;
                 Receive(onConnect);
                 Assert.Equal(120f, DvergrRedux.SiteRadius.Value);
@@ -53,6 +51,13 @@ namespace DvergrRedux.Tests
                 DvergrRedux.SiteRadius.Value = radius;
                 DvergrRedux.MarkerGlyph.Value = glyph;
             }
+        }
+
+        private static void JoinServer()
+        {
+            Host.LeaveWorld();
+            Host.EnterWorld(serverPeerId: ServerPeer);
+            Assert.False(ZNet.instance.IsServer());
         }
 
         private static List<ZRoutedRpc.RoutedRPCData> SentTo(long peer, int from)
