@@ -176,6 +176,7 @@ namespace DvergrRedux
                 && !character.IsPlayer()
                 && !character.IsTamed()
                 && !character.IsBoss()
+                && !IsCaptive(character)
                 && character.m_faction != Character.Faction.Dverger
                 && character.m_faction != Character.Faction.Players
                 && character.GetComponent<MonsterAI>() != null

@@ -84,7 +84,8 @@ namespace DvergrRedux
             foreach (DvergrBossQuest.QuestEntry entry in entries)
                 (entry.Status == QuestStatus.Completed || entry.Ended ? ended : active).Add(entry);
 
-            int completed = ended.Count;
+            // An ended boss quest closed without being done, so it is not counted.
+            int completed = ended.FindAll(entry => !entry.Ended).Count;
             // A completed tower quest counts toward "Quests done" only when it was not abandoned.
             // An abandoned one is still listed, shown as "Ended".
             if (towerStatus == QuestStatus.Completed && !towerAbandoned)

@@ -151,12 +151,12 @@ internal abstract class JatifyQuestHud
         group = (RectTransform)host.transform;
         JatifyTab.At(group, 0f, 0f, CardWidth, HeaderHeight);
         // Keep the container's groups in name order so each has a stable place.
-        List<string> names = new();
-        foreach (Transform child in container) names.Add(child.name);
+        List<Transform> children = new();
+        foreach (Transform child in container) children.Add(child);
         // Ordinal sorting gives the same order on every machine, whichever tracker was created
         // first.
-        names.Sort(StringComparer.Ordinal);
-        foreach (Transform child in container) child.SetSiblingIndex(names.IndexOf(child.name));
+        children.Sort((a, b) => StringComparer.Ordinal.Compare(a.name, b.name));
+        for (int i = 0; i < children.Count; i++) children[i].SetSiblingIndex(i);
     }
 
     private void Render(bool collapsed)

@@ -359,7 +359,7 @@ namespace DvergrRedux
                             rowImage.raycastTarget = true;
                         }
 
-                        if (Card(row.transform, Colour("raised", Color.gray), Colour("line2", Color.white), CardRadius, out Image fill, out Image line))
+                        if (Card(row.transform, Colour("raised", Color.gray), Colour("line2", Color.white), CardRadius, out Image line, out Image fill))
                         {
                             RectTransform fillRect = fill.rectTransform;
                             fillRect.offsetMin = new Vector2(0f, CardInset);
@@ -400,7 +400,7 @@ namespace DvergrRedux
                         // The selection image goes transparent and an accent card carries the
                         // highlight instead.
                         image.color = Color.clear;
-                        if (Card(image.transform, Colour("accentSoft", AccentSoftFallback), Colour("accent", AccentFallback), CardRadius, out Image fill, out Image line))
+                        if (Card(image.transform, Colour("accentSoft", AccentSoftFallback), Colour("accent", AccentFallback), CardRadius, out Image line, out Image fill))
                         {
                             fill.rectTransform.offsetMin = new Vector2(0f, CardInset);
                             fill.rectTransform.offsetMax = new Vector2(0f, -CardInset);

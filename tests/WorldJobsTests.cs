@@ -366,6 +366,14 @@ namespace DvergrRedux.Tests
                 Assert.Null(DialogButton("Accept"));
             }, (CaptiveSettings.FallbackCaptors, "NoSuchCaptor"), (CaptiveSettings.NoCaptorMessage, "Nothing took me.\\nI walked in."));
             Assert.True(Shown("Nothing took me.\nI walked in."));
+            // A captive that is itself a monster is not its own captor.
+            Character prisoner = Spawn("DungeonDraugr", Dungeon + new Vector3(1f, 0f, 0f));
+            With(() =>
+            {
+                Host.Interact(prisoner.gameObject);
+                Assert.Contains("A Blob dragged me", DialogText());
+                DialogButton("Not now").onClick.Invoke();
+            }, (CaptiveSettings.CaptivePrefabs, "DungeonDraugr"), (CaptiveSettings.FallbackCaptors, "FallbackBlob"));
         }
     }
 }
