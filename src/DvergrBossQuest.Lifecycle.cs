@@ -334,13 +334,13 @@ namespace DvergrRedux
         private static List<BossChoice> BuildBiomeChoices(string biomeList)
         {
             var choices = new List<BossChoice>();
-            Heightmap.Biome biome = (Heightmap.Biome)0;
+            Heightmap.Biome biome = Heightmap.Biome.None;
             foreach (string part in biomeList.Split(','))
             {
                 Heightmap.Biome parsed;
                 // The zero value of Biome is left out of the mask. Names that do not parse are
                 // warned about, and blanks are ignored.
-                if (Enum.TryParse(part.Trim(), true, out parsed) && parsed != (Heightmap.Biome)0)
+                if (Enum.TryParse(part.Trim(), true, out parsed) && parsed != Heightmap.Biome.None)
                 {
                     biome |= parsed;
                 }
@@ -349,7 +349,7 @@ namespace DvergrRedux
                     DvergrRedux.Log.LogWarning("Unknown biome '" + part.Trim() + "' in Boss Quest.RandomBiomes.");
                 }
             }
-            if (biome == (Heightmap.Biome)0 || ZNetScene.instance == null)
+            if (biome == Heightmap.Biome.None || ZNetScene.instance == null)
             {
                 return choices;
             }
@@ -523,7 +523,7 @@ namespace DvergrRedux
             // A new request number makes every answer still in flight from an earlier search
             // stale.
             mineRequest++;
-            mineOrigin = site;
+            mineSite = site;
             mineSiteKey = SiteKeyOf(site);
             mineFound = false;
             mineBestPlace = null;
@@ -570,8 +570,8 @@ namespace DvergrRedux
             mineAnswersPending--;
             // Each answer is compared with the best so far by planar distance from the site, so
             // the nearest place wins whatever order the answers arrive in.
-            if (!mineFound || DvergrTowerQuest.PlanarDistance(position, mineOrigin)
-                < DvergrTowerQuest.PlanarDistance(mineBest, mineOrigin))
+            if (!mineFound || DvergrTowerQuest.PlanarDistance(position, mineSite)
+                < DvergrTowerQuest.PlanarDistance(mineBest, mineSite))
             {
                 mineBest = position;
                 mineBestPlace = minePlaceNames[place];
@@ -605,7 +605,7 @@ namespace DvergrRedux
                 return;
             }
             float distance = mineFound
-                ? DvergrTowerQuest.PlanarDistance(mineBest, mineOrigin) : float.MaxValue;
+                ? DvergrTowerQuest.PlanarDistance(mineBest, mineSite) : float.MaxValue;
             // No result gives float.MaxValue, which is always beyond the limit. "Nothing found"
             // and "found too far away" therefore take the same path.
             if (distance <= QuestVarietySettings.MineMaxDistance.Value)
@@ -623,7 +623,7 @@ namespace DvergrRedux
                 : "No place to clear was found; the Dvergr will ask for something else.");
             // allowMine is false here, so the re-roll can never start another mine search and
             // loop.
-            RollOffer(player, mineOrigin, mineOrigin, false);
+            RollOffer(player, mineSite, mineSite, false);
             DvergrDialog.RebuildIfOpen();
         }
 
@@ -797,10 +797,10 @@ namespace DvergrRedux
             // below.
             Vector3 point = site;
             string questItems = null;
-            string noun = null;
+            string place = null;
             if (kind == QuestKind.Mine)
             {
-                player.m_customData.TryGetValue(OfferPlaceKey, out noun);
+                player.m_customData.TryGetValue(OfferPlaceKey, out place);
                 string found;
                 if (!player.m_customData.TryGetValue(OfferMineKey, out found)
                     || !DvergrTowerQuest.TryParsePosition(found, out point))
@@ -828,7 +828,7 @@ namespace DvergrRedux
             // Mining and supply records start with Spawned true, because nothing spawns for them.
             // A mining record's point is the place that was found.
             string questId = CreateRecord(player, QuestStatus.Active, point, site, player.GetPlayerID(),
-                FormatZdoId(giver.GetZDOID()), string.Empty, string.Empty, true, kind, questItems, noun);
+                FormatZdoId(giver.GetZDOID()), string.Empty, string.Empty, true, kind, questItems, place);
             if (ZoneSystem.instance != null)
             {
                 ZoneSystem.instance.SetGlobalKey(ClaimKey(SiteKeyOf(site), player.GetPlayerID()));
@@ -846,7 +846,7 @@ namespace DvergrRedux
             // Mine and Supply records share the wire shape; the kind field lets the
             // receiving client stamp the right initial QuestKind.
             DvergrNetwork.SendBossShare(player, giver, site, point, string.Empty, string.Empty,
-                kind.ToString(), kind == QuestKind.Mine ? noun ?? string.Empty : questItems ?? string.Empty);
+                kind.ToString(), kind == QuestKind.Mine ? place ?? string.Empty : questItems ?? string.Empty);
             return true;
         }
 
@@ -1464,7 +1464,7 @@ namespace DvergrRedux
                     {
                         // A saved pin of the boss pin type within 5 m of a kill quest's spot is
                         // taken to be a leftover and removed.
-                        if (Utils.DistanceXZ(pin.m_pos, point) < 5f)
+                        if (Utils.DistanceXZ(pin.m_pos, point) < DvergrTowerQuest.PinRemoveRadius)
                         {
                             stale.Add(pin);
                             break;
@@ -1547,7 +1547,7 @@ namespace DvergrRedux
         // running.
         public static bool IsRememberedGiver(Player player, Character character)
         {
-            ZDOID id = character.GetZDOID();
+            ZDOID giverZdo = character.GetZDOID();
             foreach (string qid in ReadIds(player))
             {
                 QuestStatus status = StatusOf(player, qid);
@@ -1558,7 +1558,7 @@ namespace DvergrRedux
                 string raw = Read(player, qid, FieldGiver);
                 ZDOID other;
                 if (!string.IsNullOrEmpty(raw) && TryParseZdoId(raw, out other)
-                    && id.UserID == other.UserID && id.ID == other.ID)
+                    && giverZdo.UserID == other.UserID && giverZdo.ID == other.ID)
                 {
                     return true;
                 }

@@ -45,15 +45,15 @@ namespace DvergrRedux
         /// <summary>Name of the boss a quest is for: a quest record's name when those are resolved, otherwise the boss on offer.</summary>
         internal static string CurrentBossName()
         {
-            string pending;
+            string offerName;
             if (!string.IsNullOrEmpty(nameOverride))
             {
                 return nameOverride;
             }
             Player player = Player.m_localPlayer;
             // An empty stored name also falls back to "creature".
-            return player != null && player.m_customData.TryGetValue(OfferNameKey, out pending) && pending.Length > 0
-                ? pending
+            return player != null && player.m_customData.TryGetValue(OfferNameKey, out offerName) && offerName.Length > 0
+                ? offerName
                 : "creature";
         }
 
@@ -544,12 +544,12 @@ namespace DvergrRedux
                     sites.Add(site);
                 }
             }
-            Vector3 offerSite;
+            Vector3 towerTarget;
             // The tower quest's target counts only while that quest is not Available.
             if (DvergrTowerQuest.GetStatus(player) != QuestStatus.Available
-                && DvergrTowerQuest.TryGetTarget(player, out offerSite))
+                && DvergrTowerQuest.TryGetTarget(player, out towerTarget))
             {
-                sites.Add(offerSite);
+                sites.Add(towerTarget);
             }
 
             List<Vector3> deduped = new List<Vector3>();
@@ -708,7 +708,7 @@ namespace DvergrRedux
                     {
                         // Example: "X:2" gives two stars, "X:9" is clamped to 4, and "X:abc" keeps
                         // the default star count.
-                        stars = Mathf.Clamp(parsed, 0, 4);
+                        stars = Mathf.Clamp(parsed, BossQuestSettings.FewestStars, BossQuestSettings.MostStars);
                     }
                     entry = entry.Substring(0, colon).Trim();
                 }
@@ -851,7 +851,7 @@ namespace DvergrRedux
         private static bool mineFound;
         private static Vector3 mineBest;
         private static string mineBestPlace;
-        private static Vector3 mineOrigin;
+        private static Vector3 mineSite;
         private static string mineSiteKey;
         private static string[] minePlaceNames = new string[0];
 
