@@ -625,7 +625,7 @@ namespace DvergrRedux
 			float height = UiSettings.PanelHeight.Value;
 
 			// Text rows span the panel less the side margins, but never narrower than 100.
-			float statusFontSize = Mathf.Max(StatusCenterFromBottom, width - 70f);
+			float innerWidth = Mathf.Max(100f, width - (SideMargin * 2f));
 
 			Vector2 top = Anchor.TopCentre;
 			Vector2 bottom = Anchor.BottomCentre;
@@ -658,7 +658,7 @@ namespace DvergrRedux
 				titleColor,
 				true,
 				Color.black,
-				statusFontSize,
+				innerWidth,
 				TitleHeight,
 				false);
 
@@ -678,7 +678,7 @@ namespace DvergrRedux
 				bodyColor,
 				true,
 				Color.black,
-				statusFontSize,
+				innerWidth,
 				descriptionHeight,
 				false);
 
@@ -701,7 +701,7 @@ namespace DvergrRedux
 				statusColor,
 				true,
 				Color.black,
-				statusFontSize,
+				innerWidth,
 				StatusHeight,
 				false);
 			statusText = statusRow.GetComponent<Text>();
@@ -752,8 +752,8 @@ namespace DvergrRedux
 			}
 
 			RectTransform panelRect = questPanel.GetComponent<RectTransform>();
-			RectTransform buttonParent = panelRect.parent as RectTransform;
-			if (buttonParent == null)
+			RectTransform panelParent = panelRect.parent as RectTransform;
+			if (panelParent == null)
 			{
 				return;
 			}
@@ -763,19 +763,19 @@ namespace DvergrRedux
 			RectTransform buttonRect = questButton.GetComponent<RectTransform>();
 			buttonRect.GetWorldCorners(corners);
 			// Corner 1 is the button's top-left, in the panel parent's space.
-			Vector3 topLeft = buttonParent.InverseTransformPoint(corners[1]);
+			Vector3 topLeft = panelParent.InverseTransformPoint(corners[1]);
 
 			if (JatifyCompat.StoreWindow() != null)
 			{
 				// Under Jatify the panel hangs below the button, its top-right corner just under
 				// the button's bottom-right corner.
-				Vector3 bottomRight = buttonParent.InverseTransformPoint(corners[3]);
+				Vector3 bottomRight = panelParent.InverseTransformPoint(corners[3]);
 				panelRect.anchorMin = Vector2.zero;
 				panelRect.anchorMax = Vector2.zero;
 				panelRect.pivot = Anchor.TopRightPivot;
 				panelRect.anchoredPosition = new Vector2(
-					bottomRight.x - buttonParent.rect.xMin,
-					bottomRight.y - buttonParent.rect.yMin - PanelGapBelowButton);
+					bottomRight.x - panelParent.rect.xMin,
+					bottomRight.y - panelParent.rect.yMin - PanelGapBelowButton);
 			}
 			else
 			{
@@ -787,8 +787,8 @@ namespace DvergrRedux
 				// The same PanelOffset settings count from the button's corner here, but from the
 				// panel anchor when the panel is created.
 				panelRect.anchoredPosition = new Vector2(
-					topLeft.x - buttonParent.rect.xMin + UiSettings.PanelOffsetX.Value,
-					topLeft.y - buttonParent.rect.yMin + UiSettings.PanelOffsetY.Value);
+					topLeft.x - panelParent.rect.xMin + UiSettings.PanelOffsetX.Value,
+					topLeft.y - panelParent.rect.yMin + UiSettings.PanelOffsetY.Value);
 			}
 		}
 

@@ -307,7 +307,7 @@ internal abstract class JatifyQuestHud
 
         // The tray bottom stays zero only while the tracker is inactive. The container then takes
         // the tracker's place at the top.
-        float below2 = trayBottom > 0f ? trayBottom + Gap : ScreenTop;
+        float containerTop = trayBottom > 0f ? trayBottom + Gap : ScreenTop;
 
         // Stack the container's active groups one below the other, then move the container below the tracker
         // and tell Jatify where the whole lot ends.
@@ -326,13 +326,13 @@ internal abstract class JatifyQuestHud
             any = true;
         }
 
-        Vector2 anchor = new(ScreenLeft, -below2);
+        Vector2 anchor = new(ScreenLeft, -containerTop);
         // This compares the squared distance with 0.01, so the container moves only when it is
         // more than 0.1 units off.
         if ((container.anchoredPosition - anchor).sqrMagnitude > TolerancePixels) container.anchoredPosition = anchor;
         // Jatify's bottom becomes the end of the whole stack, or its own bottom when no group
         // shows.
-        if (achBottom != null) achBottom.SetValue(null, any ? below2 + stack : trayBottom);
+        if (achBottom != null) achBottom.SetValue(null, any ? containerTop + stack : trayBottom);
     }
 
     /// <summary>The name of the container shared by every tracker.</summary>

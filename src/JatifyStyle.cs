@@ -63,8 +63,6 @@ namespace DvergrRedux
         private static readonly Color ButtonPressedTint = new Color(0.75f, 0.75f, 0.75f, 1f);
         private static readonly Color ButtonDisabledTint = new Color(0.35f, 0.35f, 0.38f, 1f);
 
-        private static readonly Vector2 CentrePivot = new Vector2(0.5f, 0.5f);
-
         /// <summary>
         /// Set before probing, so a missing or changed Jatify costs one attempt per session, not
         /// one per call.
@@ -193,7 +191,7 @@ namespace DvergrRedux
             RectTransform card = lineImage.rectTransform;
             card.anchorMin = Vector2.zero;
             card.anchorMax = Vector2.one;
-            card.pivot = CentrePivot;
+            card.pivot = Anchor.Centre;
             card.offsetMin = Vector2.zero;
             card.offsetMax = Vector2.zero;
             card.localScale = Vector3.one;
@@ -318,9 +316,9 @@ namespace DvergrRedux
 
                 // Legacy Text under any button takes the theme text colour outright; the rest is
                 // recoloured like TMP text.
-                foreach (Text text2 in root.GetComponentsInChildren<Text>(true))
-                    if (Mark(text2))
-                        text2.color = text2.GetComponentInParent<Button>() != null ? text : Recolor(text2.color, text);
+                foreach (Text legacy in root.GetComponentsInChildren<Text>(true))
+                    if (Mark(legacy))
+                        legacy.color = legacy.GetComponentInParent<Button>() != null ? text : Recolor(legacy.color, text);
             }
             catch (Exception e) { Warn(e); }
         }

@@ -418,7 +418,7 @@ abstract class JatifyTab
 
         Button button = host.AddComponent<Button>();
         // The button tints the fill when Box returned one, and the ring otherwise.
-        button.targetGraphic = (Graphic)(tabFill != null ? tabFill : tabLine);
+        button.targetGraphic = (tabFill != null ? tabFill : tabLine);
         button.onClick.AddListener(ShowPage);
     }
 
@@ -616,22 +616,22 @@ abstract class JatifyTab
 
         // The Crafting tile's parts. It is drawn unlit whenever a page that is not Jatify UI's own
         // is open.
-        Transform recipes_tab = FindTile(info, strip, "Crafting-tab");
+        Transform crafting_tab = FindTile(info, strip, "Crafting-tab");
         // Any of these parts may be missing, and Paint skips the null ones.
-        Image recipes_line = recipes_tab != null && recipes_tab.Find("jatify-tile") is Transform line ? line.GetComponent<Image>() : null;
-        Image recipes_fill = recipes_line != null && recipes_line.transform.Find("Fill") is Transform fill ? fill.GetComponent<Image>() : null;
-        TMP_Text recipes_label = recipes_tab != null && recipes_tab.Find("jatify-label") is Transform text ? text.GetComponent<TMP_Text>() : null;
+        Image crafting_line = crafting_tab != null && crafting_tab.Find("jatify-tile") is Transform line ? line.GetComponent<Image>() : null;
+        Image crafting_fill = crafting_line != null && crafting_line.transform.Find("Fill") is Transform fill ? fill.GetComponent<Image>() : null;
+        TMP_Text crafting_label = crafting_tab != null && crafting_tab.Find("jatify-label") is Transform text ? text.GetComponent<TMP_Text>() : null;
 
         string active = Open();
         if (active != null && !JatifyPages.Contains(active))
         {
             // One of ours is open, and ours are lit instead.
-            Paint(recipes_line, recipes_fill, recipes_label, false);
+            Paint(crafting_line, crafting_fill, crafting_label, false);
         }
         else if (wasOpen && active == null && !OtherWindowOpen(gui))
         {
             // Ours has just closed with nothing else open, so the Crafting tile is lit again.
-            Paint(recipes_line, recipes_fill, recipes_label, true);
+            Paint(crafting_line, crafting_fill, crafting_label, true);
         }
         // Last frame's state, which the branch above reads to catch the close.
         wasOpen = open;
@@ -883,7 +883,7 @@ abstract class JatifyTab
             }
             back.raycastTarget = true;
             Button button = back.gameObject.AddComponent<Button>();
-            button.targetGraphic = (Graphic)(back_fill != null ? back_fill : back);
+            button.targetGraphic = (back_fill != null ? back_fill : back);
             button.onClick.AddListener(() => toggle());
         }
         // Rows are 54 tall and advance 60, leaving a 6-pixel gap between them.
