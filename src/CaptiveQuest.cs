@@ -223,7 +223,7 @@ namespace DvergrRedux
             // The loop writes back into m_customData, so it walks a copy of the keys rather than
             // the live collection.
             List<string> keys = new List<string>(player.m_customData.Keys);
-            string killed = null;
+            string killedMessage = null;
             for (int i = 0; i < keys.Count; i++)
             {
                 string key = keys[i];
@@ -232,12 +232,12 @@ namespace DvergrRedux
 
                 // Strips ".Status" to get the captive's key stem, which then takes ".Captor" or
                 // ".Site".
-                string siteKey = key.Substring(0, key.Length - FieldStatus.Length);
+                string keyStem = key.Substring(0, key.Length - FieldStatus.Length);
                 string captor;
-                if (!player.m_customData.TryGetValue(siteKey + FieldCaptor, out captor) || captor != prefab) continue;
+                if (!player.m_customData.TryGetValue(keyStem + FieldCaptor, out captor) || captor != prefab) continue;
 
                 string raw;
-                if (!player.m_customData.TryGetValue(siteKey + FieldSite, out raw)
+                if (!player.m_customData.TryGetValue(keyStem + FieldSite, out raw)
                     || !DvergrTowerQuest.TryParsePosition(raw, out Vector3 site)) continue;
                 // The kill must be within DungeonRadius of where the captive stood at acceptance.
                 if (Vector3.Distance(site, position) > radius) continue;
@@ -245,12 +245,12 @@ namespace DvergrRedux
                 // One kill advances every active quest it matches. The message is still shown only
                 // once.
                 player.m_customData[key] = QuestStatus.ReadyToTurnIn.ToString();
-                killed = Format(CaptiveSettings.KilledMessage.Value, CaptorName(captor), null);
+                killedMessage = Format(CaptiveSettings.KilledMessage.Value, CaptorName(captor), null);
             }
 
-            if (killed != null)
+            if (killedMessage != null)
             {
-                player.Message(MessageHud.MessageType.Center, killed);
+                player.Message(MessageHud.MessageType.Center, killedMessage);
                 DvergrDialog.RebuildIfOpen();
             }
         }

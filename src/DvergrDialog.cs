@@ -281,8 +281,8 @@ namespace DvergrRedux
                 true,
                 Color.black,
                 // Label width leaves a 35px margin on each side.
-                Mathf.Max(100f, panelWidth - 70f),
-                40f,
+                innerWidth,
+                TitleHeight,
                 false);
 
             // Body text, filling the space between the title and the reserved button area:
@@ -308,12 +308,12 @@ namespace DvergrRedux
                 bodyHeight,
                 false);
 
-            Text bodyText2 = body.GetComponent<Text>();
+            Text bodyLabel = body.GetComponent<Text>();
             // Wrap plus Truncate cut long text off at the bottom of its box instead of letting it
             // run over the buttons.
-            bodyText2.horizontalOverflow = HorizontalWrapMode.Wrap;
-            bodyText2.verticalOverflow = VerticalWrapMode.Truncate;
-            bodyText2.alignment = TextAnchor.UpperLeft;
+            bodyLabel.horizontalOverflow = HorizontalWrapMode.Wrap;
+            bodyLabel.verticalOverflow = VerticalWrapMode.Truncate;
+            bodyLabel.alignment = TextAnchor.UpperLeft;
 
             if (showAccept || showTurnIn)
             {

@@ -362,7 +362,7 @@ namespace DvergrRedux
 
             // UI sections and these three entries change text shown in Haldor's panel, so the
             // panel is rebuilt on the next Update.
-            if (definition.Section.StartsWith("UI - ", StringComparison.Ordinal) ||
+            if (definition.Section.StartsWith(UiSettings.SectionPrefix, StringComparison.Ordinal) ||
                 e.ChangedSetting == DvergrRedux.HaldorTraderName ||
                 e.ChangedSetting == DvergrRedux.QuestTitle ||
                 e.ChangedSetting == DvergrRedux.TowerPinName)
@@ -377,9 +377,9 @@ namespace DvergrRedux
             }
 
             // UI sections flag both rebuilds, because the dialog uses them too.
-            if (definition.Section.StartsWith("Dialog - ", StringComparison.Ordinal) ||
-                definition.Section.StartsWith("UI - ", StringComparison.Ordinal) ||
-                definition.Section == "Boss Quest" ||
+            if (definition.Section.StartsWith(DialogSettings.SectionPrefix, StringComparison.Ordinal) ||
+                definition.Section.StartsWith(UiSettings.SectionPrefix, StringComparison.Ordinal) ||
+                definition.Section == BossQuestSettings.Section ||
                 definition.Section == CaptiveSettings.Section ||
                 QuestVarietySettings.IsSection(definition.Section))
             {

@@ -242,7 +242,7 @@ namespace DvergrRedux
         {
             var candidates = new List<Character>();
             // Compared squared so no square root is needed: a 10 m radius becomes 100.
-            float maxDistance = radius * radius;
+            float maxSqrDistance = radius * radius;
 
             foreach (Character character in Character.GetAllCharacters())
             {
@@ -255,7 +255,7 @@ namespace DvergrRedux
                 // counts.
                 Vector3 offset = character.transform.position - target;
                 offset.y = 0f;
-                if (offset.sqrMagnitude > maxDistance)
+                if (offset.sqrMagnitude > maxSqrDistance)
                 {
                     continue;
                 }
