@@ -115,7 +115,7 @@ namespace DvergrRedux
         {
             // The patch is applied only when the Jatify UI plugin is loaded, since the HUD box
             // depends on it.
-            return Chainloader.PluginInfos.ContainsKey("jatify.ui");
+            return Chainloader.PluginInfos.ContainsKey(JatifyCompat.Guid);
         }
 
         private static void Postfix()

@@ -9,7 +9,7 @@ namespace DvergrRedux
         private static bool Prepare()
         {
             // Applied only when the Jatify UI plugin is loaded.
-            return Chainloader.PluginInfos.ContainsKey("jatify.ui");
+            return Chainloader.PluginInfos.ContainsKey(JatifyCompat.Guid);
         }
 
         private static void Postfix(InventoryGui __instance)

@@ -68,15 +68,15 @@ internal static class MistBonus
         return wards;
     }
 
-    private static void HealNearby(List<KeyValuePair<Vector3, float>> lights)
+    private static void HealNearby(List<KeyValuePair<Vector3, float>> wards)
     {
-        if (lights.Count == 0) return;
+        if (wards.Count == 0) return;
         // A setting of 5 heals 5% of maximum health on each call.
         float fraction =
             BossQuestSettings.HealPercentPerSecond.Value / Percent;
         // Only the local player is healed here; the loop below skips every player.
         if (BossQuestSettings.HealPlayers.Value)
-            HealIfInside(Player.m_localPlayer, lights, fraction);
+            HealIfInside(Player.m_localPlayer, wards, fraction);
         foreach (var character in Character.GetAllCharacters())
         {
             if (character == null || character.IsDead() || character.IsPlayer()) continue;
@@ -88,20 +88,20 @@ internal static class MistBonus
             // Dvergr are only healed by the client that owns them, so each one is healed once
             // rather than once per client.
             if (!character.IsOwner()) continue;
-            HealIfInside(character, lights, fraction);
+            HealIfInside(character, wards, fraction);
         }
     }
 
     private static void HealIfInside(Character character,
-        List<KeyValuePair<Vector3, float>> lights, float fraction)
+        List<KeyValuePair<Vector3, float>> wards, float fraction)
     {
         if (character == null || character.IsDead()) return;
         // Nearly full health is treated as full, so tiny float leftovers don't trigger a heal.
         float missing = character.GetMaxHealth() - character.GetHealth();
         if (missing <= FullHealthTolerance) return;
         Vector3 position = character.transform.position;
-        foreach (var light in lights)
-            if (Vector3.Distance(light.Key, position) <= light.Value)
+        foreach (var ward in wards)
+            if (Vector3.Distance(ward.Key, position) <= ward.Value)
             {
                 // The heal is capped at the missing health: with 200 max and 5%, 10 is offered,
                 // but only 4 is healed when 4 is missing. It is healed once, even inside several

@@ -49,9 +49,9 @@ namespace DvergrRedux
 
             if (UsingConfigSync)
             {
-                ConfigSyncCompat.Initialize("com.drabevex.dvergrredux",
-                                            "DvergrRedux",
-                                            "1.2.1");
+                ConfigSyncCompat.Initialize(DvergrRedux.PluginGuid,
+                                            DvergrRedux.PluginName,
+                                            DvergrRedux.PluginVersion);
 
                 // Registered before any synced setting.
                 ConfigLocked = config.Bind("General", "Lock Configuration", true,
