@@ -418,7 +418,7 @@ abstract class JatifyTab
 
         Button button = host.AddComponent<Button>();
         // The button tints the fill when Box returned one, and the ring otherwise.
-        button.targetGraphic = (tabFill != null ? tabFill : tabLine);
+        button.targetGraphic = tabFill != null ? tabFill : tabLine;
         button.onClick.AddListener(ShowPage);
     }
 
@@ -883,7 +883,7 @@ abstract class JatifyTab
             }
             back.raycastTarget = true;
             Button button = back.gameObject.AddComponent<Button>();
-            button.targetGraphic = (back_fill != null ? back_fill : back);
+            button.targetGraphic = back_fill != null ? back_fill : back;
             button.onClick.AddListener(() => toggle());
         }
         // Rows are 54 tall and advance 60, leaving a 6-pixel gap between them.
